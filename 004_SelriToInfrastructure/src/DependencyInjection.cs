@@ -21,8 +21,13 @@ public static class DependencyInjection
     {
         // Options are scoped rather than the default singleton, so each request scope gets its own
         // options instance alongside its own context.
+        // A PostgreSQL connection string (Host=...) selects Npgsql, which stands in for SQL Server
+        // where SQL Server cannot run; any other string goes to UseSqlServer as given.
         services.AddDbContext<SelriToDbContext>(options =>
-            options.UseSqlServer(connectionString),
+        {
+            if (connectionString.Contains("Host=", StringComparison.OrdinalIgnoreCase)) options.UseNpgsql(connectionString);
+            else options.UseSqlServer(connectionString);
+        },
             contextLifetime: ServiceLifetime.Scoped,
             optionsLifetime: ServiceLifetime.Scoped);
         // Every store is scoped to match the DbContext it depends on; registering one as a

@@ -22,6 +22,19 @@ public class AiCopilotRepository : IAiCopilotRepository
         // would lose increments when two usages hit at once.
         foreach (var d in deltas)
         {
+            // The same upsert in PostgreSQL's form, on the (Day, Feature, Provider) unique index.
+            if (!_db.Database.IsSqlServer())
+            {
+                await _db.Database.ExecuteSqlInterpolatedAsync($"""
+                    INSERT INTO "AiUsageDaily" ("Day", "Feature", "Provider", "Calls", "Failures", "InputTokens", "OutputTokens")
+                    VALUES ({d.Day.Date}, {d.Feature}, {d.Provider}, {d.Calls}, {d.Failures}, {d.InputTokens}, {d.OutputTokens})
+                    ON CONFLICT ("Day", "Feature", "Provider") DO UPDATE SET
+                        "Calls" = "AiUsageDaily"."Calls" + EXCLUDED."Calls", "Failures" = "AiUsageDaily"."Failures" + EXCLUDED."Failures",
+                        "InputTokens" = "AiUsageDaily"."InputTokens" + EXCLUDED."InputTokens",
+                        "OutputTokens" = "AiUsageDaily"."OutputTokens" + EXCLUDED."OutputTokens"
+                    """, ct);
+                continue;
+            }
             await _db.Database.ExecuteSqlInterpolatedAsync(
                 @$"
 MERGE [AiUsageDaily] WITH (HOLDLOCK) AS t

@@ -55,15 +55,13 @@ namespace SelriTo.Infrastructure.Data
         }
 
         /// <summary>
-        /// Attachments are kept and only unlinked, while the other dependent rows are deleted.
-        /// Everything goes in one SaveChanges together with the inbox.
+        /// The dependent rows are deleted; everything goes in one SaveChanges together with the
+        /// inbox. Attachments are files keyed by their own id, so none is touched.
         /// </summary>
         public async Task DeleteInboxAsync(int inboxId, CancellationToken ct = default)
         {
             // Every table that keys off an inbox is cleared before the inbox
             // itself.
-            foreach (var attachment in await _db.CaseAttachments.Where(a => a.InboxId == inboxId).ToListAsync(ct))
-                attachment.InboxId = null;
             _db.ContactChannelIdentities.RemoveRange(
                 await _db.ContactChannelIdentities.Where(i => i.InboxId == inboxId).ToListAsync(ct));
             _db.SupportMessages.RemoveRange(

@@ -64,7 +64,18 @@ public class CommerceTriggerRepository : ICommerceTriggerRepository
         // applies to a rolling day. For example, a visitor last shown 30 hours ago gets a count of
         // 1. The flags go in as 0 or 1 so SQL can switch each gate off. DateTime.MinValue turns
         // off the not-shown-since gate, and MaxTotalCount 0 means no cap.
-        var affected = await _db.Database.ExecuteSqlInterpolatedAsync($"""
+        var affected = !_db.Database.IsSqlServer()
+            ? await _db.Database.ExecuteSqlInterpolatedAsync($"""
+            UPDATE "CommerceOffer" SET
+                "ShownCount" = CASE WHEN "LastShownAt" > {nowUtc.AddDays(-1)} THEN "ShownCount" + 1 ELSE 1 END,
+                "LastShownAt" = {nowUtc}
+            WHERE "TriggerId" = {triggerId} AND "VisitorId" = {visitorId}
+              AND NOT ({oncePerVisitor} AND "OpenedAt" IS NOT NULL)
+              AND NOT ({notShownSinceUtc != DateTime.MinValue} AND "LastShownAt" >= {notShownSinceUtc})
+              AND EXISTS (SELECT 1 FROM "CommerceTrigger" t WHERE t."TriggerId" = {triggerId} AND t."Enabled"
+                  AND (t."MaxTotalCount" = 0 OR "CommerceOffer"."ShownCount" < t."MaxTotalCount"))
+            """, ct)
+            : await _db.Database.ExecuteSqlInterpolatedAsync($"""
             UPDATE CommerceOffers SET
                 ShownCount = CASE WHEN LastShownAt > {nowUtc.AddDays(-1)} THEN ShownCount + 1 ELSE 1 END,
                 LastShownAt = {nowUtc}
@@ -84,7 +95,7 @@ public class CommerceTriggerRepository : ICommerceTriggerRepository
         {
             _db.CommerceOffers.Add(new CommerceOffer
             {
-                TriggerId = triggerId, VisitorId = visitorId, ShownCount = 1, LastShownAt = nowUtc,
+                TriggerId = triggerId, VisitorId = visitorId, ShownCount = 1, FirstShownAt = nowUtc, LastShownAt = nowUtc,
             });
             // A DbUpdateException here means another request inserted the row first, so this call
             // reports false. The tracker is cleared on both paths so the added offer does not stay
@@ -170,7 +181,14 @@ public class CommerceTriggerRepository : ICommerceTriggerRepository
         const string reservation = "";
         // TOP (1) claims one unclaimed row in a single statement, so two concurrent callers can
         // never receive the same code.
-        var affected = await _db.Database.ExecuteSqlInterpolatedAsync($"""
+        var affected = !_db.Database.IsSqlServer()
+            ? await _db.Database.ExecuteSqlInterpolatedAsync($"""
+            UPDATE "CommerceDiscountCode" SET "VisitorId" = {reservation}, "IssuedAt" = {nowUtc}
+            WHERE "CodeId" = (SELECT "CodeId" FROM "CommerceDiscountCode"
+                WHERE "TriggerId" = {triggerId} AND "VisitorId" IS NULL
+                ORDER BY "CodeId" LIMIT 1 FOR UPDATE SKIP LOCKED)
+            """, ct)
+            : await _db.Database.ExecuteSqlInterpolatedAsync($"""
             UPDATE TOP (1) CommerceDiscountCodes SET VisitorId = {reservation}, IssuedAt = {nowUtc}
             WHERE TriggerId = {triggerId} AND VisitorId IS NULL
             """, ct);

@@ -340,16 +340,16 @@ public class CompanyRepository : ICompanyRepository
             : null;
 
         // Sessions, mail and notes keep their rows and only lose the link. Contacts also lose
-        // their copied CompanyName.
+        // their copied company name.
         var detached = await _db.SupportSessions
             .Where(s => s.CompanyId == companyId)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.CompanyId, (int?)null), ct);
         detached += await _db.Contacts.Where(c => c.CompanyId == companyId)
             .ExecuteUpdateAsync(c => c
                     .SetProperty(x => x.CompanyId, (int?)null)
-                    .SetProperty(x => x.CompanyName, (string?)null),
+                    .SetProperty(x => x.Company, (string?)null),
                 ct);
-        detached += await _db.EmailMessages.Where(m => m.CompanyId == companyId)
+        detached += await _db.SupportSessions.Where(m => m.CompanyId == companyId)
             .ExecuteUpdateAsync(m => m.SetProperty(x => x.CompanyId, (int?)null), ct);
         detached += await _db.CompanyNotes.Where(n => n.CompanyId == companyId)
             .ExecuteUpdateAsync(n => n.SetProperty(x => x.CompanyId, (int?)null), ct);
@@ -538,7 +538,7 @@ public class CompanyRepository : ICompanyRepository
             .ExecuteUpdateAsync(c => c.SetProperty(x => x.CompanyId, survivorId), ct);
 
         // The mail moves with it.
-        await _db.EmailMessages.Where(m => m.CompanyId == mergedId)
+        await _db.SupportSessions.Where(m => m.CompanyId == mergedId)
             .ExecuteUpdateAsync(m => m.SetProperty(x => x.CompanyId, survivorId), ct);
 
         var notes = await _db.CompanyNotes.Where(n => n.CompanyId == mergedId)

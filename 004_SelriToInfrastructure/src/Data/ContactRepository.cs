@@ -77,20 +77,20 @@ public partial class ContactRepository : IContactRepository
         await Scope(_db.Contacts.AsNoTracking().Where(c => c.ContactId == contactId), scope, agent).AnyAsync(ct);
 
     /// <summary>
-    /// Sichtbarkeits-Prädikat: InGroup → mindestens eine Session des Kontakts,
-    /// OwnGroup → zuständig/zugewiesen/explizit @erwähnt.
+    /// Sichtbarkeits-Prädikat: Conversations → mindestens eine Session des Kontakts,
+    /// Assigned → zuständig/zugewiesen/explizit @erwähnt.
     /// </summary>
     private IQueryable<Contact> Scope(IQueryable<Contact> query, ContactScope scope, string agent)
     {
         switch (scope)
         {
-            case ContactScope.InGroup:
+            case ContactScope.Conversations:
                 // Sichtbar = mindestens eine Session des Kontakts. Anonyme Sessions (ContactId==null) kommen nie als
                 // Contact zurück → fallen schon strukturell aus dem EXISTS (kein SQL-NULL-Fallstrick).
                 return query.Where(c => _db.SupportSessions.Any(s => s.ContactId == c.ContactId));
-            case ContactScope.OwnGroup:
+            case ContactScope.Assigned:
                 // A null agent becomes "\0", so the comparisons never see a null parameter and an
-                // OwnGroup query without an agent matches no sessions.
+                // Assigned query without an agent matches no sessions.
                 string me = agent ?? "\0";
                 // A contact is visible when at least one of its sessions belongs to the agent as
                 // owner or assignee, or mentions the agent.

@@ -227,7 +227,7 @@ public class HelpCenterRepository : IHelpCenterRepository
         // Newest first, ArticleId as tie-breaker so the order is deterministic.
         return await q.OrderByDescending(a => a.UpdatedAt)
                       .ThenByDescending(a => a.ArticleId)
-                      .Take(Math.Clamp(filter.Max, 1, 1000))
+                      .Take(Math.Clamp(filter.Limit, 1, 1000))
                       .Select(WithoutBody)
                       .ToListAsync(ct);
     }

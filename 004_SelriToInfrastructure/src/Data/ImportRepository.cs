@@ -58,7 +58,7 @@ public class ImportRepository : IImportRepository
         {
             // This loops until a pass deletes nothing. The returned total is the sum of rows over
             // all passes.
-            var n = await _db.ImportedRecords.Where(r => r.CreatedAt < cutoffUtc).ExecuteDeleteAsync(ct);
+            var n = await _db.ImportedRecords.Where(r => r.ImportedAt < cutoffUtc).ExecuteDeleteAsync(ct);
             if (n == 0) break;
             total += n;
         }

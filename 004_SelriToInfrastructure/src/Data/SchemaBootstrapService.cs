@@ -162,6 +162,17 @@ IF EXISTS (SELECT 1 FROM sys.databases WHERE database_id = DB_ID() AND snapshot_
                 // therefore applies to it and has to be put back afterwards.
                 var db = scope.ServiceProvider.GetRequiredService<SelriToDbContext>();
 
+                // An empty database gets the whole schema from the model. The DDL below is T-SQL,
+                // so on any other provider (PostgreSQL stands in for SQL Server) the model is all
+                // there is, and snapshot reads stay off.
+                await db.Database.EnsureCreatedAsync(cancellationToken);
+                if (!db.Database.IsSqlServer())
+                {
+                    _state.RecordSuccess();
+                    _state.MarkSnapshotReads(false);
+                    return;
+                }
+
                 /* Each step is independent and committed on its own. They are not wrapped
                    in a transaction: one failed step must not take the whole batch with it,
                    because the error handling above is what surfaces which feature is

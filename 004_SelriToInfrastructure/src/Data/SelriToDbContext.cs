@@ -281,8 +281,9 @@ public class SelriToDbContext : DbContext
         modelBuilder.Entity<SupportCustomer>().HasKey(c => c.CustomerId);
 
         // M2 indexes
-        modelBuilder.Entity<Contact>().HasIndex(c => c.EmailNormalized)
-            .HasFilter("[EmailNormalized] IS NOT NULL").IsUnique();
+        // The filter is T-SQL; other providers' unique indexes already let NULLs repeat.
+        var emailIndex = modelBuilder.Entity<Contact>().HasIndex(c => c.EmailNormalized).IsUnique();
+        if (Database.IsSqlServer()) emailIndex.HasFilter("[EmailNormalized] IS NOT NULL");
         // One value per attribute key per contact. Duplicate keys are rejected by the database.
         modelBuilder.Entity<ContactAttribute>()
             .HasIndex(a => new { a.ContactId, a.AttrKey }).IsUnique();
@@ -360,5 +361,18 @@ public class SelriToDbContext : DbContext
         // The same NodeId in two versions yields two rows.
         modelBuilder.Entity<BotFlowNodeStat>()
             .HasIndex(s => new { s.BotFlowId, s.Version, s.NodeId }).IsUnique();
+
+        // Legacy department membership: one row per agent and department.
+        modelBuilder.Entity<SupportAgent>().HasKey(a => new { a.DepartmentId, a.AgentUserId });
+
+        // Unique indexes the bootstrap DDL creates, which the code relies on for dedupe and upserts.
+        modelBuilder.Entity<AgentBot>().HasIndex(b => b.TokenHash).IsUnique();
+        modelBuilder.Entity<AiTool>().HasIndex(t => t.Name).IsUnique();
+        modelBuilder.Entity<AiUsageDaily>().HasIndex(u => new { u.Day, u.Feature, u.Provider }).IsUnique();
+        modelBuilder.Entity<ChannelCampaignRecipient>().HasIndex(r => new { r.CampaignId, r.ContactId }).IsUnique();
+        modelBuilder.Entity<ContactSegment>().HasIndex(s => s.Name).IsUnique();
+        modelBuilder.Entity<ConversationLabel>().HasIndex(l => l.Name).IsUnique();
+        modelBuilder.Entity<LinearIssueLink>().HasIndex(l => new { l.SessionId, l.IssueId }).IsUnique();
+        modelBuilder.Entity<Team>().HasIndex(t => t.Name).IsUnique();
     }
 }

@@ -81,7 +81,7 @@ public class TeamRepository : ITeamRepository
     {
         // Conversations are detached from the team before the team row is removed, even when the
         // team does not exist.
-        await _db.Conversations.Where(c => c.TeamId == teamId)
+        await _db.SupportSessions.Where(c => c.TeamId == teamId)
             .ExecuteUpdateAsync(s => s.SetProperty(c => c.TeamId, (int?)null), ct);
         await _db.SaveChangesAsync(ct);
 
@@ -112,7 +112,7 @@ public class TeamRepository : ITeamRepository
             return false;
         }
 
-        var affected = await _db.Conversations.Where(c => c.SessionId == sessionId)
+        var affected = await _db.SupportSessions.Where(c => c.SessionId == sessionId)
             .ExecuteUpdateAsync(s => s.SetProperty(c => c.TeamId, teamId), ct);
         // False when no conversation has this sessionId.
         return affected > 0;

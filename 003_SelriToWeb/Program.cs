@@ -1,0 +1,22 @@
+using SelriTo.Infrastructure;
+
+// PostgreSQL stands in for SQL Server here; this keeps DateTime as SQL Server's datetime2 does
+// (no time zone, any Kind).
+AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+
+var builder = WebApplication.CreateBuilder(args);
+
+var connectionString = builder.Configuration.GetConnectionString("DefaultConnection")
+    ?? throw new InvalidOperationException("ConnectionStrings:DefaultConnection is not set.");
+builder.Services.AddSelriToInfrastructure(connectionString);
+
+builder.Services.AddControllers();
+
+var app = builder.Build();
+
+app.MapControllers();
+
+app.Run();
+
+/// <summary>The program's entry point, public so the tests can host it.</summary>
+public partial class Program;

@@ -1,0 +1,13 @@
+using SelriTo.Core.Domain;
+using SelriTo.Core.Interfaces;
+
+namespace SelriTo.Core.Interfaces;
+
+public interface IAccessTokenRepository
+{
+    Task<ApiAccessToken?> GetByHashAsync(string tokenHash, CancellationToken ct = default);
+    Task<IReadOnlyList<ApiAccessToken>> ListAsync(string? loginName, CancellationToken ct = default);
+    Task<ApiAccessToken?> GetByIdAsync(int tokenId, CancellationToken ct = default);
+    Task<ApiAccessToken> AddAsync(ApiAccessToken token, CancellationToken ct = default);
+    Task<int> CountActiveAsync(string loginName, DateTime nowUtc, CancellationToken ct = default);
+}

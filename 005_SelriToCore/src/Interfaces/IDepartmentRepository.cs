@@ -1,0 +1,21 @@
+using SelriTo.Core.Domain;
+using SelriTo.Core.Interfaces;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Threading;
+using System;
+
+namespace SelriTo.Core.Interfaces;
+
+public interface IDepartmentRepository
+{
+    Task<IReadOnlyList<SupportDepartment>> GetAllAsync(CancellationToken ct = default);
+    Task<SupportDepartment?> GetByIdAsync(int departmentId, CancellationToken ct = default);
+    Task AddAsync(string name, CancellationToken ct = default);
+    Task RenameAsync( int departmentId, string newName, CancellationToken ct = default);
+    Task UpdateDescriptionAsync( int departmentId, string? description, CancellationToken ct = default);
+    Task RemoveAsync(int departmentId, CancellationToken ct = default);
+    Task AddAgentAsync(int departmentId, string userId, CancellationToken ct = default);
+    Task RemoveAgentAsync(int departmentId, string userId, CancellationToken ct = default);
+}

@@ -1,0 +1,18 @@
+using SelriTo.Core.Domain;
+using SelriTo.Core.Interfaces;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Threading;
+using System;
+
+namespace SelriTo.Core.Interfaces;
+
+public interface IFeedbackRepository
+{
+    Task<SupportFeedback?> GetByIdAsync(int feedbackId, CancellationToken ct = default);
+    Task<IReadOnlyList<SupportFeedback>> GetAllAsync(bool history, CancellationToken ct = default);
+    Task AddAsync(SupportFeedback feedback, CancellationToken ct = default);
+    Task UpdateAsync(SupportFeedback feedback, CancellationToken ct = default);
+    Task DeleteAsync(int feedbackId, CancellationToken ct = default);
+}

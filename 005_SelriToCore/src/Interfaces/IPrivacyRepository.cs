@@ -1,0 +1,11 @@
+using SelriTo.Core.Domain;
+using SelriTo.Core.Interfaces;
+using System.Reflection;
+
+namespace SelriTo.Core.Interfaces;
+
+public interface IPrivacyRepository
+{
+    Task<IReadOnlyDictionary<string, IReadOnlyList<object>>> ExportAsync(PrivacyScope scope, CancellationToken ct = default);
+    Task<ConversationPurgeCounts> PurgeConversationsAsync(IReadOnlyCollection<int> sessionIds, CancellationToken ct = default);
+}

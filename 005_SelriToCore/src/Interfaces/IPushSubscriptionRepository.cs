@@ -1,0 +1,18 @@
+using SelriTo.Core.Domain;
+using SelriTo.Core.Interfaces;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Threading;
+
+namespace SelriTo.Core.Interfaces;
+
+public interface IPushSubscriptionRepository
+{
+    Task<IReadOnlyList<PushSubscription>> GetForLoginsAsync(IReadOnlyCollection<string> logins, CancellationToken ct = default);
+    Task<IReadOnlyList<PushSubscription>> GetForLoginAsync(string login, CancellationToken ct = default);
+    Task<PushSubscription> UpsertAsync(PushSubscription subscription, CancellationToken ct = default);
+    Task<bool> DeleteAsync(string login, string endpointHash, CancellationToken ct = default);
+    Task DeleteByIdAsync(int id, CancellationToken ct = default);
+    Task DeleteForLoginAsync(string login, CancellationToken ct = default);
+}
