@@ -1,4 +1,5 @@
 using SelriTo.Infrastructure;
+using SelriTo.Core.Licensing;
 
 // PostgreSQL stands in for SQL Server here; this keeps DateTime as SQL Server's datetime2 does
 // (no time zone, any Kind).
@@ -9,6 +10,10 @@ var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("DefaultConnection")
     ?? throw new InvalidOperationException("ConnectionStrings:DefaultConnection is not set.");
 builder.Services.AddSelriToInfrastructure(connectionString);
+// No licence file or key ships: without a verifiable selrito.lic in the content root the install is
+// unlicensed and at the Free tier.
+builder.Services.AddSingleton<ILicenseService>(sp => new LicenseService(sp.GetRequiredService<IHostEnvironment>().ContentRootPath));
+builder.Services.AddSingleton<IFeatureGate, FeatureGate>();
 
 builder.Services.AddControllers();
 

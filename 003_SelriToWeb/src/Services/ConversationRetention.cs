@@ -5,6 +5,9 @@ using SelriTo.Web.Channels;
 namespace SelriTo.Web.Services;
 
 /// <summary>Outcome of one retention sweep (legal-held conversations are counted, never deleted).</summary>
+/// <summary>The retention policy: whether old conversations are purged, and after how many days.</summary>
+public sealed record RetentionSettings(bool Enabled, int Days);
+
 public sealed record RetentionRunResult(
     int Conversations,
     int Messages,

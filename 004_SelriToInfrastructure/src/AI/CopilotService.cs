@@ -82,7 +82,7 @@ public sealed class CopilotService
         {
             // Only the first five questions form the query, joined by spaces, and the three best
             // hits are kept.
-            var hits = _kb.Retrieve(string.Join(" ", questions.Take(5)), top: 3);
+            var hits = _kb.Retrieve(string.Join(" ", questions.Take(5)), topK: 3);
             if (hits.Count > 0)
                 context = string.Join("\n---\n", hits.Select(s =>
                     $"[Source: {s.Source}]\n{s.Text}"));

@@ -76,7 +76,7 @@ public class SuggestedReplyService
                 if (hits.Count > 0)
                 {
                     kb = "\n\nRelevant reference material:\n" +
-                         string.Join("\n---\n", hits.Select(s => $"[Source: {s.SourceName}]\n{s.Text}"));
+                         string.Join("\n---\n", hits.Select(s => $"[Source: {s.Source}]\n{s.Text}"));
                 }
             }
 

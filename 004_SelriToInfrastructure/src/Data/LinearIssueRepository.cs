@@ -66,4 +66,17 @@ public class LinearIssueRepository : ILinearIssueRepository
 			.ExecuteDeleteAsync(ct);
 		return rows > 0;
 	}
+
+	public async Task UpdateStateAsync(int linkId, string title, string? stateName, string? stateType, string? url, CancellationToken ct = default)
+	{
+		// The title is cut to its column as the controller cuts it when a link is added.
+		var t = title.Length <= 300 ? title : title[..300];
+		await _db.LinearIssueLinks
+			.Where(l => l.LinkId == linkId)
+			.ExecuteUpdateAsync(u => u
+				.SetProperty(l => l.Title, t)
+				.SetProperty(l => l.StateName, stateName)
+				.SetProperty(l => l.StateType, stateType)
+				.SetProperty(l => l.Url, url), ct);
+	}
 }

@@ -75,4 +75,11 @@ public class PushSubscriptionRepository : IPushSubscriptionRepository {
     public Task DeleteForLoginAsync(string login, CancellationToken ct = default) {
         return _db.PushSubscriptions.Where(s => s.LoginName == login).ExecuteDeleteAsync(ct);
     }
+
+    public Task RecordResultAsync(int id, bool success, DateTime at, CancellationToken ct = default) {
+        var rows = _db.PushSubscriptions.Where(s => s.PushSubscriptionId == id);
+        return success
+            ? rows.ExecuteUpdateAsync(u => u.SetProperty(s => s.LastSuccessAt, at).SetProperty(s => s.FailureCount, 0), ct)
+            : rows.ExecuteUpdateAsync(u => u.SetProperty(s => s.FailureCount, s => s.FailureCount + 1), ct);
+    }
 }

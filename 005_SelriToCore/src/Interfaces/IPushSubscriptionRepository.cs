@@ -15,4 +15,6 @@ public interface IPushSubscriptionRepository
     Task<bool> DeleteAsync(string login, string endpointHash, CancellationToken ct = default);
     Task DeleteByIdAsync(int id, CancellationToken ct = default);
     Task DeleteForLoginAsync(string login, CancellationToken ct = default);
+    /// <summary>A send's outcome: success sets LastSuccessAt and clears the failure count; failure adds one.</summary>
+    Task RecordResultAsync(int id, bool success, DateTime at, CancellationToken ct = default);
 }
