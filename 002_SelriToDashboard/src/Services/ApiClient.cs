@@ -1,4 +1,4 @@
-using SelriTo.Dashboard.Pages.MissedChats;
+using static SelriTo.Dashboard.Pages.MissedChats;
 using SelriTo.Dashboard.Models;
 using SelriTo.Dashboard.Pages;
 using System.Net.Http.Json;

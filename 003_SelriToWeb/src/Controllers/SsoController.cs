@@ -166,7 +166,7 @@ public class SsoController : ControllerBase
         // The pending entry is keyed by state and lapses after PendingLifetime. The cookie's
         // MaxAge uses the same span, so both lapse together.
         _store.AddPending(state, new SsoStateStore.Pending(
-            verifier, nonce, SsoStateStore.Hash(browserKey), redirectUri,
+            nonce, verifier, SsoStateStore.Hash(browserKey), redirectUri,
             DateTime.UtcNow.Add(SsoStateStore.PendingLifetime),
             desktop?.Redirect, desktop?.Challenge));
         // Path limits the cookie to the sign-on endpoints, so no other request carries it.

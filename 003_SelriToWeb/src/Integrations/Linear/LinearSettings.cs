@@ -1,5 +1,6 @@
 using System.Text.Json;
 using SelriTo.Core.Interfaces;
+using SelriTo.Web.Channels;
 
 namespace SelriTo.Web.Integrations.Linear;
 

@@ -82,7 +82,7 @@ public sealed class BotTestBench
             // no conversation was started under it.
             return new BenchAnswer(conversationId ?? NewId(), "", HandedOff: true,
                 "The bot audience does not include this page or department, so a visitor here reaches people.",
-                System.Array.Empty<KnowledgeCitation>(), System.Array.Empty<KnowledgeHit>(), Refused: true);
+                System.Array.Empty<KnowledgeCitation>(), System.Array.Empty<KnowledgeHit>(), AudienceBlocked: true);
         }
 
         var flow = _flow!;
@@ -289,3 +289,8 @@ public sealed class BotTestBench
 
     private static string Truncate(string s, int max) => s.Length <= max ? s : s[..max];
 }
+
+/// <summary>One bench turn: the answer, whether it handed off (and why), what it cited and
+/// retrieved, and whether the bot audience kept it from answering at all.</summary>
+public sealed record BenchAnswer(string ConversationId, string Answer, bool HandedOff, string? HandoffReason,
+    IReadOnlyList<KnowledgeCitation> Citations, IReadOnlyList<KnowledgeHit> Retrieved, bool AudienceBlocked = false);
