@@ -10,7 +10,11 @@ builder.RootComponents.Add<HeadOutlet>("head::after");
 
 // One HttpClient for the whole app: JwtAuthStateProvider sets the Bearer header on this instance,
 // and "/api/..." resolves against the host root (the dashboard itself lives under /dashboard/).
-builder.Services.AddScoped(_ => new HttpClient { BaseAddress = new Uri(builder.HostEnvironment.BaseAddress) });
+builder.Services.AddScoped<AccountGate>();
+builder.Services.AddScoped(sp => new HttpClient(new AccountGateHandler(sp.GetRequiredService<AccountGate>()) { InnerHandler = new HttpClientHandler() })
+{
+    BaseAddress = new Uri(builder.HostEnvironment.BaseAddress),
+});
 builder.Services.AddScoped<JwtAuthStateProvider>();
 builder.Services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<JwtAuthStateProvider>());
 builder.Services.AddAuthorizationCore(DashboardPermissions.AddPolicies);

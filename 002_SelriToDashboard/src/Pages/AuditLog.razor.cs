@@ -296,8 +296,8 @@ public class AuditLog : ComponentBase
 
     private class AuditEntry
     {
-        public long AuditLogId { get; set; }
-        public DateTime At { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("id")] public long AuditLogId { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("atUtc")] public DateTime At { get; set; }
         public string Actor { get; set; } = "";
         public string Action { get; set; } = "";
         public string? Target { get; set; }

@@ -15,7 +15,6 @@ namespace SelriTo.Dashboard.Pages
     using Microsoft.AspNetCore.Components.WebAssembly.Http;
     using Microsoft.JSInterop;
     using SelriTo.Dashboard;
-    using SelriTo.Dashboard.Components;
     using SelriTo.Dashboard.Services;
     using SelriTo.Dashboard.Models;
     using SelriTo.Dashboard.Pages;

@@ -953,10 +953,10 @@ namespace SelriTo.Dashboard.Pages
                 try { _sla = await Api.GetSlaAsync(30); } catch { _sla = null; }
                 try
                 {
-                    // Only the per-status Counts map is read here; take: 1 keeps the returned item
+                    // Only the per-status Counts map is read here; top: 1 keeps the returned item
                     // list minimal. A missing "Failed" key counts as zero, which hides the warning
                     // banner.
-                    var outbox = await Api.GetWebhookOutboxAsync(status: "Failed", take: 1);
+                    var outbox = await Api.GetWebhookOutboxAsync(status: "Failed", top: 1);
                     _webhookFailed = outbox.Counts.TryGetValue("Failed", out var n) ? n : 0;
                 }
                 catch { _webhookFailed = 0; }

@@ -462,7 +462,7 @@ public class MissedChats : ComponentBase
         public string? PageUrl { get; set; }
         public string? PageTitle { get; set; }
         public int DepartmentId { get; set; }
-        public string? DepartmentName { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("department")] public string? DepartmentName { get; set; }
         public DateTime? RepliedAt { get; set; }
         public string? RepliedBy { get; set; }
     }

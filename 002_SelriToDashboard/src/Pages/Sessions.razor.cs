@@ -152,7 +152,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
     {
         try
         {
-            var v = await Api.GetConversationViewsAsync(includeShared: true);
+            var v = await Api.GetConversationViewsAsync();
             _views = v.Views;
             _viewsCanShare = v.CanShare;
         }
@@ -443,7 +443,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
         try
         {
             var (bytes, name, contentType) = await Api.DownloadTranscriptAsync(
-                sid, _transcriptFormat, _transcriptNotes, (await Zones.GetAsync()).Tz);
+                sid, _transcriptFormat, _transcriptNotes, (await Zones.GetAsync()).Zone);
             // Base64 across the binding; the browser turns it back into a file
             await JS.InvokeVoidAsync("SelriToDom.saveBlob", name, contentType, Convert.ToBase64String(bytes));
             _transcriptOk = true;
@@ -467,7 +467,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
         _transcriptStatus = null;
         try
         {
-            await Api.EmailTranscriptAsync(sid, _transcriptTo.Trim(), _transcriptNotes, (await Zones.GetAsync()).Tz);
+            await Api.EmailTranscriptAsync(sid, _transcriptTo.Trim(), _transcriptNotes, (await Zones.GetAsync()).Zone);
             _transcriptOk = true;
             _transcriptStatus = $"Sent to {_transcriptTo.Trim()}.";
         }
@@ -645,7 +645,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
             // This argument set must stay the same as the one in RefreshListQuietlyAsync, or a
             // live refresh would quietly bring back a differently filtered list.
             _sessions = await Api.GetSessionsAsync(
-                limit: 365,
+                days: 365,
                 q: string.IsNullOrWhiteSpace(_searchText) ? null : _searchText,
                 status: _statusFilter == "all" ? null : _statusFilter,
                 priority: string.IsNullOrEmpty(_priorityFilter) ? null : _priorityFilter,
@@ -657,7 +657,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
                 away: _awayOnly,
                 from: _rangeFrom,
                 to: _rangeTo,
-                department: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
+                departmentId: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
                 team: string.IsNullOrEmpty(_teamFilter) ? null : _teamFilter,
                 site: string.IsNullOrEmpty(_siteFilter) ? null : _siteFilter,
                 company: int.TryParse(_companyFilter, out var p_cid) ? p_cid : null);
@@ -1393,7 +1393,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
             // These are the same filters Reload sends; see the note there about keeping the two in
             // step.
             var fresh = await Api.GetSessionsAsync(
-                limit: 365,
+                days: 365,
                 q: string.IsNullOrWhiteSpace(_searchText) ? null : _searchText,
                 status: _statusFilter == "all" ? null : _statusFilter,
                 priority: string.IsNullOrEmpty(_priorityFilter) ? null : _priorityFilter,
@@ -1405,7 +1405,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
                 away: _awayOnly,
                 from: _rangeFrom,
                 to: _rangeTo,
-                department: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
+                departmentId: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
                 team: string.IsNullOrEmpty(_teamFilter) ? null : _teamFilter,
                 site: string.IsNullOrEmpty(_siteFilter) ? null : _siteFilter,
                 company: int.TryParse(_companyFilter, out var c_cid) ? c_cid : null);

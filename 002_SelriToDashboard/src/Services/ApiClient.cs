@@ -664,7 +664,7 @@ public class ApiClient
     public class KbArticleInfo
     {
         public string Name { get; set; } = "";
-        public long SizeBytes { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("size")] public long SizeBytes { get; set; }
         public DateTime ModifiedUtc { get; set; }
     }
 
@@ -868,7 +868,7 @@ public class ApiClient
 
     public class WebhookOutboxRow
     {
-        public long WebhookOutboxId { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("id")] public long WebhookOutboxId { get; set; }
         public string EventType { get; set; } = "";
         public string Url { get; set; } = "";
         public string Status { get; set; } = "";
@@ -882,7 +882,7 @@ public class ApiClient
     public class WebhookOutboxResponse
     {
         public Dictionary<string, int> Counts { get; set; } = [];
-        public List<WebhookOutboxRow> Rows { get; set; } = [];
+        [System.Text.Json.Serialization.JsonPropertyName("items")] public List<WebhookOutboxRow> Rows { get; set; } = [];
     }
 
     public async Task<WebhookOutboxResponse> GetWebhookOutboxAsync(string? status = null, int top = 100)
@@ -926,7 +926,7 @@ public class ApiClient
         public string? NickName { get; set; }
         public string? Email { get; set; }
         public int IsAdmin { get; set; }
-        public bool TwoFactorEnabled { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("totpEnabled")] public bool TwoFactorEnabled { get; set; }
     }
 
     /// <summary>
@@ -1109,7 +1109,7 @@ public class ApiClient
 
     private sealed class MissedChatReplyResult
     {
-        public DateTime RepliedAt { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("sentAt")] public DateTime RepliedAt { get; set; }
     }
 
     public async Task<DateTime> ReplyToMissedChatAsync(int id, string message)
@@ -1145,7 +1145,7 @@ public class ApiClient
         return await resp.Content.ReadFromJsonAsync<List<CannedResponseInfo>>() ?? [];
     }
 
-    private record CreateResp(bool Success, int CannedResponseId);
+    private record CreateResp(bool Success, [property: System.Text.Json.Serialization.JsonPropertyName("id")] int CannedResponseId);
 
     public async Task<int> CreateCannedResponseAsync(string title, string body, string? shortcut, bool orgWide)
     {
@@ -1239,7 +1239,7 @@ public class ApiClient
     public async Task SetConversationStatusAsync(int sessionId, string status, DateTime? snoozeUntilUtc = null, bool untilReply = false)
     {
         var resp = await _http.PostAsJsonAsync($"/api/v1/sessions/{sessionId}/status",
-            new { status, snoozeUntilUtc, untilReply });
+            new { status, snoozeUntil = snoozeUntilUtc, untilReply });
         // A success returns straight away. Only failures go on to read the refusal body.
         if (resp.IsSuccessStatusCode)
             return;
@@ -1402,8 +1402,8 @@ public class ApiClient
             enabled = config.Enabled,
             method = config.Method,
             offerTimeoutSeconds = config.OfferTimeoutSeconds,
-            autoAssign,
-            teams = config.Departments.ToDictionary(d => d.DepartmentId.ToString(), d => d.TeamId)
+            departmentOverrides = autoAssign,
+            teamTargets = config.Departments.ToDictionary(d => d.DepartmentId.ToString(), d => d.TeamId)
                 .Append(new KeyValuePair<string, int?>("0", config.DefaultTeamId))
                 .ToDictionary(kv => kv.Key, kv => kv.Value)
         });
@@ -1569,7 +1569,7 @@ public class ApiClient
         DateTime? snoozeUntilUtc = null, bool untilReply = false)
     {
         var resp = await _http.PostAsJsonAsync("/api/v1/sessions/bulk",
-            new { sessionIds, action, value, snoozeUntilUtc, untilReply });
+            new { sessionIds, action, value, snoozeUntil = snoozeUntilUtc, untilReply });
         if (!resp.IsSuccessStatusCode)
             throw new Exception(await ReadErrorAsync(resp, "The bulk action failed."));
         return await resp.Content.ReadFromJsonAsync<BulkActionResult>() ?? new BulkActionResult();
@@ -1905,7 +1905,7 @@ public class ApiClient
 
     public async Task<MergeResult> MergeConversationAsync(int targetId, int sourceId, bool confirmDifferentContact)
     {
-        var resp = await _http.PostAsJsonAsync($"/api/v1/sessions/{targetId}/merge", new { sourceId, confirmDifferentContact });
+        var resp = await _http.PostAsJsonAsync($"/api/v1/sessions/{targetId}/merge", new { sourceSessionId = sourceId, confirmDifferentContact });
         // A success returns the merge result. Failures carry the server's Code, when there is one,
         // into MergeRefusedException.
         if (resp.IsSuccessStatusCode)

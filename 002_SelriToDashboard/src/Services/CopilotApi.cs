@@ -47,7 +47,7 @@ public sealed class CopilotApi(HttpClient http)
 
     public Task<CopilotTranslations> TranslateMessagesAsync(int sessionId, string agentLanguage) =>
         PostAsync<CopilotTranslations>(
-            $"/api/v1/copilot/sessions/{sessionId}/translate-messages", new { agentLanguage });
+            $"/api/v1/copilot/sessions/{sessionId}/translate-messages", new { language = agentLanguage });
 
     public Task<CopilotOutbound> OutboundAsync(int sessionId, string text, string fromLanguage) =>
         PostAsync<CopilotOutbound>(
@@ -219,7 +219,7 @@ public sealed class CopilotApi(HttpClient http)
             if (doc.RootElement.ValueKind == JsonValueKind.Object)
             {
                 // The kind check avoids GetString throwing when error is a number or object.
-                if (doc.RootElement.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String)
+                if ((doc.RootElement.TryGetProperty("error", out var e) || doc.RootElement.TryGetProperty("message", out e)) && e.ValueKind == JsonValueKind.String)
                     error = e.GetString();
                 if (doc.RootElement.TryGetProperty("code", out var c) && c.ValueKind == JsonValueKind.String)
                     code = c.GetString();

@@ -49,6 +49,16 @@ public sealed class IdentityApi(HttpClient http)
     /// </summary>
     public Task SendAsync(HttpMethod method, string url, object? body = null) => SendAsync<JsonElement?>(method, url, body);
 
+    /// <summary>Sends a prepared body (a multipart upload) and reads the answer like <see cref="SendAsync{T}"/>.</summary>
+    public async Task<T?> SendContentAsync<T>(HttpMethod method, string url, HttpContent content)
+    {
+        using var request = new HttpRequestMessage(method, url) { Content = content };
+        var r = await _http.SendAsync(request);
+        await ThrowIfFailedAsync(r);
+        var raw = await r.Content.ReadAsStringAsync();
+        return string.IsNullOrWhiteSpace(raw) ? default : JsonSerializer.Deserialize<T>(raw, Json);
+    }
+
     // === Single sign-on ===
 
     public Task<SsoAdminInfo> GetSsoAsync() =>
@@ -58,7 +68,7 @@ public sealed class IdentityApi(HttpClient http)
     /// Saves the SSO settings together with the client secret and the clear-secret flag.
     /// </summary>
     public Task SaveSsoAsync(SsoSettingsModel settings, string? clientSecret, bool clearSecret) =>
-        SendAsync(HttpMethod.Put, "/api/v1/sso/settings", new { settings, clientSecret, clearSecret });
+        SendAsync(HttpMethod.Put, "/api/v1/sso/settings", new { settings, clientSecret, clearClientSecret = clearSecret });
 
     /// <summary>
     /// The null-forgiving operator hides that an empty success body returns null.
@@ -90,7 +100,7 @@ public sealed class IdentityApi(HttpClient http)
     // === Widget identity ===
 
     /// <summary>Reads the current identity; with <paramref name="reveal"/> also fetches the plaintext secret.</summary>
-    public async Task<WidgetIdentityInfo> GetWidgetIdentityAsync(bool reveal)
+    public async Task<WidgetIdentityInfo> GetWidgetIdentityAsync(bool reveal = false)
     {
         // Reveal is a POST rather than a GET; an empty response becomes a blank info object.
         if (reveal)

@@ -516,8 +516,8 @@ public class JwtAuthStateProvider : AuthenticationStateProvider
 
             // A JSON body without a non-blank "error" field also falls through to the status
             // mapping below.
-            if (!string.IsNullOrWhiteSpace(error?.Error))
-                return error!.Error;
+            if (!string.IsNullOrWhiteSpace(error?.Error ?? error?.Message))
+                return error!.Error ?? error.Message;
         }
         catch
         {
@@ -541,6 +541,7 @@ public class JwtAuthStateProvider : AuthenticationStateProvider
     private sealed class ErrorResponse
     {
         public string? Error { get; set; }
+        public string? Message { get; set; }
     }
 
     public sealed class SsoPublicInfo
@@ -557,7 +558,7 @@ public class JwtAuthStateProvider : AuthenticationStateProvider
         public string? DisplayName { get; set; }
         public bool IsAdmin { get; set; }
         public string[]? Permissions { get; set; }
-        public bool PasswordChangeRequired { get; set; }
-        public bool TwoFactorEnrolmentRequired { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("passwordIsPreset")] public bool PasswordChangeRequired { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("mustEnrol")] public bool TwoFactorEnrolmentRequired { get; set; }
     }
 }

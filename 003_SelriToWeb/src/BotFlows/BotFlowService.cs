@@ -149,7 +149,7 @@ public sealed class BotFlowService
     {
         var flow = await _repo.GetAsync(id, ct);
         if (flow == null)
-            return new BotFlowSaveResult(null, Array.Empty<BotFlowIssue>(), "No such flow.", notFound: true);
+            return new BotFlowSaveResult(null, Array.Empty<BotFlowIssue>(), "No such flow.", NotFound: true);
 
         // A null name keeps the current one, while an empty or blank name is rejected by
         // CleanName.
@@ -190,7 +190,7 @@ public sealed class BotFlowService
     {
         var flow = await _repo.GetAsync(id, ct);
         if (flow == null)
-            return new BotFlowPublishResult(null, Array.Empty<BotFlowIssue>(), "No such flow.", notFound: true);
+            return new BotFlowPublishResult(null, Array.Empty<BotFlowIssue>(), "No such flow.", NotFound: true);
 
         var graph = BotFlowGraph.Parse(flow.DraftJson, out var parseError);
         if (graph == null)

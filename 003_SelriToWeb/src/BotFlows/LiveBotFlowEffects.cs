@@ -56,7 +56,7 @@ public sealed class LiveBotFlowEffects : IBotFlowEffects, IBotFlowNoteSource
             : await chatbot.StartConversationAsync(BotKey, _visitorName, question, ct);
         // Any chatbot action other than a plain reply (for example a handover) is reported as an
         // intervention request.
-        return new BotFlowAiAnswer(result.Message, result.Action != ChatbotAction.SendReply);
+        return new BotFlowAiAnswer(result.Message, result.Action != ChatbotAction.Continue);
     }
 
     public async Task<BotFlowActionOutcome> RunActionAsync(string action, IReadOnlyDictionary<string, string> arguments, CancellationToken ct)

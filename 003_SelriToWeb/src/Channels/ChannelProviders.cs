@@ -88,10 +88,10 @@ public sealed class MetaMessagingChannel(bool instagram) : IChannelProvider
                         text = $"[attachment - open {(instagram ? "Instagram" : "Messenger")} to see it]";
 
                     found.Add(new InboundChannelMessage(
-                        RecipientId: sender,     // who to reply to (sender id)
-                        ProviderMessageId: mid,
-                        CustomerId: sender,
-                        CustomerName: null,
+                        ThreadId: sender,     // who to reply to (sender id)
+                        ExternalMessageId: mid,
+                        IdentityValue: sender,
+                        SenderName: null,
                         Text: text,
                         Media: media));
                 }
@@ -260,12 +260,12 @@ public sealed class TelegramChannel : IChannelProvider
             return new InboundParseResult(
             [
                 new InboundChannelMessage(
-                    RecipientId: chatId,
+                    ThreadId: chatId,
                     // update_id identifies the *delivery*; chat:message_id identifies the message,
                     // which is what a retried webhook repeats.
-                    ProviderMessageId: $"{chatId}:{messageId}",
-                    CustomerId: customerId,
-                    CustomerName: name,
+                    ExternalMessageId: $"{chatId}:{messageId}",
+                    IdentityValue: customerId,
+                    SenderName: name,
                     Text: text,
                     Media: media),
             ]);
@@ -479,13 +479,13 @@ public sealed class TwilioChannel(bool whatsApp) : IChannelProvider
         return new InboundParseResult(
         [
             new InboundChannelMessage(
-                RecipientId: from,
-                ProviderMessageId: messageSid,
-                CustomerId: NormalizePhone(from),
-                CustomerName: Get("ProfileName") ?? from,
+                ThreadId: from,
+                ExternalMessageId: messageSid,
+                IdentityValue: NormalizePhone(from),
+                SenderName: Get("ProfileName") ?? from,
                 Text: body,
                 Media: media,
-                ConversationKey: from),
+                Phone: from),
         ]);
     }
 

@@ -91,18 +91,15 @@ public sealed class WhatsAppCloudChannel : IChannelProvider
                     // Exactly one '+' results whether or not from has one: "15551234567" and
                     // "+15551234567" both become "+15551234567".
                     var phone = "+" + from.TrimStart('+');
-                    // ProviderThreadId keeps from as sent. BuildSend later uses it as "to".
+                    // ThreadId keeps from as sent. BuildSend later uses it as "to".
                     messages.Add(new InboundChannelMessage(
-                        ProviderThreadId: from,
-                        ProviderMessageId: providerId,
-                        SenderIdentifier: TwilioChannel.NormalizePhone(phone),
+                        ThreadId: from,
+                        ExternalMessageId: providerId,
+                        IdentityValue: TwilioChannel.NormalizePhone(phone),
                         SenderName: name ?? phone,
                         Text: text,
                         Media: media,
-                        ProfileUrl: null,
-                        PhoneNumber: phone,
-                        RawForwardedEmailFrom: null,
-                        BccEmails: null,
+                        Phone: phone,
                         EmailThread: null));
                 }
             }

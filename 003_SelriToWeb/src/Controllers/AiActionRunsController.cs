@@ -26,7 +26,7 @@ public class AiActionRunsController : ControllerBase
             ? null : status.Trim().ToLowerInvariant();
 
         // At most 100 runs come back; there is no paging past that.
-        var runs = await _tools.ListRunsAsync(filter, limit: 100, ct);
+        var runs = await _tools.ListRunsAsync(filter, max: 100, ct);
         var chat = HttpContext.RequestServices.GetService<IChatbotService>();
         var cfg = HttpContext.RequestServices.GetService<ChatbotConfig>();
         // Tool awareness needs a chat service that supports tool calling; a missing config counts

@@ -339,8 +339,8 @@ public class AutomationController : ControllerBase
 
         // Webhook and email configuration is allowed here. Whether the caller may use admin-only
         // actions is decided by the validation service from the user.
-        var permError = await _validation.CheckActionsAsync(actions, User, canConfigureWebhooks: true,
-            canConfigureEmail: true, cannedCaller: null, ct);
+        var permError = await _validation.CheckActionsAsync(actions, User, isRule: true,
+            shared: true, owner: null, ct);
         if (permError != null) return (permError, null);
 
         var rule = new AutomationRule

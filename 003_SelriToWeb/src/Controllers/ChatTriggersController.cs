@@ -87,7 +87,7 @@ public class ChatTriggersController : ControllerBase
 
         await _repo.AddAsync(entity, ct);
         // The audit entry is written only after the add completes, so a failed add logs nothing.
-        await _audit.RecordAsync(HttpContext, "chat-trigger.create", $"{entity.TriggerId}:{entity.Name}", cancellationToken: ct);
+        await _audit.RecordAsync(HttpContext, "chat-trigger.create", $"{entity.TriggerId}:{entity.Name}", ct: ct);
         return Ok(new { ok = true, triggerId = entity.TriggerId });
     }
 
@@ -121,7 +121,7 @@ public class ChatTriggersController : ControllerBase
         ApplyTargeting(req, existing);
 
         await _repo.UpdateAsync(existing, ct);
-        await _audit.RecordAsync(HttpContext, "chat-trigger.update", $"{existing.TriggerId}:{existing.Name}", cancellationToken: ct);
+        await _audit.RecordAsync(HttpContext, "chat-trigger.update", $"{existing.TriggerId}:{existing.Name}", ct: ct);
         return Ok(new { ok = true });
     }
 
@@ -133,7 +133,7 @@ public class ChatTriggersController : ControllerBase
         var existing = await _repo.GetByIdAsync(id, ct);
         if (existing is null) return NotFound();
         await _repo.DeleteAsync(id, ct);
-        await _audit.RecordAsync(HttpContext, "chat-trigger.delete", $"{existing.TriggerId}:{existing.Name}", cancellationToken: ct);
+        await _audit.RecordAsync(HttpContext, "chat-trigger.delete", $"{existing.TriggerId}:{existing.Name}", ct: ct);
         return NoContent();
     }
 

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using SelriTo.Core.AI;
 using SelriTo.Core.Domain;
-using SelriTo.Core.Exceptions;
 using SelriTo.Core.Licensing;
 using SelriTo.Core.Portal.LiveSupport;
 using SelriTo.Infrastructure.AI;
@@ -289,7 +288,7 @@ public class ChatbotController : ControllerBase
             reason = result.HandoffReason,
             // Source attribution (knowledge-base rollout §6).
             citations = BotCitations.ForWidget(result.Citations, $"{Request.Scheme}://{Request.Host}")
-                .Select(c => new { title = c.Title, url = c.Url }),
+                .Select(c => new { title = c.title, url = c.url }),
 
             // Capability S4: non-null while the bot is waiting for a yes/no. The id goes
             // back when the visitor clicks Confirm, and the widget polls it for the outcome.

@@ -439,7 +439,7 @@ public class CompaniesController : ControllerBase
 
         // The repository moves the merged company's data onto the survivor and returns the counts
         // moved; those counts go into the audit and the response.
-        var (contacts, notes, domains, attributes) = await _companies.MergeAsync(survivor, merged.CompanyId, ct);
+        var (domains, contacts, notes, attributes) = await _companies.MergeAsync(survivor, merged.CompanyId, ct);
 
         await _audit.RecordAsync(HttpContext, "company.merge", survivor.CompanyId.ToString(),
             $"merged={merged.CompanyId},contacts={contacts},notes={notes},domains={domains},attributes={attributes}", ct);

@@ -234,8 +234,8 @@ public class ContactsController : ControllerBase
 
         // Decided by the conversation itself, the same way its pane and transcript are (REQ 5).
         var access = await _conversations.GetAccessAsync(User, session, ct);
-        // Only Forbidden is refused. Any other access level may read the linked customer.
-        if (access == ConversationAccess.Forbidden)
+        // Only None is refused. Any other access level may read the linked customer.
+        if (access == ConversationAccess.None)
             return Forbid();
 
         // A stored link is used as is. Otherwise the session is linked now, and a null result
@@ -437,7 +437,7 @@ public class ContactsController : ControllerBase
         // A restricted agent sees only sessions tied to themselves. Everyone else gets all of the
         // contact's sessions, up to MaxHistory (200).
         var sessions = await _contacts.GetSessionsAsync(
-            id, scope == ContactScope.Own ? scopeAgent : null, MaxHistory, ct);
+            id, scope == ContactScope.Assigned ? scopeAgent : null, MaxHistory, ct);
 
         // Effective state, not the raw columns, so the assignee filter and the assignee row
         // agree on every session (REQ 779) — including sessions still running the defaults.
@@ -495,7 +495,7 @@ public class ContactsController : ControllerBase
             ContactId = id,
             // A name that matches nobody is the way to say "nobody" at the repository, which
             // treats a null scope as no narrowing at all.
-            Participant = scope == ContactScope.Own ? scopeAgent ?? "\0" : null,
+            Participant = scope == ContactScope.Assigned ? scopeAgent ?? "\0" : null,
             Before = cursor,
             Take = ActivityTimeline.ClampTake(take),
             Kinds = kinds,

@@ -313,11 +313,11 @@ public class ConversationToolsController : ControllerBase
         if (contact == null) return NotFound();
         if (!await contactService.CanViewAsync(User, id, ct)) return Forbid();
 
-        var (scope, inboxId) = ContactService.ScopeFor(User);
-        // Team-scoped callers only get conversations from their own inbox. The per-conversation
+        var (scope, scopeAgent) = ContactService.ScopeFor(User);
+        // Callers scoped to their own conversations only get those. The per-conversation
         // access check below still applies to everyone.
         IReadOnlyList<SupportSession> all = await contacts.GetSessionsAsync(id,
-            scope == ContactScope.Team ? inboxId : null, MaxContactConversations, ct);
+            scope == ContactScope.Assigned ? scopeAgent : null, MaxContactConversations, ct);
 
         // Unreadable conversations are left out silently, so the response does not show how many
         // hidden conversations the contact has.

@@ -188,7 +188,7 @@ public class DashboardAppsController : ControllerBase
             return NotFound();
         // The access check runs before any contact linking or message read, so a forbidden agent
         // never causes a session to be linked or its messages to be loaded.
-        if ((await conversations.GetAccessAsync(User, session, ct)) == ConversationAccess.Forbidden)
+        if ((await conversations.GetAccessAsync(User, session, ct)) == ConversationAccess.None)
             return Forbid();
 
         // Same linking the session detail endpoint does, so a session opened here gets an
@@ -220,10 +220,10 @@ public class DashboardAppsController : ControllerBase
             session,
             contact is { ErasedAt: null } ? contact : null,
             rows,
-            supportId: login,
-            displayName: User.FindFirstValue(ClaimTypes.Name) ?? login,
-            email: string.IsNullOrEmpty(user?.Email) ? null : user!.Email,
-            channelKind: channelKind));
+            agentId: login,
+            agentName: User.FindFirstValue(ClaimTypes.Name) ?? login,
+            agentEmail: string.IsNullOrEmpty(user?.Email) ? null : user!.Email,
+            channel: channelKind));
     }
 
     public sealed class AppRequest

@@ -3,7 +3,6 @@ using SelriTo.Core.Domain;
 using SelriTo.Core.HelpCenter;
 using SelriTo.Core.Interfaces;
 using SelriTo.Web.HelpCenter;
-using SelriTo.Web.HelpCenter.Markdown;
 using SelriTo.Web.Services;
 using SelriTo.Web.Util;
 using Microsoft.AspNetCore.Authorization;

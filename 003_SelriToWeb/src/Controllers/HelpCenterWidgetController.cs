@@ -43,7 +43,7 @@ namespace SelriTo.Web.Controllers
         // miniature. Response carries the portal name, locale, base path and result rows (title,
         // excerpt, url) only — never portal_id/article_id or other internal fields (privacy rule).
         [HttpGet]
-        public async Task<IActionResult> Search([FromQuery] string q, [FromQuery] string locale,
+        public async Task<IActionResult> Search([FromQuery] string? q, [FromQuery] string? locale,
             CancellationToken ct, [FromQuery] bool suggest = false)
         {
             // Results depend on portal settings and publish state that can change at any time, so
@@ -86,7 +86,7 @@ namespace SelriTo.Web.Controllers
         // widget renders `html` straight into its shadow root, so same sanitize-at-render + per-portal
         // locale allow-list rules as the public action as it leaves the trust boundary.
         [HttpGet("{slug}")]
-        public async Task<IActionResult> Read(string slug, [FromQuery] string locale,
+        public async Task<IActionResult> Read(string slug, [FromQuery] string? locale,
             [FromServices] Web.HelpCenter.HelpCenterViewCounter views, CancellationToken ct)
         {
             Response.Headers.CacheControl = "no-store";

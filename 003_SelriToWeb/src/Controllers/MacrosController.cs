@@ -168,7 +168,7 @@ public class MacrosController : ControllerBase
 
         // A team macro referencing a personal note would reveal that personal note to anyone who can run it.
         var sharingError = await _validation.CheckActionsAsync(definition, User,
-            trusted: false, teamShared: visibility == "team", owner: owner ?? Me, ct: ct);
+            isRule: false, shared: visibility == "team", owner: owner ?? Me, ct: ct);
         if (sharingError != null) return (BadRequest(new { error = sharingError }), null);
 
         // Actions are re-serialized from the validated definition rather than stored as sent.

@@ -443,7 +443,7 @@ public class PrivacyController : ControllerBase
             // found them, so no session is exported or scrubbed twice.
             var ids = sessions.Select(s => s.SessionId).ToHashSet();
             foreach (var contactId in contactIds)
-                foreach (var s in await _contacts.GetSessionsAsync(contactId, limit: MaxSessionsPerContact, ct: ct))
+                foreach (var s in await _contacts.GetSessionsAsync(contactId, null, MaxSessionsPerContact, ct))
                     if (ids.Add(s.SessionId)) sessions.Add(s);
         }
 

@@ -2,6 +2,7 @@ using System.Security.Claims;
 using SelriTo.Core.Domain;
 using SelriTo.Core.Interfaces;
 using SelriTo.Web.Auth;
+using SelriTo.Web.Services;
 using SelriTo.Web.Services.Push;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -135,12 +136,12 @@ public class PushController : ControllerBase
         // Returns the count the service reports as delivered; zero means no subscription took it,
         // not a request error.
         var delivered = await _push.SendAsync(new WebPushService.Message(
-            LoginNames: new[] { Me },
+            Logins: new[] { Me },
             Title: "SelriTo notifications work",
             Body: "You will be told about waiting chats, assignments, mentions and SLA breaches while this tab is closed.",
-            Link: "/dashboard/",
+            Url: "/dashboard/",
             Tag: "test",
-            Urgent: true), ct);
+            Always: true), ct);
         return Ok(new { delivered });
     }
 

@@ -491,11 +491,11 @@ public class ReportsController : ControllerBase
         // Usage is limited to the 20 most-used sources for the window.
         var usage = await knowledge.GetSourceUsageAsync(range.FromUtc, range.ToUtc, 20, ct);
         var worst = usage.Select(u => (u.Key,
-            Name: sourceNames.TryGetValue(u.Key, out var n) ? n : u.Name,
+            Name: sourceNames.TryGetValue(u.Key, out var n) ? n : u.Title,
             u.Count)).ToList();
 
         // Unanswered questions, clustered into themes.
-        var gaps = await copilot.GetContentGapsAsync(range.FromUtc, range.ToUtc, onlyOpen: true, limit: 5000, ct: ct);
+        var gaps = await copilot.GetContentGapsAsync(range.FromUtc, range.ToUtc, includeHandled: false, max: 5000, ct: ct);
         // Only the ten largest themes are returned.
         var clusters = QuestionClusterer.Cluster(
             gaps.Select(g => new ClusterInput(g.AiContentGapId, g.Question, g.AskedAt)), 0.5, 5, 100)

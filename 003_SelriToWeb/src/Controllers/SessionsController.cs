@@ -3,7 +3,6 @@ using SelriTo.Core.Conversations;
 using SelriTo.Core.Domain;
 using SelriTo.Core.Interfaces;
 using SelriTo.Web.Auth;
-using SelriTo.Web.Dtos;
 using SelriTo.Web.Services;
 using SelriTo.Web.Util;
 using System.Security.Claims;

@@ -1088,7 +1088,7 @@ namespace SelriTo.Web.Hubs
             {
                 try
                 {
-                    await _conversations.OnChatEndedAsync(endedSessionId.Value, resolvedBy: "agent");
+                    await _conversations.OnChatEndedAsync(endedSessionId.Value, endedBy: "agent");
                 }
                 catch (Exception ex)
                 {

@@ -68,9 +68,7 @@ public class SupportCustomerMiddleware
                 : null;
             var query = context.Request.Query;
 
-            var type = form?["Type"].ToString()
-                    ?? query["Type"].ToString()
-                    ?? "";
+            var type = GetValue(form, query, "Type") ?? "";
 
             var responseText = await ProcessAsync(type.ToUpperInvariant(), form, query, portalService, context);
 
@@ -246,7 +244,7 @@ public class SupportCustomerMiddleware
                         // This WAIT is what creates the queue entry.
                         agentChannel.SetCustomerWaiting(customer);
                         httpContext.RequestServices.GetService<AutoAssignmentService>()?.Kick();
-                        var push = httpContext.RequestServices.GetService<SelriTo.Web.Services.Push.WebPushService>();
+                        var push = httpContext.RequestServices.GetService<SelriTo.Web.Services.WebPushService>();
                         if (push != null)
                         {
                             var departmentAgents = customer.DepartmentAgentIds;

@@ -8,8 +8,8 @@ namespace SelriTo.Web.Services
     public sealed record ActionRunOptions(
         string Actor,
         string? ActorName,
-        HttpContext Http,
-        bool IsRule,
+        HttpContext? Http,
+        bool IsRule = false,
         string? RuleName = null,
         int? RuleId = null,
         string? MessageText = null

@@ -327,7 +327,7 @@ public sealed class AutomationActionExecutor
         {
             if (_channels == null) return "channel replies are not available";
             var channelSend = await _channels.ReplyAsync(session, senderId, senderName, Clamp(text, 4000),
-                countsAsReply: countsAsReply, ct: ct);
+                attachment: null, countsAsReply: countsAsReply, ct: ct);
             // NotConfigured is treated as sent, so the action succeeds though nothing went out.
             return channelSend.Outcome is SelriTo.Web.Channels.ChannelService.ReplyOutcome.Sent
                 or SelriTo.Web.Channels.ChannelService.ReplyOutcome.NotConfigured

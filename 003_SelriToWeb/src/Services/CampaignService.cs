@@ -186,7 +186,7 @@ public sealed class CampaignService(
         var segment = await contacts.GetSegmentAsync(segmentId, ct);
         if (segment is null) return false;
 
-        if (!ContactFilter.TryParse(segment.FilterJson, out var filter)) return false;
+        if (ContactFilter.TryParse(segment.FilterJson, out var filter) is not null) return false;
         var definitions = await contactService.GetDefinitionsAsync(ct);
         // A non-null result from Resolve is treated as an error, so a segment whose filter no
         // longer resolves matches nobody.

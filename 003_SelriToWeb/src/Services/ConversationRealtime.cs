@@ -52,7 +52,7 @@ public sealed class ConversationRealtime
     public static object BuildActivity(SupportSession session, string kind, string? preview, string? by,
         int? inboxId = null) => new
         {
-            id = Guid.NewGuid().ToString("N"),
+            eventId = Guid.NewGuid().ToString("N"),
             sessionId = session.SessionId,
             kind,
             preview = Preview(preview),
@@ -110,7 +110,7 @@ public sealed class ConversationRealtime
             // The snapshot is taken at the current time and projected into named fields for the
             // clients.
             var viewers = Presence.Snapshot(sessionId, now)
-                .Select(v => new { key = v.Item1, name = v.Item2, composing = v.Item3, group = v.Item4 })
+                .Select(v => new { userId = v.Item1, displayName = v.Item2, typing = v.Item3, surface = v.Item4 })
                 .ToList();
             await _hub.Clients.Group(ViewersGroup(sessionId)).SendAsync("ConversationPresence",
                 new { sessionId, viewers });

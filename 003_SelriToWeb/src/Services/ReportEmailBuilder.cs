@@ -7,7 +7,6 @@ using SelriTo.Core.Interfaces;
 using SelriTo.Core.Licensing;
 using SelriTo.Web.Channels;
 using SelriTo.Web.Util;
-using Reports = SelriTo.Web.Util.ReportExport;
 
 namespace SelriTo.Web.Services;
 

@@ -265,7 +265,7 @@ public sealed class ReportEmailService(
                     var zoneLabel = ReferenceEquals(zone, TimeZoneInfo.Utc) ? "UTC" : zoneId!.Trim();
                     message = ReportEmailBuilder.Compose(
                         await builder.LoadAsync(period, zoneLabel, nowUtc, ct),
-                        appName: "SelriTo");
+                        product: "SelriTo");
                     built[cacheKey] = message;
                 }
                 // The cached message object is reused for every recipient of the same period and

@@ -168,7 +168,7 @@ namespace SelriTo.Web.Services
                                     subject = session.DisplayName,
                                     status = ConversationState.EffectiveStatus(session),
                                     priority = ConversationState.EffectivePriority(session)
-                                }, force: true);
+                                }, allowRetry: true);
                         }
                         catch (Exception whEx)
                         {
@@ -180,7 +180,7 @@ namespace SelriTo.Web.Services
                     // audit and webhook are still produced.
                     if (assignee != null && session.Muted != true)
                         await conversations.PushToAgentAsync(assignee, "SlaBreached",
-                            new { sessionId = session.SessionId, subject = session.DisplayName,
+                            new { sessionId = session.SessionId, displayName = session.DisplayName,
                                   kind = target.Kind, policy = policy.Name });
                 }
             }

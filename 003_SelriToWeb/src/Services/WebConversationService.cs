@@ -145,7 +145,7 @@ public sealed class WebConversationService
         return (session, await TokenAsync(session.SessionId, "w", ct));
     }
 
-    public async Task<(SupportSession Session, string Token)> StartFromQueueAsync(LiveSupport.SupportCustomerItem customer, string? email, CancellationToken ct)
+    public async Task<(SupportSession Session, string Token)> StartFromQueueAsync(Core.Portal.LiveSupport.SupportCustomerItem customer, string? email, CancellationToken ct)
     {
         var now = DateTime.UtcNow;
         var session = new SupportSession

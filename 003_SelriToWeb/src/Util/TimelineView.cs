@@ -17,8 +17,7 @@ public static class TimelineView
     {
         items        = page.Items.Select(Item),
         nextBefore   = page.NextBefore == null ? null : ActivityTimeline.FormatCursor(page.NextBefore.Value),
-        // Day labels depend on the viewer's clock, so the server hands over buckets
-        // and the client composes the words in the agent's own time zone.
+        // The type groups the page may be filtered by (the `type` values the route accepts).
         groups       = ActivityTimeline.Groups.Keys,
     };
 

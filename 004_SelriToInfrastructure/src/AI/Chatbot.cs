@@ -43,3 +43,6 @@ public class ChatbotFlowResult
     public string? GapReason { get; set; }
     public PendingActionInfo? PendingAction { get; set; }
 }
+
+/// <summary>A source shown under a bot answer.</summary>
+public sealed record KnowledgeCitation(string Source, string Title, string? Url);

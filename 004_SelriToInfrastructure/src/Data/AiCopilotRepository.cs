@@ -189,6 +189,16 @@ WHEN NOT MATCHED THEN INSERT ([Day], [Feature], [Provider], [Calls], [Failures],
     public async Task<IReadOnlyList<AiContentGap>> GetContentGapsByIdAsync(IReadOnlyCollection<int> ids, CancellationToken ct = default)
         => await _db.AiContentGaps.AsNoTracking().Where(g => ids.Contains(g.AiContentGapId)).ToListAsync(ct);
 
+    public Task<int> MarkContentGapsAsync(IReadOnlyCollection<int> ids, int? faqSuggestionId, bool dismissed, CancellationToken ct = default)
+    {
+        var gaps = _db.AiContentGaps.Where(g => ids.Contains(g.AiContentGapId));
+        if (faqSuggestionId is int faq)
+            return dismissed
+                ? gaps.ExecuteUpdateAsync(s => s.SetProperty(g => g.FaqSuggestionId, (int?)faq).SetProperty(g => g.Dismissed, true), ct)
+                : gaps.ExecuteUpdateAsync(s => s.SetProperty(g => g.FaqSuggestionId, (int?)faq), ct);
+        return dismissed ? gaps.ExecuteUpdateAsync(s => s.SetProperty(g => g.Dismissed, true), ct) : gaps.CountAsync(ct);
+    }
+
     // ----- Tools (actions) --------------------------------------------------
 
     public async Task<IReadOnlyList<AiTool>> GetToolsAsync(CancellationToken ct = default)
@@ -318,16 +328,24 @@ WHEN NOT MATCHED THEN INSERT ([Day], [Feature], [Provider], [Calls], [Failures],
     }
 
     /// <summary>
-    /// Only an executed run that is not yet delivered and has a TriggerMessageId can be marked. A
-    /// run still pending, or one without a trigger message, returns false.
+    /// Only a decided run that is not yet delivered can be marked. A run still pending or running
+    /// returns false.
     /// </summary>
     public async Task<bool> MarkActionRunDeliveredAsync(int id, CancellationToken ct = default)
     {
         // Compare-and-swap: only one concurrent poller wins the delivery.
         var updated = await _db.AiActionRuns
-            .Where(r => r.AiActionRunId == id && r.Status == ActionRunStatus.Executed
-                        && !r.Delivered && r.TriggerMessageId != null)
+            .Where(r => r.AiActionRunId == id && ActionRunStatus.Decided.Contains(r.Status) && !r.Delivered)
             .ExecuteUpdateAsync(s => s.SetProperty(r => r.Delivered, true), ct);
         return updated > 0;
     }
+
+    public Task<int> ExpireActionRunsAsync(DateTime nowUtc, CancellationToken ct = default)
+        => _db.AiActionRuns
+            .Where(r => r.Status == ActionRunStatus.Pending && r.ExpiresAt <= nowUtc)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(r => r.Status, ActionRunStatus.Expired)
+                .SetProperty(r => r.DecidedAt, (DateTime?)nowUtc)
+                .SetProperty(r => r.ArgumentsProtected, (string?)null)
+                .SetProperty(r => r.Delivered, false), ct);
 }

@@ -81,6 +81,24 @@ public class ChannelCampaignRepository : IChannelCampaignRepository
             .OrderBy(r => r.RecipientId)
             .Take(Math.Max(1, max)).ToListAsync(ct);
 
+    public async Task UpdateRecipientAsync(ChannelCampaignRecipient recipient, CancellationToken ct = default)
+    {
+        _db.ChannelCampaignRecipients.Update(recipient);
+        await _db.SaveChangesAsync(ct);
+        _db.Entry(recipient).State = EntityState.Detached;
+    }
+
+    /// <summary>Marks the campaign's still-queued recipients skipped; rows already sent keep their result.</summary>
+    public Task<int> SkipQueuedAsync(int campaignId, string reason, CancellationToken ct = default)
+    {
+        var error = reason.Length > 300 ? reason[..300] : reason;
+        var now = DateTime.UtcNow;
+        return _db.ChannelCampaignRecipients
+            .Where(r => r.CampaignId == campaignId && r.Status == RecipientStatus.Queued)
+            .ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, RecipientStatus.Skipped)
+                .SetProperty(r => r.Error, error).SetProperty(r => r.UpdatedAt, now), ct);
+    }
+
     public async Task<IReadOnlyDictionary<string, int>> CountsAsync(int campaignId, CancellationToken ct = default)
     {
         var counts = await _db.ChannelCampaignRecipients.AsNoTracking()

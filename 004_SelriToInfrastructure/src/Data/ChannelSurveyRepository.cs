@@ -55,6 +55,11 @@ public sealed class ChannelSurveyRepository : IChannelSurveyRepository
     public Task DeleteAsync(int surveyId, CancellationToken ct = default) =>
         _db.ChannelSurveys.Where(s => s.SurveyId == surveyId).ExecuteDeleteAsync(ct);
 
+    /// <summary>Links the survey to the message that asked it.</summary>
+    public Task SetMessageAsync(int surveyId, int messageId, CancellationToken ct = default) =>
+        _db.ChannelSurveys.Where(s => s.SurveyId == surveyId)
+            .ExecuteUpdateAsync(u => u.SetProperty(s => s.MessageId, (int?)messageId), ct);
+
     /// <summary>Registra a nota do cliente (ADR-029): atualiza a pesquisa ainda não respondida e grava o recibo na mesma transação. <paramref name="receiptExternalId"/> nulo = sem recibo.</summary>
     public async Task<bool> TryRecordScoreAsync(int surveyId, int score, string source, DateTime nowUtc,
                                                 string? receiptExternalId, CancellationToken ct = default)

@@ -106,6 +106,11 @@ public class CommerceTriggerRepository : ICommerceTriggerRepository
         return false;
     }
 
+    /// <summary>The visitor opened the offer. Only the first open is kept; an offer never shown is ignored.</summary>
+    public Task MarkOpenedAsync(int triggerId, string visitorId, DateTime now, CancellationToken ct = default) =>
+        _db.CommerceOffers.Where(o => o.TriggerId == triggerId && o.VisitorId == visitorId && o.OpenedAt == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(o => o.OpenedAt, now), ct);
+
     // --- discount codes ---------------------------------------------------
 
     /// <summary>

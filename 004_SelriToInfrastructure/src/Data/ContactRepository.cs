@@ -310,6 +310,43 @@ public partial class ContactRepository : IContactRepository
         return (contacts.Count, notes.Count);
     }
 
+    /// <summary>
+    /// Merge: conversations, notes, channel identities and the trail move to the survivor; the
+    /// attribute values it lacks move too and the rest are dropped; the duplicate row is deleted
+    /// before the survivor is saved, so an adopted email never meets the unique index twice.
+    /// </summary>
+    public async Task<(int conversations, int notes, int attributes)> MergeAsync(Contact survivor, int mergedId, CancellationToken ct = default)
+    {
+        await using var tx = _db.Database.IsRelational() ? await _db.Database.BeginTransactionAsync(ct) : null;
+        int survivorId = survivor.ContactId;
+        int conversations = await _db.SupportSessions.Where(s => s.ContactId == mergedId)
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.ContactId, (int?)survivorId), ct);
+        int notes = await _db.ContactNotes.Where(n => n.ContactId == mergedId)
+            .ExecuteUpdateAsync(n => n.SetProperty(x => x.ContactId, survivorId), ct);
+        List<string> keys = await _db.ContactAttributes.Where(a => a.ContactId == survivorId).Select(a => a.AttrKey).ToListAsync(ct);
+        int attributes = await _db.ContactAttributes.Where(a => a.ContactId == mergedId && !keys.Contains(a.AttrKey))
+            .ExecuteUpdateAsync(a => a.SetProperty(x => x.ContactId, survivorId), ct);
+        await _db.ContactAttributes.Where(a => a.ContactId == mergedId).ExecuteDeleteAsync(ct);
+        await _db.ContactChannelIdentities.Where(i => i.ContactId == mergedId)
+            .ExecuteUpdateAsync(i => i.SetProperty(x => x.ContactId, survivorId), ct);
+        await _db.VisitorEvents.Where(e => e.ContactId == mergedId).ExecuteUpdateAsync(e => e.SetProperty(x => x.ContactId, (int?)survivorId), ct);
+        await _db.CampaignDeliveries.Where(d => d.ContactId == mergedId).ExecuteUpdateAsync(d => d.SetProperty(x => x.ContactId, (int?)survivorId), ct);
+        await _db.ChannelCampaignRecipients.Where(r => r.ContactId == mergedId
+                && !_db.ChannelCampaignRecipients.Any(o => o.ContactId == survivorId && o.CampaignId == r.CampaignId))
+            .ExecuteUpdateAsync(r => r.SetProperty(x => x.ContactId, survivorId), ct);
+        await _db.ImportedRecords.Where(r => r.Kind == "contact" && r.LocalId == mergedId)
+            .ExecuteUpdateAsync(r => r.SetProperty(x => x.LocalId, survivorId), ct);
+        await _db.Contacts.Where(c => c.ContactId == mergedId).ExecuteDeleteAsync(ct);
+        _db.Contacts.Update(survivor);
+        try
+        {
+            await _db.SaveChangesAsync(ct);
+            if (tx != null) await tx.CommitAsync(ct);
+        }
+        finally { _db.ChangeTracker.Clear(); }
+        return (conversations, notes, attributes);
+    }
+
     /// <summary>Label-Rename/Merge (s9): byte-identisches (case-sensitives) Token —
     /// exakte Token-Grenzen vergleichen.</summary>
     public async Task<int> RenameLabelAsync(string oldName, Func<string, string> rename, CancellationToken ct = default)

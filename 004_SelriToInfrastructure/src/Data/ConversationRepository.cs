@@ -156,4 +156,29 @@ public class ConversationRepository : IConversationRepository
         _db.ConversationLabels.Remove(row);
         await _db.SaveChangesAsync(ct);
     }
+
+    public async Task<ConversationMergeOutcome?> MergeAsync(int targetId, int sourceId,
+        Func<SupportSession, SupportSession, string?> apply, CancellationToken ct = default)
+    {
+        await using var tx = _db.Database.IsRelational() ? await _db.Database.BeginTransactionAsync(ct) : null;
+        var target = await _db.SupportSessions.FirstOrDefaultAsync(s => s.SessionId == targetId, ct);
+        var source = await _db.SupportSessions.FirstOrDefaultAsync(s => s.SessionId == sourceId, ct);
+        if (target is null || source is null) return null;
+        if (apply(target, source) is { } refused) return new ConversationMergeOutcome(refused, 0, 0, 0);
+
+        var messages = await _db.SupportMessages.Where(m => m.SessionId == sourceId).ToListAsync(ct);
+        foreach (var m in messages) m.SessionId = targetId;
+        var notes = await _db.ConversationNotes.Where(n => n.SessionId == sourceId).ToListAsync(ct);
+        foreach (var n in notes) n.SessionId = targetId;
+        foreach (var mention in await _db.AgentMentions.Where(m => m.SessionId == sourceId).ToListAsync(ct))
+            mention.SessionId = targetId;
+        var held = await _db.ConversationAttributes.Where(a => a.SessionId == targetId).Select(a => a.AttrKey).ToListAsync(ct);
+        var copied = await _db.ConversationAttributes.AsNoTracking()
+            .Where(a => a.SessionId == sourceId && !held.Contains(a.AttrKey)).ToListAsync(ct);
+        foreach (var a in copied)
+            _db.ConversationAttributes.Add(new ConversationAttribute { SessionId = targetId, AttrKey = a.AttrKey, Value = a.Value, NumValue = a.NumValue });
+        await _db.SaveChangesAsync(ct);
+        if (tx is not null) await tx.CommitAsync(ct);
+        return new ConversationMergeOutcome(null, messages.Count, notes.Count, copied.Count);
+    }
 }

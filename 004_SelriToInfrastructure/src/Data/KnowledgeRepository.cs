@@ -77,6 +77,12 @@ public class KnowledgeRepository : IKnowledgeRepository
         return claimed > 0;
     }
 
+    /// <summary>Run once at start: a source still marked syncing was cut off by a stop, so it is
+    /// queued again.</summary>
+    public async Task RequeueInterruptedAsync(CancellationToken ct = default)
+        => await _db.KnowledgeSources.Where(s => s.Status == "syncing")
+            .ExecuteUpdateAsync(set => set.SetProperty(s => s.Status, "queued"), ct);
+
     // ---------------- Chunks ----------------
 
     public async Task<IReadOnlyList<KnowledgeChunk>> GetChunksAsync(int sourceId, CancellationToken ct = default)

@@ -107,6 +107,52 @@ public sealed partial class PrivacyRepository : IPrivacyRepository
     }
 
     /// <summary>
+    /// Erases what <see cref="ExportAsync"/> finds but the Linear links (the workspace's own
+    /// issues): rows that only describe the subject are
+    /// deleted; rows that reports count (calls, surveys, broadcast recipients, e-mail threading,
+    /// missed chats) keep their figures and lose every personal value. One transaction on
+    /// relational providers; the count per export section.
+    /// </summary>
+    public async Task<IReadOnlyDictionary<string, int>> EraseAsync(PrivacyScope scope, CancellationToken ct = default)
+    {
+        var (sessions, visitors, contacts, keys, needles) = Lists(scope);
+        var result = new Dictionary<string, int>();
+        await using var tx = _db.Database.IsRelational() ? await _db.Database.BeginTransactionAsync(ct) : null;
+
+        result["conversation-attributes"] = await _db.ConversationAttributes.Where(a => sessions.Contains(a.SessionId)).ExecuteDeleteAsync(ct);
+        result["voice-calls"] = await _db.VoiceCalls.Where(c => c.SessionId != null && sessions.Contains(c.SessionId!.Value))
+            .ExecuteUpdateAsync(c => c.SetProperty(x => x.FromNumber, Redacted).SetProperty(x => x.ToNumber, Redacted)
+                .SetProperty(x => x.RecordingUrl, (string?)null).SetProperty(x => x.TranscriptionUrl, (string?)null)
+                .SetProperty(x => x.TranscriptionText, (string?)null), ct);
+        result["translations"] = await _db.MessageTranslations.Where(t => sessions.Contains(t.SessionId)).ExecuteDeleteAsync(ct);
+        result["visitor-events"] = await _db.VisitorEvents
+            .Where(v => visitors.Contains(v.VisitorId) || (v.ContactId != null && contacts.Contains(v.ContactId!.Value))).ExecuteDeleteAsync(ct);
+        result["campaign-deliveries"] = await _db.CampaignDeliveries
+            .Where(d => visitors.Contains(d.VisitorId) || (d.ContactId != null && contacts.Contains(d.ContactId!.Value))).ExecuteDeleteAsync(ct);
+        result["sms-campaign-messages"] = await _db.ChannelCampaignRecipients
+            .Where(r => contacts.Contains(r.ContactId) || (r.SessionId != null && sessions.Contains(r.SessionId!.Value)))
+            .ExecuteUpdateAsync(r => r.SetProperty(x => x.Phone, Redacted).SetProperty(x => x.Error, (string?)null), ct);
+        result["email-thread-messages"] = await _db.EmailThreadMessages.Where(m => sessions.Contains(m.SessionId))
+            .ExecuteUpdateAsync(m => m.SetProperty(x => x.FromAddress, (string?)null).SetProperty(x => x.Participants, (string?)null), ct);
+        result["channel-surveys"] = await _db.ChannelSurveys.Where(v => sessions.Contains(v.SessionId))
+            .ExecuteUpdateAsync(v => v.SetProperty(x => x.Comment, (string?)null).SetProperty(x => x.ContactKeyHash, (string?)null), ct);
+        result["bot-conversations"] = await _db.BotConversations.Where(b => visitors.Contains(b.VisitorId)).ExecuteDeleteAsync(ct);
+        result["feedback"] = await FeedbackQuery(visitors, needles).ExecuteDeleteAsync(ct);
+        result["missed-chats-by-visitor"] = await _db.SupportMissChats.Where(m => visitors.Contains(m.CustomerId!))
+            .ExecuteUpdateAsync(m => m.SetProperty(x => x.CustomerId, "erased").SetProperty(x => x.DisplayName, "REDACTED")
+                .SetProperty(x => x.Email, (string?)null).SetProperty(x => x.IPAddress, "0.0.0.0").SetProperty(x => x.Question, Redacted)
+                .SetProperty(x => x.PageUrl, (string?)null).SetProperty(x => x.Referrer, (string?)null)
+                .SetProperty(x => x.CustomData, (string?)null), ct);
+        result["visitor-records"] = await _db.SupportCustomers.Where(c => visitors.Contains(c.CustomerId)).ExecuteDeleteAsync(ct);
+        result["ai-tool-calls"] = await _db.AiToolCallLogs.Where(l => l.ConversationKey != null && keys.Contains(l.ConversationKey)).ExecuteDeleteAsync(ct);
+        result["ai-action-runs"] = await _db.AiActionRuns.Where(r => keys.Contains(r.VisitorKey)).ExecuteDeleteAsync(ct);
+
+        if (tx != null) await tx.CommitAsync(ct);
+        _db.ChangeTracker.Clear();
+        return result;
+    }
+
+    /// <summary>
     /// Deletes the given chat sessions and their messages, plus the rows of every other mapped table that
     /// carries a <c>SessionId</c> column for those sessions. Runs inside a transaction on relational providers:
     /// message receipts go first, then the session-linked rows, then the messages and the sessions themselves.

@@ -95,6 +95,13 @@ public sealed class ReportEmailRepository : IReportEmailRepository {
             .ExecuteDeleteAsync(ct);
     }
 
+    /// <summary>Turns a claim into a sent row, so Release no longer frees it.</summary>
+    public Task MarkSentAsync(string agentUserId, string periodKey, DateTime nowUtc, CancellationToken ct = default) {
+        return _db.ReportEmailSends
+            .Where(s => s.AgentUserId == agentUserId && s.PeriodKey == periodKey)
+            .ExecuteUpdateAsync(u => u.SetProperty(s => s.SentAt, nowUtc), ct);
+    }
+
     public async Task<IReadOnlyDictionary<string, DateTime>> LastSentAsync(CancellationToken ct = default) {
         var rows = await _db.ReportEmailSends
             .AsNoTracking()

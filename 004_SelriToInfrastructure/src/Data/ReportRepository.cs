@@ -189,29 +189,30 @@ public class ReportRepository : IReportRepository
             unassigned, awaitingCustomer, resolvedToday, assigneeLoad);
     }
 
-    /// <summary>Sessions that began in the window and got a first agent reply,
-    /// for the SLA breach report.</summary>
+    /// <summary>SLA breaches detected in the window, for the SLA breach report.</summary>
     public async Task<IReadOnlyList<SlaBreachReportRow>> GetSlaBreachesAsync(
         DateTime fromUtc, DateTime toUtc, int max, CancellationToken ct = default)
     {
-        // Only sessions with a first agent reply are returned. The window and the cap follow the
-        // same rules as GetSessionsAsync.
-        return await _db.SupportSessions.AsNoTracking()
-            .Where(s => s.BeginTime >= fromUtc && s.BeginTime < toUtc
-                        && s.MergedIntoId == null
-                        && s.FirstAgentReplyAt != null)
-            .OrderByDescending(s => s.BeginTime)
+        // Breaches detected in the window, newest first, each with its conversation's routing.
+        return await (from b in _db.SlaBreaches.AsNoTracking()
+                      join s in _db.SupportSessions.AsNoTracking() on b.SessionId equals s.SessionId
+                      where b.DetectedAt >= fromUtc && b.DetectedAt < toUtc
+                      orderby b.DetectedAt descending
+                      select new SlaBreachReportRow
+                      {
+                          SessionId = b.SessionId,
+                          Kind = b.Kind,
+                          DueAt = b.DueAt,
+                          DetectedAt = b.DetectedAt,
+                          PolicyName = b.PolicyName,
+                          BeginTime = s.BeginTime,
+                          AssigneeId = b.AssigneeId ?? s.AssigneeId,
+                          AgentUserId = s.AgentUserId,
+                          DepartmentId = s.DepartmentId,
+                          InboxId = s.InboxId,
+                          ResolvedAt = s.ResolvedAt
+                      })
             .Take(Math.Max(1, max))
-            .Select(s => new SlaBreachReportRow
-            {
-                SessionId = s.SessionId,
-                BeginTime = s.BeginTime,
-                AssigneeId = s.AssigneeId,
-                AgentUserId = s.AgentUserId,
-                DepartmentId = s.DepartmentId,
-                InboxId = s.InboxId,
-                ResolvedAt = s.ResolvedAt
-            })
             .ToListAsync(ct);
     }
 

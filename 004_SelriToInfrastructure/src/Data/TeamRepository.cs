@@ -17,7 +17,7 @@ public class TeamRepository : ITeamRepository
         _db = db;
     }
 
-    public async Task<IReadOnlyList<(Team Team, IReadOnlyList<string> MemberUserIds)>> GetAllAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<(Team Team, IReadOnlyList<string> Members)>> GetAllAsync(CancellationToken ct = default)
     {
         var teams = await _db.Teams.AsNoTracking().OrderBy(t => t.Name).ToListAsync(ct);
         var members = await _db.TeamMembers.AsNoTracking().ToListAsync(ct);
@@ -28,7 +28,7 @@ public class TeamRepository : ITeamRepository
         return teams.Select(t => (t, byTeam.TryGetValue(t.TeamId, out var ids) ? ids : (IReadOnlyList<string>)Array.Empty<string>())).ToList();
     }
 
-    public async Task<(Team Team, IReadOnlyList<string> MemberUserIds)?> GetAsync(int teamId, CancellationToken ct = default)
+    public async Task<(Team Team, IReadOnlyList<string> Members)?> GetAsync(int teamId, CancellationToken ct = default)
     {
         var team = await _db.Teams.AsNoTracking().FirstOrDefaultAsync(t => t.TeamId == teamId, ct);
         if (team is null)

@@ -15,6 +15,3 @@ public interface IEmbeddingService
 /// <see cref="Score"/> and the raw cosine <see cref="Similarity"/> when it was ranked semantically.
 /// </summary>
 public sealed record KnowledgeHit(string Source, string Title, string? Url, string Text, double Score, double? Similarity);
-
-/// <summary>A source shown under a bot answer.</summary>
-public sealed record KnowledgeCitation(string Source, string Title, string? Url);

@@ -21,10 +21,14 @@ public sealed record ReportSessionRow(int SessionId, DateTime BeginTime, string?
     string? AgentUserId, string? AssigneeId, string? Tags, DateTime? FirstAgentReplyAt, DateTime? ResolvedAt,
     int? FeedbackRating, int? TeamId, int? SiteId);
 
-/// <summary>A conversation that got a first agent reply, for the SLA breach report.</summary>
+/// <summary>A recorded SLA breach with its conversation's department, for the SLA breach report.</summary>
 public sealed class SlaBreachReportRow
 {
     public int SessionId { get; init; }
+    public string Kind { get; init; } = "";
+    public DateTime DueAt { get; init; }
+    public DateTime DetectedAt { get; init; }
+    public string? PolicyName { get; init; }
     public DateTime BeginTime { get; init; }
     public string? AssigneeId { get; init; }
     public string? AgentUserId { get; init; }
@@ -34,8 +38,8 @@ public sealed class SlaBreachReportRow
 }
 
 /// <summary>The live inbox figures of the dashboard.</summary>
-public sealed record LiveInboxCounts(int Open, int Pending, int Snoozed, int Unassigned, int AwaitingCustomer,
-    int ResolvedToday, IReadOnlyDictionary<string, int> AssigneeLoad);
+public sealed record LiveInboxCounts(int Open, int Pending, int Snoozed, int Unassigned, int AwaitingReply,
+    int ResolvedSince, IReadOnlyDictionary<string, int> ByAssignee);
 
 /// <summary>Everything that belongs to one data subject, for a privacy export or erase.</summary>
 public sealed record PrivacyScope(IReadOnlyList<int> SessionIds, IReadOnlyList<string> VisitorIds,
@@ -55,7 +59,7 @@ public static class ChannelOutboxState
     public const string DeliveryInProgress = "Delivery in progress.";
     public const string EligibilityHeld = "Queued: waiting for an earlier reply in this conversation to go out first.";
     public const string EligibilityAwaitingAck = "Queued: waiting for the channel to confirm an earlier reply.";
-    public const string EligibilityHeldCredentials = "Held: the channel refused our credentials";
+    public const string EligibilityHeldCredentials = "Held: the provider rejected this inbox's credentials";
 }
 
 /// <summary>The states of a broadcast recipient.</summary>
@@ -73,4 +77,7 @@ public static class ActionRunStatus
 {
     public const string Pending = "pending";
     public const string Executed = "executed";
+    public const string Expired = "expired";
+    /// <summary>The final states whose outcome is delivered back into the bot conversation.</summary>
+    public static readonly string[] Decided = ["done", "failed", "rejected", "declined", Expired];
 }

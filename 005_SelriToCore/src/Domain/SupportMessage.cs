@@ -11,7 +11,10 @@ public class SupportMessage
     public SupportSession? Session { get; set; }
     public DateTime MsgTime { get; set; } = DateTime.UtcNow;
     [MaxLength(100)] public string? SenderId { get; set; }
+    [MaxLength(100)] public string? TargetId { get; set; }
     [MaxLength(100)] public string? Sender { get; set; }
+    /// <summary>The one user a private (whispered) line was for; null for everyone.</summary>
+    [MaxLength(100)] public string? Target { get; set; }
     public string? Text { get; set; }
     public string? Html { get; set; }
     [MaxLength(10)] public string? MsgType { get; set; }

@@ -20,6 +20,10 @@ public class SupportMissChat
     [MaxLength(20)] public string? Culture { get; set; }
     [MaxLength(200)] public string? Platform { get; set; }
     public string? CustomData { get; set; }
+    public string? ContextData { get; set; }
+    [MaxLength(500)] public string? PageTitle { get; set; }
+    public string? OAuthKey { get; set; }
+    public string? OAuthInfo { get; set; }
     [MaxLength(255)] public string? EmailMessageId { get; set; }
     [MaxLength(254)] public string? Email { get; set; }
 }

@@ -24,12 +24,18 @@ public class SupportSession
     public string? Question { get; set; }
     public string? CustomData { get; set; }
     public string? OAuthInfo { get; set; }
+    public string? OAuthKey { get; set; }
+    public string? ContextData { get; set; }
     public int? FeedbackRating { get; set; }
+    /// <summary>Set to 1 once the visitor rated the chat.</summary>
+    public int? FeedbackFlag { get; set; }
     public string? FeedbackMessage { get; set; }
+    [MaxLength(254)] public string? FeedbackEmail { get; set; }
+    public int? AgentRating { get; set; }
     public string? SessionData { get; set; }
     public int? CompanyId { get; set; }
     public DateTime? AwayReplyAt { get; set; }
-    public DateTime? MergedIntoAt { get; set; }
+    public DateTime? MergedAt { get; set; }
     [MaxLength(50)] public string? MergedBy { get; set; }
     public ICollection<SupportMessage> Messages { get; set; } = new List<SupportMessage>();
     public DateTime? FirstAgentReplyAt { get; set; }

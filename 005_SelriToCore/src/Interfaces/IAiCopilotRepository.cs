@@ -20,6 +20,8 @@ public interface IAiCopilotRepository
     Task AddContentGapAsync(AiContentGap gap, CancellationToken ct = default);
     Task<IReadOnlyList<AiContentGap>> GetContentGapsAsync(DateTime fromUtc, DateTime toUtc, bool includeHandled, int max, CancellationToken ct = default);
     Task<IReadOnlyList<AiContentGap>> GetContentGapsByIdAsync(IReadOnlyCollection<int> ids, CancellationToken ct = default);
+    /// <summary>Links the gaps to a FAQ proposal (when an id is given) and/or dismisses them; returns how many matched.</summary>
+    Task<int> MarkContentGapsAsync(IReadOnlyCollection<int> ids, int? faqSuggestionId, bool dismissed, CancellationToken ct = default);
     Task<IReadOnlyList<AiTool>> GetToolsAsync(CancellationToken ct = default);
     Task<AiTool?> GetToolAsync(int id, CancellationToken ct = default);
     Task<bool> ToolNameTakenAsync(string name, int? exceptId, CancellationToken ct = default);
@@ -36,4 +38,6 @@ public interface IAiCopilotRepository
     Task<bool> TransitionActionRunAsync(int id, string fromStatus, string toStatus, string? decidedBy, DateTime at, CancellationToken ct = default);
     Task UpdateActionRunAsync(AiActionRun run, CancellationToken ct = default);
     Task<bool> MarkActionRunDeliveredAsync(int id, CancellationToken ct = default);
+    /// <summary>Marks pending runs past their ExpiresAt as expired (inputs dropped); returns how many.</summary>
+    Task<int> ExpireActionRunsAsync(DateTime nowUtc, CancellationToken ct = default);
 }

@@ -15,6 +15,8 @@ public interface IChannelCampaignRepository
     Task<IReadOnlyList<ChannelCampaign>> GetDueAsync(DateTime nowUtc, CancellationToken ct = default);
     Task AddRecipientsAsync(int campaignId, IReadOnlyCollection<(int ContactId, string Phone)> recipients, CancellationToken ct = default);
     Task<IReadOnlyList<ChannelCampaignRecipient>> NextQueuedAsync(int campaignId, int max, CancellationToken ct = default);
+    Task UpdateRecipientAsync(ChannelCampaignRecipient recipient, CancellationToken ct = default);
+    Task<int> SkipQueuedAsync(int campaignId, string reason, CancellationToken ct = default);
     Task<IReadOnlyDictionary<string, int>> CountsAsync(int campaignId, CancellationToken ct = default);
     Task<IReadOnlyList<ChannelCampaignRecipient>> GetRecipientsAsync(int campaignId, int max, CancellationToken ct = default);
     Task<IReadOnlyDictionary<int, string>> PhoneIdentitiesAsync(IReadOnlyCollection<int> contactIds, CancellationToken ct = default);

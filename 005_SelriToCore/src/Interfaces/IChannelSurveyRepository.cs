@@ -14,6 +14,7 @@ public interface IChannelSurveyRepository
     Task<ChannelSurvey?> GetBySessionAsync(int sessionId, CancellationToken ct = default);
     Task<bool> TryAddAsync(ChannelSurvey survey, CancellationToken ct = default);
     Task DeleteAsync(int surveyId, CancellationToken ct = default);
+    Task SetMessageAsync(int surveyId, int messageId, CancellationToken ct = default);
     Task<bool> TryRecordScoreAsync(int surveyId, int score, string source, DateTime nowUtc, string? receiptExternalId, CancellationToken ct = default);
     Task<bool> TryRecordCommentAsync(int surveyId, string comment, DateTime nowUtc, string? receiptExternalId, CancellationToken ct = default);
     Task<DateTime?> LastNpsSentAsync(string contactKeyHash, CancellationToken ct = default);

@@ -11,6 +11,7 @@ public interface ICommerceTriggerRepository
     Task<CommerceTrigger> SaveAsync(CommerceTrigger trigger, CancellationToken ct = default);
     Task DeleteAsync(int triggerId, CancellationToken ct = default);
     Task<IReadOnlyDictionary<int, DateTime>> GetLastShownAsync(string visitorId, CancellationToken ct = default);
+    Task MarkOpenedAsync(int triggerId, string visitorId, DateTime now, CancellationToken ct = default);
     Task<bool> TryRecordOfferAsync(int triggerId, string visitorId, bool oncePerVisitor, DateTime notShownSinceUtc, DateTime nowUtc, CancellationToken ct = default);
     Task<int> AddCodesAsync(int triggerId, IEnumerable<string> codes, CancellationToken ct = default);
     Task<int> DeleteUnissuedCodesAsync(int triggerId, CancellationToken ct = default);

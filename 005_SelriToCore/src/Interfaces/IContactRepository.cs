@@ -25,6 +25,8 @@ public interface IContactRepository
     Task<ContactNote?> GetNoteAsync(int noteId, CancellationToken ct = default);
     Task DeleteNoteAsync(int noteId, CancellationToken ct = default);
     Task<(int contacts, int notes)> EraseAsync(IReadOnlyCollection<int> contactIds, CancellationToken ct = default);
+    /// <summary>Folds a duplicate into the survivor (saved as given); returns the conversations, notes and attribute values moved.</summary>
+    Task<(int conversations, int notes, int attributes)> MergeAsync(Contact survivor, int mergedId, CancellationToken ct = default);
     Task<int> RenameLabelAsync(string oldName, Func<string, string> rename, CancellationToken ct = default);
     Task<IReadOnlyList<int>> GetContactIdsForSessionsAsync(IReadOnlyCollection<int> sessionIds, CancellationToken ct = default);
     Task<IReadOnlyList<ContactSegment>> GetSegmentsAsync(CancellationToken ct = default);

@@ -20,4 +20,16 @@ public interface IConversationRepository
     Task<ConversationLabel> CreateLabelAsync(ConversationLabel label, CancellationToken ct = default);
     Task UpdateLabelAsync(ConversationLabel label, CancellationToken ct = default);
     Task DeleteLabelAsync(int labelId, CancellationToken ct = default);
+
+    /// <summary>
+    /// Merges one conversation into another in one transaction: both rows are reloaded and handed
+    /// to <paramref name="apply"/> (an error it returns stops the merge), then the source's
+    /// messages and notes move to the target and the attributes the target lacks are copied.
+    /// Null when either conversation is gone.
+    /// </summary>
+    Task<ConversationMergeOutcome?> MergeAsync(int targetId, int sourceId,
+        Func<SupportSession, SupportSession, string?> apply, CancellationToken ct = default);
 }
+
+/// <summary>What a merge did: the refusal, or how many messages and notes moved and attributes were copied.</summary>
+public sealed record ConversationMergeOutcome(string? Error, int Messages, int Notes, int Attributes);

@@ -12,6 +12,8 @@ public interface IKnowledgeRepository
     Task DeleteSourceAsync(int id, CancellationToken ct = default);
     Task<IReadOnlyList<KnowledgeSource>> GetDueSourcesAsync(DateTime nowUtc, int max, CancellationToken ct = default);
     Task<bool> TryClaimAsync(int id, CancellationToken ct = default);
+    /// <summary>Puts sources left "syncing" by a stopped process back in the queue.</summary>
+    Task RequeueInterruptedAsync(CancellationToken ct = default);
     Task<IReadOnlyList<KnowledgeChunk>> GetChunksAsync(int sourceId, CancellationToken ct = default);
     Task ReplaceChunksAsync(int sourceId, IReadOnlyCollection<int> deleteIds, IReadOnlyCollection<KnowledgeChunk> add, CancellationToken ct = default);
     Task UpdateEmbeddingsAsync(IReadOnlyCollection<KnowledgeChunk> chunks, CancellationToken ct = default);

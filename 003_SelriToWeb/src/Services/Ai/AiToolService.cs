@@ -434,7 +434,7 @@ public sealed class AiToolService : IAiToolProvider
 
     /// <summary>Requests with the given status. Stale ones are swept to
     /// expired first.</summary>
-    public async Task<IReadOnlyList<AiActionRun>> ListRunsAsync(string status, int max = 100, CancellationToken ct = default)
+    public async Task<IReadOnlyList<AiActionRun>> ListRunsAsync(string? status, int max = 100, CancellationToken ct = default)
     {
         using var scope = _scopes.CreateScope();
         var repo = scope.ServiceProvider.GetRequiredService<IAiCopilotRepository>();

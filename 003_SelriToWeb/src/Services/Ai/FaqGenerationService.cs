@@ -2,6 +2,7 @@ using System.Text.Json;
 using SelriTo.Core.AI;
 using SelriTo.Core.Conversations;
 using SelriTo.Core.Domain;
+using SelriTo.Core.HelpCenter;
 using SelriTo.Core.Interfaces;
 using SelriTo.Infrastructure.AI;
 using SelriTo.Web.Util;

@@ -18,7 +18,7 @@ public sealed class KnowledgeFileStore
 
     public string Root { get; }
 
-    /// <summary>Keeps an upload and returns the stored name for <see cref="KnowledgeSource.StorageKey"/>.
+    /// <summary>Keeps an upload and returns the stored name for <see cref="SelriTo.Core.Domain.KnowledgeSource.StoredFile"/>.
     /// Only extensions <see cref="DocumentText"/> understands are kept.</summary>
     public async Task<string> SaveAsync(string extension, byte[] bytes, CancellationToken ct = default)
     {

@@ -1,0 +1,15 @@
+namespace SelriTo.Web.Util;
+
+/// <summary>The verdicts a visitor can give on a bot conversation from the widget.</summary>
+public static class BotFeedback
+{
+    public const string Helpful = "helpful";
+    public const string NotHelpful = "not_helpful";
+    /// <summary>The conversation needed a person.</summary>
+    public const string Human = "human";
+
+    public static readonly IReadOnlyList<string> Kinds = [Helpful, NotHelpful, Human];
+
+    /// <summary>Exact, case-sensitive match against <see cref="Kinds"/>.</summary>
+    public static bool IsValid(string? kind) => kind is Helpful or NotHelpful or Human;
+}
