@@ -19,7 +19,11 @@ builder.Services.AddControllers();
 
 var app = builder.Build();
 
+// The dashboard (Blazor WebAssembly) is served under /dashboard/.
+app.UseBlazorFrameworkFiles("/dashboard");
+app.UseStaticFiles();
 app.MapControllers();
+app.MapFallbackToFile("dashboard/{*path:nonfile}", "dashboard/index.html");
 
 app.Run();
 

@@ -585,7 +585,7 @@ public class ApiClient
             // through to the generic message. So does a non-JSON body, because the JsonException
             // is swallowed below.
             if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object &&
-                doc.RootElement.TryGetProperty("error", out var err))
+                (doc.RootElement.TryGetProperty("error", out var err) || doc.RootElement.TryGetProperty("message", out err)))
                 message = err.GetString();
         }
         catch (System.Text.Json.JsonException)
@@ -1124,7 +1124,7 @@ public class ApiClient
                 // Unlike ThrowIfFailedAsync, the root is not checked to be an object. An array
                 // body makes TryGetProperty throw InvalidOperationException, which is not caught
                 // here.
-                if (doc.RootElement.TryGetProperty("error", out var err))
+                if ((doc.RootElement.TryGetProperty("error", out var err) || doc.RootElement.TryGetProperty("message", out err)))
                     error = err.GetString();
             }
             catch (JsonException)

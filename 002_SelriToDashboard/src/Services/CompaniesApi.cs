@@ -215,7 +215,7 @@ public sealed class CompaniesApi(IdentityApi api, HttpClient http)
             // Only a string "error" field is used; a missing field, a non-object root or a null
             // value also falls through to the status line.
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
-                doc.RootElement.TryGetProperty("error", out var e) &&
+                (doc.RootElement.TryGetProperty("error", out var e) || doc.RootElement.TryGetProperty("message", out e)) &&
                 e.GetString() is { } message)
             {
                 return message;

@@ -230,7 +230,7 @@ public sealed class IdentityApi(HttpClient http)
             // GetString throws InvalidOperationException if "error" is not a string or null, and
             // that is not caught.
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
-                doc.RootElement.TryGetProperty("error", out var e))
+                (doc.RootElement.TryGetProperty("error", out var e) || doc.RootElement.TryGetProperty("message", out e)))
                 message = e.GetString();
         }
         catch (JsonException) { /* non-JSON error body */ }

@@ -250,7 +250,7 @@ public class ConversationToolsController : ControllerBase
         if (!limiter.TryAcquire(me))
             return StatusCode(429, new
             {
-                error = $"You can email at most {10} transcripts " +
+                error = $"You can email at most {TranscriptEmailLimiter.MaxPerWindow} transcripts " +
                         $"every {TranscriptEmailLimiter.Window.TotalMinutes:0} minutes. Try again shortly."
             });
 

@@ -1044,12 +1044,12 @@ public class SessionsController : ControllerBase
         foreach (var login in mentioned)
             await _conversations.PushToAgentAsync(login, "MentionCreated", new
             {
-                conversationId = id,
+                sessionId = id,
                 noteId = note.NoteId,
-                mentionedBy = me,
-                mentionedByName = note.AuthorName,
-                conversationName = session.DisplayName,
-                snippet = Truncate(body, 140)
+                by = me,
+                byName = note.AuthorName,
+                displayName = session.DisplayName,
+                preview = Truncate(body, 140)
             });
 
         // The activity feed is optional. When it is absent the note is still saved and mentions

@@ -6,6 +6,9 @@ namespace SelriTo.Web.Services;
 
 public class AuditLogService
 {
+    /// <summary>The actor recorded for what the system does on its own.</summary>
+    public const string SystemActor = "system";
+
     private readonly IServiceProvider _services;
     private readonly ILogger<AuditLogService> _logger;
 

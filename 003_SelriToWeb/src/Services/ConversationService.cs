@@ -167,7 +167,7 @@ public sealed class ConversationService : IConversationLifecycle
                 && session.Muted != true)  // a muted conversation silences its assignment toasts too
             {
                 await PushToAgentAsync(target, "ConversationAssigned",
-                    new { sessionId, userName = session.DisplayName, agent = Actor(http) });
+                    new { sessionId, displayName = session.DisplayName, by = Actor(http) });
             }
         }
         return new Result(session, changed, null);
@@ -397,7 +397,7 @@ public sealed class ConversationService : IConversationLifecycle
             && !string.Equals(assignee, actor, StringComparison.OrdinalIgnoreCase))
         {
             await PushToAgentAsync(assignee, "ConversationReopened",
-                new { sessionId = session.SessionId, userName = session.DisplayName, reason });
+                new { sessionId = session.SessionId, displayName = session.DisplayName, reason });
         }
 
         // Rules for the status change itself, and a second event for the moment a

@@ -533,9 +533,8 @@ public static class ChatbotSettings
             case "systemprompt" when v.Length > 0:
                 config.SystemPrompt = value!;
                 return true;
-            // The dashboard writes the temperature in its own culture: "0.7" or "0,7".
-            case "temperature" when float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var t)
-                                    || float.TryParse(v, NumberStyles.Float, CultureInfo.CurrentCulture, out t):
+            // The dashboard writes the temperature in the browser's culture: "0.7" or "0,7".
+            case "temperature" when float.TryParse(v.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var t):
                 config.Temperature = Math.Clamp(t, 0f, 2f);
                 return true;
             case "maxtokens" when int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var max) && max > 0:

@@ -35,7 +35,7 @@ public static class PiiScrubber
             var n = name?.Trim();
             if (string.IsNullOrEmpty(n) || n.Contains('@')) continue;
             if (n.Length >= 2 && n.Any(char.IsLetter)) terms.Add(n);
-            foreach (var part in n.Split([' ', '.', '_', '-'], StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in n.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 if (part.Length >= 3 && part.All(char.IsLetter)) terms.Add(part);
         }
         foreach (var term in terms.OrderByDescending(t => t.Length))

@@ -69,7 +69,7 @@ public static class ConversationState
             until = u;
         }
 
-        if (EffectiveStatus(s) == next && s.Status == next && s.SnoozedUntil == until) return null;
+        if (EffectiveStatus(s) == next && s.SnoozedUntil == until) return null;
         s.Status = next;
         s.SnoozedUntil = until;
         s.ResolvedAt = next == Resolved ? nowUtc : null;

@@ -13,7 +13,7 @@ public sealed class InteractiveMessage
     public const int MaxJsonLength = 8000;
     public const int MaxItems = 10;
 
-    public string Type { get; set; } = "options";
+    public string Type { get; set; } = "";
     public string? Text { get; set; }
     public List<InteractiveOption>? Options { get; set; }
     public string? Title { get; set; }

@@ -86,7 +86,8 @@ public sealed class SupportSessionChannel : ChatPlace
             }
         }
         await base.OnConnectedAsync(connection, newUser, nvc, response);
-        if (!connection.PlaceUser!.IsAgent && Customer.Status == "GOSERVICE")
+        // Accepted and the visitor is here (they joined, or an agent took over a re-queued chat): in service.
+        if (Customer.Status == "GOSERVICE" && GetAllUsers().Any(u => !u.IsAgent))
         {
             Customer.Status = "SERVICE";
             AgentChannel?.NotifyAgents(Customer);
