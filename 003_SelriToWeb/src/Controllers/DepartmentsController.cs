@@ -34,7 +34,7 @@ public class DepartmentsController : ControllerBase
         {
             id = d.DepartmentId,
             name = d.DepartmentName,
-            description = d.DepartmentDesc,
+            description = d.Description,
             agents = d.Agents.Select(a => a.AgentUserId),
         }));
     }
@@ -65,7 +65,7 @@ public class DepartmentsController : ControllerBase
         {
             id = dept.DepartmentId,
             name = dept.DepartmentName,
-            description = dept.DepartmentDesc,
+            description = dept.Description,
             agents = dept.Agents.Select(a => a.AgentUserId),
         });
     }

@@ -289,7 +289,7 @@ namespace SelriTo.Web.Controllers
             if (error != null) return error;
 
             // The draft is built from at most 200 messages of the conversation.
-            var transcript = await messages.GetBySessionIdAsync(sessionId, limit: 200, ct);
+            var transcript = await messages.GetBySessionIdAsync(sessionId, maxMessages: 200, ct);
             var configured = await channels.GetPublicBaseAsync(ct);
             // Falls back to the address of this request when no public base is configured, so the
             // link back to the dashboard may point at whatever host the caller used.

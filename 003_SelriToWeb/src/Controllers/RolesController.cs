@@ -42,7 +42,7 @@ public class RolesController : ControllerBase
     var assignments = Permissions.ParseAssignments(await _settings.LoadSettingAsync("Roles.Assignments", ct));
     return Ok(new
     {
-      permissions = Permissions.All.Select(p => new { p.key, p.group, p.label }),
+      permissions = Permissions.All.Select(p => new { key = p.Name, label = p.Label, description = p.Description }),
       roles = roles.Select(r => new { name = r.Name, permissions = r.Permissions }),
       assignments,
       // Lets the UI show whether roles can be changed under the current licence.
@@ -86,7 +86,7 @@ public class RolesController : ControllerBase
       foreach (var key in input.Permissions ?? new List<string>())
       {
         if (!Permissions.IsKnown(key))
-          return BadRequest(new { message = $"Unknown permission '{key}'.", permissions = Permissions.All.Select(k => k.key) });
+          return BadRequest(new { message = $"Unknown permission '{key}'.", permissions = Permissions.All.Select(k => k.Name) });
         // Duplicate keys are dropped, keeping the order of first appearance.
         if (!scope.Contains(key))
           scope.Add(key);

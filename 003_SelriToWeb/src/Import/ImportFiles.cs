@@ -70,6 +70,14 @@ public static class ImportFiles
         return new ImportFileResult { Source = "contacts-csv", SourceKey = "contacts-csv", SourceName = sourceName, Batch = batch };
     }
 
+    /// <summary>Oldest first; messages at the same time keep the file's order.</summary>
+    private static void SortByTime(List<ImportMessage> messages)
+    {
+        var sorted = messages.OrderBy(m => m.At).ToList();
+        messages.Clear();
+        messages.AddRange(sorted);
+    }
+
     private static IEnumerable<JsonElement> Array(JsonElement e) =>
         e.ValueKind == JsonValueKind.Array ? e.EnumerateArray() : Enumerable.Empty<JsonElement>();
 
@@ -146,7 +154,7 @@ public static class ImportFiles
                     Text = ImportText.WithAttachments(body, attachments), AttachmentsSkipped = attachments,
                 });
             }
-            result.Messages.Sort((x, y) => x.At.CompareTo(y.At));
+            SortByTime(result.Messages);
             batch.Conversations.Add(result);
         }
         return batch;
@@ -236,7 +244,7 @@ public static class ImportFiles
                 if (type is "comment" or "note") Add(part, ImportText.Id(ImportText.Prop(part, "id")), type == "note");
                 if (type == "close") result.ClosedAt = ImportText.Time(ImportText.Prop(part, "created_at"));
             }
-            result.Messages.Sort((x, y) => x.At.CompareTo(y.At));
+            SortByTime(result.Messages);
             batch.Conversations.Add(result);
         }
         return batch;

@@ -259,6 +259,8 @@ public sealed class ImportService
         {
             CustomerId = customerId,
             DisplayName = displayName,
+            // Marks the session as imported history, so it is not posted on as a new conversation.
+            Platform = "Imported",
             Email = ClampOrNull(contact?.Email ?? conversation.Contact?.Email, 254),
             ContactId = contact?.ContactId,
             BeginTime = begin,

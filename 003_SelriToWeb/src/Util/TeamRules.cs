@@ -2,6 +2,9 @@ using System.Text.RegularExpressions;
 
 namespace SelriTo.Web.Util;
 
+/// <summary>A team's name, icon and colour as <see cref="TeamRules.Validate"/> normalised them.</summary>
+public sealed record CleanTeam(string Name, string? Icon, string Color);
+
 /// <summary>
 /// Constraints on a shared team: a short name, an optional emoji or glyph icon, a
 /// display colour, and an owner plus members that are agents of the company.

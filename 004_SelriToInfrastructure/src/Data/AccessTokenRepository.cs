@@ -45,4 +45,22 @@ public class AccessTokenRepository : IAccessTokenRepository
         => _db.ApiAccessTokens.CountAsync(t => t.LoginName == loginName
                                             && t.RevokedAt == null
                                             && (t.ExpiresAt == null || t.ExpiresAt > nowUtc), ct);
+
+    /// <summary>Revoking an already revoked token keeps its first revocation time.</summary>
+    public Task<int> RevokeAsync(int tokenId, DateTime nowUtc, CancellationToken ct = default)
+        => _db.ApiAccessTokens.Where(t => t.TokenId == tokenId && t.RevokedAt == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAt, nowUtc), ct);
+
+    public Task<int> RevokeAllForAsync(string loginName, DateTime nowUtc, CancellationToken ct = default)
+        => _db.ApiAccessTokens.Where(t => t.LoginName == loginName && t.RevokedAt == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.RevokedAt, nowUtc), ct);
+
+    public Task<int> TouchAsync(int tokenId, DateTime nowUtc, string? ip, CancellationToken ct = default)
+        => _db.ApiAccessTokens.Where(t => t.TokenId == tokenId)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.LastUsedAt, nowUtc).SetProperty(t => t.LastUsedIp, ip), ct);
+
+    /// <summary>Binds only a token not bound yet, so a concurrent first use cannot rebind it.</summary>
+    public Task<int> BindPasswordAsync(int tokenId, string fingerprint, CancellationToken ct = default)
+        => _db.ApiAccessTokens.Where(t => t.TokenId == tokenId && t.PasswordFingerprint == null)
+            .ExecuteUpdateAsync(s => s.SetProperty(t => t.PasswordFingerprint, fingerprint), ct);
 }

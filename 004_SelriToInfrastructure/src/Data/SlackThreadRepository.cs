@@ -83,4 +83,8 @@ public class SlackThreadRepository : ISlackThreadRepository
             .Take(Math.Max(1, max))
             .ToListAsync(ct);
     }
+
+    public Task UpdateLastMessageAsync(int sessionId, int lastMessageId, CancellationToken ct = default)
+        => _db.SlackThreads.Where(t => t.SessionId == sessionId && t.LastMessageId < lastMessageId)
+            .ExecuteUpdateAsync(u => u.SetProperty(t => t.LastMessageId, lastMessageId), ct);
 }

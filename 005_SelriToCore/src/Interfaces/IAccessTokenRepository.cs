@@ -10,4 +10,8 @@ public interface IAccessTokenRepository
     Task<ApiAccessToken?> GetByIdAsync(int tokenId, CancellationToken ct = default);
     Task<ApiAccessToken> AddAsync(ApiAccessToken token, CancellationToken ct = default);
     Task<int> CountActiveAsync(string loginName, DateTime nowUtc, CancellationToken ct = default);
+    Task<int> RevokeAsync(int tokenId, DateTime nowUtc, CancellationToken ct = default);
+    Task<int> RevokeAllForAsync(string loginName, DateTime nowUtc, CancellationToken ct = default);
+    Task<int> TouchAsync(int tokenId, DateTime nowUtc, string? ip, CancellationToken ct = default);
+    Task<int> BindPasswordAsync(int tokenId, string fingerprint, CancellationToken ct = default);
 }

@@ -11,4 +11,6 @@ public interface ISlackThreadRepository
     Task<IReadOnlyList<SupportSession>> GetUnthreadedSessionsAsync(DateTime sinceUtc, int max, CancellationToken ct = default);
     Task<IReadOnlyList<SlackThread>> GetActiveThreadsAsync(DateTime activeSinceUtc, int max, CancellationToken ct = default);
     Task<IReadOnlyList<SupportMessage>> GetMessagesAfterAsync(int sessionId, int afterMessageId, int max, CancellationToken ct = default);
+    /// <summary>Moves a thread's mark past the messages already posted to it.</summary>
+    Task UpdateLastMessageAsync(int sessionId, int lastMessageId, CancellationToken ct = default);
 }

@@ -69,6 +69,7 @@ public enum PaidFeature
     CommerceTriggers,
     Linear,
     ShopifyIntegration,
+    SlackIntegration,
 
     // Security and access.
     AdvancedSecurity,

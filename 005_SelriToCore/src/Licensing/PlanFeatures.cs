@@ -105,6 +105,7 @@ public static class PlanFeatures
         PaidFeature.CommerceTriggers => EcommerceTriggers,
         PaidFeature.Linear => LinearIntegration,
         PaidFeature.ShopifyIntegration => ShopifyIntegration,
+        PaidFeature.SlackIntegration => SlackIntegration,
         PaidFeature.RbacCustomRoles or PaidFeature.RoleManagement => CustomRoles,
         PaidFeature.Sso or PaidFeature.SsoOidc => SingleSignOn,
         PaidFeature.AdvancedSecurity => IpAllowlist,
