@@ -6,7 +6,7 @@ namespace SelriTo.Client.Models;
 public sealed record LabelInfo(int LabelId, string Name, string? Color, string? Description);
 
 /// <summary>An agent of the instance (GET api/v1/agents).</summary>
-public sealed record AgentSummary(string? UserId, string LoginName, string? NickName);
+public sealed record AgentSummary(int UserId, string LoginName, string? NickName);
 
 /// <summary>A reply template (GET api/v1/canned-responses).</summary>
 public sealed record CannedResponseInfo(int CannedResponseId, string Title, string Body, string? Shortcut, bool IsOrgWide);
