@@ -50,6 +50,7 @@ services.AddSingleton<IFeatureGate, FeatureGate>();
 // ---- sign-in: the JWT signing key is configured, or generated once and kept in App_Data
 var jwtKey = JwtSigningKey.Resolve(config["Jwt:SecretKey"], Path.Combine(builder.Environment.ContentRootPath, "App_Data"));
 AuthConfigurationGuard.ValidateJwtSecret(jwtKey, builder.Environment.IsProduction());
+AuthConfigurationGuard.ValidateWebhookSigningKey(config["ChatApiKey"], config["ChatApiNotificationUrl"], builder.Environment.IsProduction());
 services.Configure<JwtSettings>(config.GetSection(JwtSettings.SectionName));
 services.PostConfigure<JwtSettings>(s => s.SecretKey = jwtKey);
 services.AddSingleton<TokenService>();

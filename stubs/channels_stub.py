@@ -3,7 +3,8 @@
 (Messages, Calls, Content API), Meta Graph (WhatsApp Cloud, Messenger/Instagram, templates, media)
 and the LINE Messaging API. One HTTP server answers all of them on one port; point every
 Channels:*:ApiBase / GraphBase at it. Each request is appended to <folder>/requests.jsonl and is
-listed by GET /_requests. A credential containing "bad" is refused (401, or Meta's code 190).
+listed by GET /_requests. A credential containing "bad" is refused (401, or Meta's code 190); one
+containing "busy" gets 503 (a provider outage, for retries).
 Usage: channels_stub.py [port] [folder]  (defaults 5090, ./channels)."""
 import base64, itertools, json, os, re, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -53,6 +54,8 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send(200, [])
         self.record(body)
         n, cred = next(IDS), self.credential()
+        if "busy" in path + cred:
+            return self.send(503, {"ok": False, "error": "temporarily unavailable"})
         if m := re.fullmatch(r"/bot([^/]+)/(\w+)", path):  # Telegram
             if "bad" in m[1]:
                 return self.send(401, {"ok": False, "error_code": 401, "description": "Unauthorized"})

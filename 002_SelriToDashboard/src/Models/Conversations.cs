@@ -199,7 +199,8 @@ public sealed class CopilotTranslationItem
     public int MessageId { get; set; }
     public string Direction { get; set; } = "";
     public string? Text { get; set; }
-    public string? Original { get; set; }
+    /// <summary>An outgoing item's text is the agent's original (the server sends it as <c>text</c>).</summary>
+    public string? Original => Direction == "out" ? Text : null;
 }
 
 public sealed class CopilotOutbound

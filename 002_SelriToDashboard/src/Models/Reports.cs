@@ -225,13 +225,14 @@ public sealed class ReportDay
 public sealed class GroupReport
 {
     public ReportMeta Meta { get; set; } = new();
-    [JsonIgnore] public List<GroupReportRow> Rows { get; set; } = new();
-    [JsonPropertyName("labels")] public List<GroupReportRow> Labels { set => Rows = value; }
-    [JsonPropertyName("departments")] public List<GroupReportRow> Departments { set => Rows = value; }
-    [JsonPropertyName("teams")] public List<GroupReportRow> Teams { set => Rows = value; }
-    [JsonPropertyName("sites")] public List<GroupReportRow> Sites { set => Rows = value; }
-    [JsonPropertyName("inboxes")] public List<GroupReportRow> Inboxes { set => Rows = value; }
-    [JsonPropertyName("agents")] public List<GroupReportRow> Agents { set => Rows = value; }
+    // Set-only properties are not filled by System.Text.Json, so each list is kept and Rows reads it.
+    [JsonIgnore] public List<GroupReportRow> Rows => Labels ?? Departments ?? Teams ?? Sites ?? Inboxes ?? Agents ?? [];
+    public List<GroupReportRow>? Labels { get; set; }
+    public List<GroupReportRow>? Departments { get; set; }
+    public List<GroupReportRow>? Teams { get; set; }
+    public List<GroupReportRow>? Sites { get; set; }
+    public List<GroupReportRow>? Inboxes { get; set; }
+    public List<GroupReportRow>? Agents { get; set; }
 }
 
 public sealed class GroupReportRow

@@ -178,14 +178,15 @@ public sealed class ShopifyProductsInfo
 public sealed class VoiceConfigInfo
 {
     public List<VoiceInboxInfo> Inboxes { get; set; } = new();
-    public bool Locked { get; set; }
+    public bool Licensed { get; set; }
+    public bool Locked => !Licensed;
     public string SdkUrl { get; set; } = "";
     public string SdkIntegrity { get; set; } = "";
 }
 
 public sealed class VoiceInboxInfo
 {
-    public int InboxId { get; set; }
+    [JsonPropertyName("id")] public int InboxId { get; set; }
     public string Name { get; set; } = "";
     public string PhoneNumber { get; set; } = "";
     public bool Softphone { get; set; }

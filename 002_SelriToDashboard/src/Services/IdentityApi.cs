@@ -173,10 +173,9 @@ public sealed class IdentityApi(HttpClient http)
     /// <summary>The server's VAPID public key (the applicationServerKey for PushManager.subscribe).</summary>
     public async Task<string?> GetVapidPublicKeyAsync()
     {
-        // GetAsync never returns null here; a missing "publicKey" entry throws
-        // KeyNotFoundException.
+        // The server answers {"key": ...}; a missing entry throws KeyNotFoundException.
         var doc = await GetAsync<Dictionary<string, string>>("/api/v1/push/vapid-public-key");
-        return doc["publicKey"];
+        return doc["key"];
     }
 
     /// <summary>Registers this agent's browser endpoint; the body is the PushSubscription JSON.</summary>

@@ -85,9 +85,9 @@ public class PushController : ControllerBase
             auth = WebPushCrypto.FromBase64Url(request.Keys?.Auth ?? "");
             // Decoding only proves base64url; this parse rejects bytes that are not a point on
             // P-256, before the row is saved.
-            WebPushCrypto.FromPublicKeyBytes(key);
+            System.Security.Cryptography.ECDiffieHellman.Create(WebPushCrypto.FromPublicKeyBytes(key)).Dispose();
         }
-        catch (Exception ex) when (ex is FormatException or ArgumentException)
+        catch (Exception ex) when (ex is FormatException or ArgumentException or System.Security.Cryptography.CryptographicException)
         {
             return BadRequest(new { message = "keys.p256dh must be a P-256 public key and keys.auth a 16-byte secret, base64url." });
         }

@@ -142,6 +142,10 @@ namespace SelriTo.Web.Controllers
             if (name.Equals("Widget.TypingPreview", StringComparison.OrdinalIgnoreCase))
                 HttpContext.RequestServices.GetService<Core.Conversations.TypingPreviewGate>()?.Set(Core.Conversations.TypingPreview.IsEnabled(request.Value));
 
+            // The running chatbot reads its Chatbot.* rows; the edit applies now, not at the next start.
+            if (name.StartsWith(SelriTo.Infrastructure.AI.ChatbotSettings.Prefix, StringComparison.OrdinalIgnoreCase)
+                && HttpContext.RequestServices.GetService<SelriTo.Core.AI.ChatbotConfig>() is { } chatbot)
+                SelriTo.Infrastructure.AI.ChatbotSettings.Apply(chatbot, name, request.Value);
             // A Roles.* edit (e.g. clearing Roles.Admins to fix a lockout) must take effect at once,
             // so the cached session bindings are dropped.
             if (name.StartsWith("Roles.", StringComparison.OrdinalIgnoreCase))

@@ -50,7 +50,8 @@ public sealed partial class ImportRunner
                         await RunChatwootAsync(job, client, service, repo, Checkpoint, ct);
                         break;
                     }
-                    catch (ImportSourceException ex) when (attempt < MaxBatchAttempts && !ct.IsCancellationRequested)
+                    // A source that stopped answering (refused connection) gets the same second chance.
+                    catch (Exception ex) when ((ex is ImportSourceException or HttpRequestException) && attempt < MaxBatchAttempts && !ct.IsCancellationRequested)
                     {
                         // The walk resumes from the saved phase and page.
                         _logger.LogInformation("Import {JobId} batch ended early ({Reason}); trying again", jobId, ex.Message);

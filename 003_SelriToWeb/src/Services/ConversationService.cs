@@ -62,8 +62,8 @@ public sealed class ConversationService : IConversationLifecycle
         {
             return ConversationAccess.Full;
         }
-        // A mention grants read-only access only; anyone else gets none.
-        return await _conversations.IsMentionedInAsync(session.SessionId, login, ct) ? ConversationAccess.ReadOnly : ConversationAccess.None;
+        // A mention lets the agent consult (read, answer in a note) only; anyone else gets none.
+        return await _conversations.IsMentionedInAsync(session.SessionId, login, ct) ? ConversationAccess.Consult : ConversationAccess.None;
     }
 
     public async Task<Result> SetStatusAsync(int sessionId, string? status, DateTime? snoozeUntilUtc, HttpContext? http,

@@ -40,8 +40,9 @@ public static class SafeUrl
             return null;
 
         var trimmed = value.Trim();
-        if (!Uri.TryCreate(trimmed, UriKind.Absolute, out var uri))
-            return Clamp(trimmed, maxLength);
+        // Absolute http(s) only: a javascript:, data: or relative value would render as a live link.
+        if (!Uri.TryCreate(trimmed, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            return null;
 
         var builder = new UriBuilder(uri)
         {

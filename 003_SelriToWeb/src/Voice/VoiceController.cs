@@ -157,6 +157,56 @@ public sealed class VoiceController(IChannelRepository channels, ChannelService 
             : Ok(new { callSid = result.CallSid, sessionId = result.SessionId });
     }
 
+    /// <summary>The first instant of a period of 1 to 90 days ending now.</summary>
+    private static DateTime Since(int days) => DateTime.UtcNow.AddDays(-Math.Clamp(days, 1, 90));
+
+    /// <summary>The Calls page's list: the period's calls, newest first. Calls are logged whatever the licence.</summary>
+    [HttpGet("calls"), Authorize]
+    public async Task<IActionResult> Calls([FromQuery] int days, [FromServices] IVoiceCallRepository calls, CancellationToken ct) =>
+        Ok((await calls.ListSinceAsync(Since(days), 500, ct)).Select(c => new
+        {
+            c.VoiceCallId, c.CallSid, c.StartedAt, c.Direction, FromNumber = c.FromNumber ?? "", ToNumber = c.ToNumber ?? "",
+            c.Status, c.AgentUserId, c.DurationSeconds, HasRecording = c.RecordingUrl is not null, c.RecordingSeconds,
+            c.TranscriptionText, c.SessionId,
+        }));
+
+    /// <summary>
+    /// The period's figures: an inbound call is missed when nobody answered it (a voicemail after it
+    /// included); the answer rate (percent) and the average talk time are over the calls they apply to.
+    /// </summary>
+    [HttpGet("report"), Authorize(Policy = "perm:reports.view")]
+    public async Task<IActionResult> Report([FromQuery] int days, [FromServices] IVoiceCallRepository calls, CancellationToken ct)
+    {
+        var list = await calls.ListSinceAsync(Since(days), 100_000, ct);
+        var inbound = list.Where(c => c.Direction == "inbound").ToList();
+        var talk = list.Where(c => c.Status == VoiceCallStatus.Answered && c.DurationSeconds is not null).ToList();
+        return Ok(new
+        {
+            Total = list.Count,
+            Answered = list.Count(c => c.Status == VoiceCallStatus.Answered),
+            Missed = inbound.Count(c => c.Status is VoiceCallStatus.Missed or VoiceCallStatus.Voicemail),
+            Voicemail = list.Count(c => c.RecordingUrl is not null),
+            AverageAnsweredSeconds = talk.Count == 0 ? (double?)null : talk.Average(c => c.DurationSeconds!.Value),
+            AnswerRate = inbound.Count == 0 ? (double?)null : 100.0 * inbound.Count(c => c.Status == VoiceCallStatus.Answered) / inbound.Count,
+        });
+    }
+
+    /// <summary>A voicemail's audio, fetched from Twilio with its inbox's credentials (from Twilio's host only).</summary>
+    [HttpGet("calls/{id:int}/recording"), Authorize]
+    public async Task<IActionResult> RecordingAudio(int id, [FromServices] IVoiceCallRepository calls, CancellationToken ct)
+    {
+        var call = await calls.GetAsync(id, ct);
+        var inbox = call?.RecordingUrl is null ? null : await channels.GetInboxAsync(call.InboxId, ct);
+        var context = service.Context();
+        if (inbox is null || !Uri.TryCreate(call!.RecordingUrl + ".mp3", UriKind.Absolute, out var url) || !context.Endpoints.IsProviderHost(url))
+            return NotFound();
+        var settings = service.Settings(inbox);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Authorization = ChannelHttp.Basic(settings.Get("accountSid") ?? "", settings.Get("authToken") ?? "");
+        var media = await ChannelHttp.DownloadAsync(context.MediaHttp, request, null, "audio/mpeg", "voicemail", ct);
+        return media is null ? StatusCode(502, new { error = "Twilio did not hand over the recording." }) : File(media.Bytes, "audio/mpeg");
+    }
+
     private static bool SoftphoneReady(InboxSettings s) =>
         s.Get("accountSid") is not null && s.Get("apiKeySid") is not null && s.Get("apiKeySecret") is not null && s.Get("twimlAppSid") is not null;
 

@@ -178,12 +178,13 @@ public class CommerceTriggerRepository : ICommerceTriggerRepository
     }
 
     /// <summary>
-    /// Atomically issue an unused code to a visitor. Claims a row by setting VisitorId to the sentinel '' (to satisfy the unique
+    /// Atomically issue an unused code to a visitor. Claims a row by setting VisitorId to a marker of this call's own (to satisfy the unique
     /// index), reads it back, then fills in the real VisitorId. Returns null if the stock is empty.
     /// </summary>
     public async Task<string?> IssueCodeAsync(int triggerId, string visitorId, DateTime nowUtc, CancellationToken ct = default)
     {
-        const string reservation = "";
+        // A marker per call: with one shared marker, two concurrent claims both match the read-back below.
+        var reservation = "~" + Guid.NewGuid().ToString("N");
         // TOP (1) claims one unclaimed row in a single statement, so two concurrent callers can
         // never receive the same code.
         var affected = !_db.Database.IsSqlServer()

@@ -166,11 +166,10 @@ public class CompanyRepository : ICompanyRepository
         if (!string.IsNullOrEmpty(q.Q))
         {
             var needle = q.Q;
-            // The domain test uses the lower-cased needle, while the name test uses the text as
-            // given.
+            // Both tests use the lower-cased needle; the name is lowered too, so case never matters.
             var lowered = needle.ToLowerInvariant();
             query = query.Where(c =>
-                c.Name.Contains(needle)
+                c.Name.ToLower().Contains(lowered)
                 || _db.CompanyDomains.Any(d => d.CompanyId == c.CompanyId && d.Domain.Contains(lowered)));
         }
 
@@ -339,15 +338,14 @@ public class CompanyRepository : ICompanyRepository
             ? await _db.Database.BeginTransactionAsync(ct)
             : null;
 
-        // Sessions, mail and notes keep their rows and only lose the link. Contacts also lose
-        // their copied company name.
+        // Sessions, mail and notes keep their rows and only lose the link. A contact keeps the
+        // company text it was given; linking never copied the company's name into it.
         var detached = await _db.SupportSessions
             .Where(s => s.CompanyId == companyId)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.CompanyId, (int?)null), ct);
         detached += await _db.Contacts.Where(c => c.CompanyId == companyId)
             .ExecuteUpdateAsync(c => c
-                    .SetProperty(x => x.CompanyId, (int?)null)
-                    .SetProperty(x => x.Company, (string?)null),
+                    .SetProperty(x => x.CompanyId, (int?)null),
                 ct);
         detached += await _db.SupportSessions.Where(m => m.CompanyId == companyId)
             .ExecuteUpdateAsync(m => m.SetProperty(x => x.CompanyId, (int?)null), ct);
@@ -561,8 +559,10 @@ public class CompanyRepository : ICompanyRepository
         // ExecuteDelete go straight to the database and bypass the change tracker, which is why it
         // is cleared at the end.
         await _db.Companies.Where(c => c.CompanyId == mergedId).ExecuteDeleteAsync(ct);
+        // The survivor's own values (the earlier creation date, the update time) are saved too.
+        _db.Companies.Update(survivor);
 
-        try { if (tx is not null) await tx.CommitAsync(ct); }
+        try { await _db.SaveChangesAsync(ct); if (tx is not null) await tx.CommitAsync(ct); }
         finally { _db.ChangeTracker.Clear(); }
         return (domains, contacts, notes, attrs);
     }

@@ -112,13 +112,14 @@ public partial class ContactRepository : IContactRepository
 
         if (!string.IsNullOrEmpty(q.Q))
         {
-            // The email column is stored normalized, so only the needle for it is lowered. Name,
-            // phone and company use the text as entered.
+            // The email column is stored normalized; name and company are lowered with the needle,
+            // so the search ignores case on every database (not only under a case-insensitive
+            // collation). The phone uses the text as entered.
             string needle = q.Q; string lowered = needle.ToLowerInvariant();
-            query = query.Where(c => c.Name.Contains(needle)
+            query = query.Where(c => c.Name.ToLower().Contains(lowered)
                 || (c.EmailNormalized != null && c.EmailNormalized.Contains(lowered))
                 || (c.Phone != null && c.Phone.Contains(needle))
-                || (c.Company != null && c.Company.Contains(needle)));
+                || (c.Company != null && c.Company.ToLower().Contains(lowered)));
         }
 
         // Conditions are applied one after another, so they combine with AND.

@@ -219,9 +219,10 @@ public class HelpCenterRepository : IHelpCenterRepository
             // therefore needs both words somewhere in the title, slug or body, not necessarily in
             // the same column.
             var pat = ContainsPattern(term);
-            q = q.Where(a => EF.Functions.Like(a.Title, pat, LikeEscape)
+            // Terms are lower-cased and PostgreSQL's LIKE is case-sensitive, so the columns are too.
+            q = q.Where(a => EF.Functions.Like(a.Title.ToLower(), pat, LikeEscape)
                 || EF.Functions.Like(a.Slug, pat, LikeEscape)
-                || EF.Functions.Like(a.Body, pat, LikeEscape));
+                || EF.Functions.Like(a.Body.ToLower(), pat, LikeEscape));
         }
 
         // Newest first, ArticleId as tie-breaker so the order is deterministic.
@@ -393,8 +394,8 @@ public class HelpCenterRepository : IHelpCenterRepository
         foreach (var term in terms)
         {
             var pat = ContainsPattern(term);
-            q = q.Where(a => EF.Functions.Like(a.Title, pat, LikeEscape)
-                             || EF.Functions.Like(a.Body, pat, LikeEscape));
+            q = q.Where(a => EF.Functions.Like(a.Title.ToLower(), pat, LikeEscape)
+                             || EF.Functions.Like(a.Body.ToLower(), pat, LikeEscape));
         }
 
         // Unlike the other public lists there is no WithoutBody projection here, so candidates

@@ -125,7 +125,7 @@ public class SessionRepository : ISessionRepository
         }
 
         if (!string.IsNullOrEmpty(email))
-            query = query.Where(s => s.Email != null && s.Email.Contains(email));
+            query = query.Where(s => s.Email != null && s.Email.ToLower().Contains(email.ToLower()));
 
         if (!string.IsNullOrEmpty(ipAddress))
             query = query.Where(s => s.IPAddress.Contains(ipAddress));

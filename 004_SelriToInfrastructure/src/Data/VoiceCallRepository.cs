@@ -35,6 +35,13 @@ public class VoiceCallRepository : IVoiceCallRepository
     public async Task<VoiceCall?> GetBySidAsync(string callSid, CancellationToken ct = default)
         => await _db.VoiceCalls.AsNoTracking().FirstOrDefaultAsync(c => c.CallSid == callSid, ct);
 
+    public async Task<VoiceCall?> GetAsync(int voiceCallId, CancellationToken ct = default)
+        => await _db.VoiceCalls.AsNoTracking().FirstOrDefaultAsync(c => c.VoiceCallId == voiceCallId, ct);
+
+    public async Task<IReadOnlyList<VoiceCall>> ListSinceAsync(DateTime sinceUtc, int max, CancellationToken ct = default)
+        => await _db.VoiceCalls.AsNoTracking().Where(c => c.StartedAt >= sinceUtc)
+            .OrderByDescending(c => c.StartedAt).ThenByDescending(c => c.VoiceCallId).Take(max).ToListAsync(ct);
+
     public async Task<VoiceCall?> PatchAsync(string callSid, Action<VoiceCall> mutate, CancellationToken ct = default)
     {
         var call = await _db.VoiceCalls.FirstOrDefaultAsync(c => c.CallSid == callSid, ct);

@@ -9,4 +9,7 @@ public interface IVoiceCallRepository
     Task<VoiceCall?> GetBySidAsync(string callSid, CancellationToken ct = default);
     /// <summary>Applies mutate to the stored call and saves it; null when no call has that CallSid.</summary>
     Task<VoiceCall?> PatchAsync(string callSid, Action<VoiceCall> mutate, CancellationToken ct = default);
+    Task<VoiceCall?> GetAsync(int voiceCallId, CancellationToken ct = default);
+    /// <summary>The calls started since <paramref name="sinceUtc"/>, newest first, at most <paramref name="max"/>.</summary>
+    Task<IReadOnlyList<VoiceCall>> ListSinceAsync(DateTime sinceUtc, int max, CancellationToken ct = default);
 }
