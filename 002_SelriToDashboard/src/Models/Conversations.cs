@@ -14,7 +14,7 @@ public sealed class SessionInfo
     public string DisplayName { get; set; } = "";
     public string? Email { get; set; }
     public string? Question { get; set; }
-    public int AgentRating { get; set; }
+    public int? AgentRating { get; set; }
     public string? Tags { get; set; }
     public DateTime ActiveTime { get; set; }
     public string Status { get; set; } = "";

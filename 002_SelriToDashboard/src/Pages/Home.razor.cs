@@ -897,7 +897,7 @@ namespace SelriTo.Dashboard.Pages
                     builder.OpenElement(453, "td");
                     builder.AddAttribute(454, "style", "color: #f59e0b;");
                     // Only positive ratings draw stars; unrated sessions show "-".
-                    builder.AddContent(455, session.AgentRating > 0 ? RatingStars(session.AgentRating) : "-");
+                    builder.AddContent(455, session.AgentRating > 0 ? RatingStars(session.AgentRating.Value) : "-");
                     builder.CloseElement();
                     builder.CloseElement();
                 }
