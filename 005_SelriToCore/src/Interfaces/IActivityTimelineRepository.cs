@@ -1,7 +1,5 @@
 using SelriTo.Core.Contacts;
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
-using System.Collections.Concurrent;
 
 namespace SelriTo.Core.Interfaces;
 

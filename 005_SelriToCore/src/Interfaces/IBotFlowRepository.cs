@@ -1,6 +1,4 @@
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
-using System.Text.Json;
 
 namespace SelriTo.Core.Interfaces;
 

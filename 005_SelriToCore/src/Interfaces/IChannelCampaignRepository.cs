@@ -1,7 +1,4 @@
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace SelriTo.Core.Interfaces;
 

@@ -1,6 +1,5 @@
 using SelriTo.Core.Contacts;
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
 
 namespace SelriTo.Core.Interfaces;
 

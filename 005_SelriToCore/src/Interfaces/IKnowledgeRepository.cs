@@ -1,5 +1,4 @@
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
 
 namespace SelriTo.Core.Interfaces;
 

@@ -1,9 +1,4 @@
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Threading;
 
 namespace SelriTo.Core.Interfaces;
 

@@ -1,6 +1,5 @@
 using SelriTo.Core.Conversations;
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
 
 namespace SelriTo.Core.Interfaces;
 

@@ -1,10 +1,4 @@
 using SelriTo.Core.Domain;
-using SelriTo.Core.Interfaces;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Threading;
-using System;
 
 namespace SelriTo.Core.Interfaces;
 
