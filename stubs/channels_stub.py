@@ -17,6 +17,11 @@ MEDIA = b"\x89PNG\r\n\x1a\n" + b"\0" * 64  # a tiny PNG-signed file for every me
 
 
 class Handler(BaseHTTPRequestHandler):
+    def end_headers(self):
+        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def send(self, code, body, kind="application/json"):
         data = body if isinstance(body, bytes) else json.dumps(body).encode()
         self.send_response(code)

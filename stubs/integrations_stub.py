@@ -103,6 +103,11 @@ def cw_messages(conv):  # conversation 10 has 25 messages, more than one page of
 
 
 class Handler(BaseHTTPRequestHandler):
+    def end_headers(self):
+        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def send(self, code, body, headers=None):
         data = json.dumps(body).encode()
         self.send_response(code)

@@ -38,6 +38,11 @@ def answer(system, messages):
 
 
 class Handler(BaseHTTPRequestHandler):
+    def end_headers(self):
+        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
+        self.send_header("Connection", "close")
+        super().end_headers()
+
     def send(self, body, status=200):
         data = json.dumps(body).encode()
         self.send_response(status)

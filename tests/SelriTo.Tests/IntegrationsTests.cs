@@ -381,7 +381,9 @@ public class IntegrationsTests(ProgramFactory factory, IntegrationsStub stub) : 
 
             var red = (await api.SearchProductsAsync("stub.myshopify.com", "shpat_1", ShopifyApi.ProductQuery("red, shoe!")!, default)).Items!;
             Assert.Equal(("1", "Red Running Shoe", "59.90", "EUR"), (red.Single().Id, red.Single().Title, red.Single().Price, red.Single().Currency));
-            Assert.Single((await api.SearchProductsAsync("stub.myshopify.com", "shpat_1", "title:shoe*", default)).Items!);
+            var (shoes, shoeError) = await api.SearchProductsAsync("stub.myshopify.com", "shpat_1", "title:shoe*", default);
+            Assert.Null(shoeError);
+            Assert.Single(shoes!);
             return null;
         });
     }
