@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
@@ -60,15 +58,6 @@ public class AutomationTests(ProgramFactory factory)
     }
 
     private T Hosted<T>() => factory.Services.GetServices<IHostedService>().OfType<T>().Single();
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
     {
@@ -651,7 +640,7 @@ public class AutomationTests(ProgramFactory factory)
     {
         // A second host of the program with private targets allowed; the shared one keeps them refused.
         using var app = factory.WithWebHostBuilder(b => b.UseSetting("Webhooks:AllowPrivateTargets", "true"));
-        var port = FreePort();
+        var port = Stubs.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -808,18 +797,12 @@ public class AutomationTests(ProgramFactory factory)
         Assert.Equal(HttpStatusCode.BadRequest, (await me.PutAsJsonAsync("/api/v1/report-emails/me", new { frequency = "hourly", sendHour = 8 })).StatusCode);
         await Json(await me.PutAsJsonAsync("/api/v1/report-emails/me", new { frequency = "daily", sendHour = 6, weekday = 1 }));
 
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelriTo.slnx"))) root = Path.GetDirectoryName(root)!;
         var folder = Directory.CreateTempSubdirectory("sink").FullName;
-        var port = FreePort();
-        using var sink = Process.Start(new ProcessStartInfo("python3", $"stubs/smtp_sink.py {port} {folder}") { WorkingDirectory = root })!;
+        var port = Stubs.FreePort();
+        using var sink = Stubs.Start($"stubs/smtp_sink.py {port} {folder}");
         try
         {
-            for (var i = 0; i < 50; i++)
-            {
-                try { using var c = new TcpClient(); await c.ConnectAsync(IPAddress.Loopback, port); break; }
-                catch (SocketException) { await Task.Delay(100); }
-            }
+            Stubs.Until(() => Stubs.Answers(port), 50, 100);
             await WithSettingsAsync(async () =>
             {
                 var at = DateTime.UtcNow.Date.AddDays(5).AddHours(7);

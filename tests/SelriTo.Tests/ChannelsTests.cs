@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -26,21 +25,13 @@ public sealed class ChannelStubs : IDisposable
 
     public ChannelStubs()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelriTo.slnx"))) root = Path.GetDirectoryName(root)!;
-        static bool Answers(int port)
-        {
-            try { using var probe = new TcpClient("127.0.0.1", port); return true; }
-            catch (SocketException) { return false; }
-        }
         // The ports are fixed (ProgramFactory names the stand-in's); another run holding them gets two minutes to finish.
-        for (var i = 0; Answers(ChannelPort) || Answers(SmtpPort); i++)
-            if (i < 240) Thread.Sleep(500); else throw new InvalidOperationException($"port {ChannelPort} or {SmtpPort} is taken");
-        Process Start(string args) => Process.Start(new ProcessStartInfo("python3", args) { WorkingDirectory = root })!;
-        _running = [Start($"stubs/channels_stub.py {ChannelPort} {Directory.CreateTempSubdirectory().FullName}"), Start($"stubs/smtp_sink.py {SmtpPort} {Mail}")];
+        if (!Stubs.Until(() => !Stubs.Answers(ChannelPort) && !Stubs.Answers(SmtpPort), 240, 500))
+            throw new InvalidOperationException($"port {ChannelPort} or {SmtpPort} is taken");
+        _running = [Stubs.Start($"stubs/channels_stub.py {ChannelPort} {Directory.CreateTempSubdirectory().FullName}"), Stubs.Start($"stubs/smtp_sink.py {SmtpPort} {Mail}")];
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
-        for (var i = 0; !(Answers(ChannelPort) && Answers(SmtpPort)); i++)
-            if (i < 50) Thread.Sleep(100); else throw new InvalidOperationException("the channel stand-ins did not start");
+        if (!Stubs.Until(() => Stubs.Answers(ChannelPort) && Stubs.Answers(SmtpPort), 50, 100))
+            throw new InvalidOperationException("the channel stand-ins did not start");
     }
 
     /// <summary>The mails the sink holds for an address, as received.</summary>

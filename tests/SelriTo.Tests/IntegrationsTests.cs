@@ -36,14 +36,11 @@ public sealed class IntegrationsStub : IDisposable
 
     public IntegrationsStub()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelriTo.slnx"))) root = Path.GetDirectoryName(root)!;
         using var http = new HttpClient();
         bool Answers() { try { http.GetStringAsync(Base + "/_requests").GetAwaiter().GetResult(); return true; } catch (HttpRequestException) { return false; } }
         if (Answers()) throw new InvalidOperationException($"port {Port} is already taken");
-        _process = Process.Start(new ProcessStartInfo("python3", $"stubs/integrations_stub.py {Port}") { WorkingDirectory = root })!;
-        for (var i = 0; !Answers(); i++)
-            if (i < 150) Thread.Sleep(200); else throw new InvalidOperationException("integrations_stub.py did not start.");
+        _process = Stubs.Start($"stubs/integrations_stub.py {Port}");
+        if (!Stubs.Until(Answers, 150, 200)) throw new InvalidOperationException("integrations_stub.py did not start.");
     }
 
     /// <summary>What the stub was sent, oldest first, under a path prefix.</summary>

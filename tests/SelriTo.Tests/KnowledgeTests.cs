@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using DocumentFormat.OpenXml.Packaging;
@@ -28,12 +27,8 @@ public sealed class LlmStandIn : IDisposable
 
     public LlmStandIn()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "SelriTo.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        _process = Process.Start(new ProcessStartInfo("python3", $"stubs/llm_stub.py {Port}") { WorkingDirectory = root })!;
-        for (var i = 0; i < 50; i++)
-            try { using var c = new TcpClient("127.0.0.1", Port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
+        _process = Stubs.Start($"stubs/llm_stub.py {Port}");
+        Stubs.Until(() => Stubs.Answers(Port), 50, 100);
     }
 
     public void Dispose() { _process.Kill(); _process.Dispose(); }
@@ -298,11 +293,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
     /// <summary>Serves the given paths from 127.0.0.1 on a free port.</summary>
     private static HttpListener Site(Dictionary<string, string> pages, out string url)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        url = $"http://127.0.0.1:{port}/";
+        url = $"http://127.0.0.1:{Stubs.FreePort()}/";
         var listener = new HttpListener();
         listener.Prefixes.Add(url);
         listener.Start();
