@@ -302,19 +302,22 @@ public class AdminTests(ProgramFactory factory)
     }
 
     [Fact]
-    public async Task Retention_asks_for_confirmation_and_its_run_deletes_old_closed_conversations_but_not_held_ones()
+    public async Task Retention_asks_for_confirmation_and_its_run_deletes_old_closed_conversations_but_not_open_or_held_ones()
     {
         var admin = await factory.ClientForAsync("rt_root", isAdmin: true);
-        int old, held;
+        int old, open, held;
         using (var scope = factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<SelriToDbContext>();
             var at = DateTime.UtcNow.AddDays(-400);
-            SupportSession S() => new() { Status = "resolved", BeginTime = at, ActiveTime = at, DisplayName = "rt" };
-            var (a, b) = (S(), S());
-            db.SupportSessions.AddRange(a, b);
+            SupportSession S(string status = "resolved") => new() { Status = status, BeginTime = at, ActiveTime = at, DisplayName = "rt" };
+            var (a, b, c) = (S(), S(), S("open"));
+            db.SupportSessions.AddRange(a, b, c);
             await db.SaveChangesAsync();
-            (old, held) = (a.SessionId, b.SessionId);
+            (old, held, open) = (a.SessionId, b.SessionId, c.SessionId);
+            var events = scope.ServiceProvider.GetRequiredService<IVisitorEventRepository>();
+            await events.AddAsync([new VisitorEvent { VisitorId = "old_visitor", Name = "page_viewed", PropertiesJson = "{}", OccurredAt = at }]);
+            Assert.True(await events.DeleteOlderThanAsync(DateTime.UtcNow.AddDays(-90)) >= 1);
         }
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync("/api/v1/security/legal-holds", new { sessionId = int.MaxValue })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/v1/security/legal-holds", new { sessionId = held, reason = "litigation" })).StatusCode);
@@ -324,6 +327,7 @@ public class AdminTests(ProgramFactory factory)
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/v1/security/retention/run", null)).StatusCode);
         try
         {
+            Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = true, days = 3650 })).StatusCode);
             var ask = await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = true, days = 30 });
             Assert.Equal(HttpStatusCode.Conflict, ask.StatusCode);
             Assert.True((await Json(ask)).GetProperty("affected").GetInt32() >= 1);
@@ -331,12 +335,13 @@ public class AdminTests(ProgramFactory factory)
             var run = await Json(await admin.PostAsync("/api/v1/security/retention/run", null));
             Assert.True(run.GetProperty("conversations").GetInt32() >= 1);
         }
-        finally { await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = false, days = 0 }); }
+        finally { Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = false, days = 0 })).StatusCode); }
 
         using (var scope = factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<SelriToDbContext>();
             Assert.False(db.SupportSessions.Any(s => s.SessionId == old));
+            Assert.True(db.SupportSessions.Any(s => s.SessionId == open));
             Assert.True(db.SupportSessions.Any(s => s.SessionId == held));
         }
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/v1/security/legal-holds/{held}")).StatusCode);

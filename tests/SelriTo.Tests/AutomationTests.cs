@@ -835,39 +835,6 @@ public class AutomationTests(ProgramFactory factory)
         if (period != null) Assert.Equal(period.Frequency == "weekly" ? 7 : 1, (period.ToUtc - period.FromUtc).TotalDays);
     }
 
-    // ---- 10. retention
-
-    [Fact]
-    public async Task Retention_deletes_old_closed_conversations_but_keeps_open_and_held_ones()
-    {
-        var admin = await factory.ClientForAsync("auto_admin", isAdmin: true);
-        int oldClosed, oldOpen, held;
-        using (var scope = factory.Services.CreateScope())
-        {
-            var old = new DateTime(2010, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            oldClosed = (await SessionAsync(scope.ServiceProvider, s => { s.BeginTime = s.ActiveTime = old; s.Status = "resolved"; })).SessionId;
-            oldOpen = (await SessionAsync(scope.ServiceProvider, s => { s.BeginTime = s.ActiveTime = old; })).SessionId;
-            held = (await SessionAsync(scope.ServiceProvider, s => { s.BeginTime = s.ActiveTime = old; s.Status = "resolved"; })).SessionId;
-            await scope.ServiceProvider.GetRequiredService<IVisitorEventRepository>().AddAsync([new VisitorEvent { VisitorId = "old_visitor", Name = "page_viewed", PropertiesJson = "{}", OccurredAt = old }]);
-            Assert.True(await scope.ServiceProvider.GetRequiredService<IVisitorEventRepository>().DeleteOlderThanAsync(DateTime.UtcNow.AddDays(-90)) >= 1);
-        }
-        await Json(await admin.PostAsJsonAsync("/api/v1/security/legal-holds", new { sessionId = held, reason = "court" }));
-        try
-        {
-            var conflict = await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = true, days = 3650 });
-            Assert.Equal(HttpStatusCode.Conflict, conflict.StatusCode);
-            await Json(await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = true, days = 3650, confirm = true }));
-            Assert.True((await Json(await admin.PostAsync("/api/v1/security/retention/run", null))).GetProperty("conversations").GetInt32() >= 1);
-        }
-        finally { await Json(await admin.PutAsJsonAsync("/api/v1/security/retention", new { enabled = false, days = 0 })); }
-
-        using var check = factory.Services.CreateScope();
-        var sessions = check.ServiceProvider.GetRequiredService<ISessionRepository>();
-        Assert.Null(await sessions.GetByIdAsync(oldClosed));
-        Assert.NotNull(await sessions.GetByIdAsync(oldOpen));
-        Assert.NotNull(await sessions.GetByIdAsync(held));
-    }
-
     // ---- bot flows
 
     [Fact]
