@@ -46,7 +46,8 @@ public class LiveChatTests(ProgramFactory factory)
             var polled = await AjaxAsync([.. Cookie(visitor), "PLACE", place.PlaceName, "METHOD", "SYNCDATA"]);
             Assert.Contains(polled.Descendants("f"), f => f.Value == "Hi Vera");
             // While a person answers, the bot's path of the same conversation is closed.
-            var token = await factory.Services.CreateScope().ServiceProvider.GetRequiredService<WebConversationService>().TokenAsync(place.Session!.SessionId, "w", default);
+            using var scope = factory.Services.CreateScope();
+            var token = await scope.ServiceProvider.GetRequiredService<WebConversationService>().TokenAsync(place.Session!.SessionId, "w", default);
             Assert.Equal(HttpStatusCode.Conflict, (await factory.CreateClient().PostAsJsonAsync("/api/v1/widget/conversation/messages", new { t = token, text = "bot?" })).StatusCode);
 
             var admin = await factory.ClientForAsync("lc_admin", isAdmin: true);
@@ -115,7 +116,8 @@ public class LiveChatTests(ProgramFactory factory)
     [Fact]
     public async Task Tracked_visitor_sees_an_agents_invitation_on_the_next_presence_ping_until_answering_it()
     {
-        var settings = factory.Services.CreateScope().ServiceProvider.GetRequiredService<ISettingsRepository>();
+        using var scope = factory.Services.CreateScope();
+        var settings = scope.ServiceProvider.GetRequiredService<ISettingsRepository>();
         Assert.Equal("OFF", (await LegacyAsync("Type", "PRESENCE", "HCUID", "pia00001")).Body);
         await settings.SaveSettingAsync("VisitorTracking.Enabled", "true");
         await settings.SaveSettingAsync("VisitorTracking.IntervalSeconds", "5");
@@ -197,7 +199,8 @@ public class LiveChatTests(ProgramFactory factory)
         Assert.Equal("REJECT", (await AjaxAsync("PLACE", SupportAgentChannel.Name, "METHOD", "CONNECT")).Attribute("returncode")!.Value);
         Assert.Equal("exception", (await AjaxAsync("PLACE", SupportAgentChannel.Name, "METHOD", "SYNCDATA", "ARGCOUNT", "21")).Name.LocalName);
 
-        var blocks = factory.Services.CreateScope().ServiceProvider.GetRequiredService<IIpBlockRepository>();
+        using var scope = factory.Services.CreateScope();
+        var blocks = scope.ServiceProvider.GetRequiredService<IIpBlockRepository>();
         var block = new IpBlock { Pattern = "203.0.113.7", Reason = "test" };
         await blocks.AddAsync(block);
         SupportCustomerMiddleware.InvalidateIpBlockCache();
@@ -334,7 +337,8 @@ public class LiveChatTests(ProgramFactory factory)
 
         Assert.Equal(HttpStatusCode.OK, (await anon.PostAsJsonAsync("/api/v1/widget/email", new { email = "Wes@Example.test", t = token })).StatusCode);
         await anon.PostAsJsonAsync("/api/v1/widget/email", new { email = "other@example.test", t = token });
-        var sessions = factory.Services.CreateScope().ServiceProvider.GetRequiredService<ISessionRepository>();
+        using var check = factory.Services.CreateScope();
+        var sessions = check.ServiceProvider.GetRequiredService<ISessionRepository>();
         Assert.Equal("wes@example.test", (await sessions.GetByIdAsync(session.SessionId))!.Email);
     }
 
@@ -362,7 +366,8 @@ public class LiveChatTests(ProgramFactory factory)
         var key = await factory.Services.GetRequiredService<WidgetKeyStore>().GetAsync();
         var t = Uri.EscapeDataString(WebConversationTokens.ForUnsubscribe(key, "out@example.test", DateTime.UtcNow));
         var anon = factory.CreateClient();
-        var followUps = factory.Services.CreateScope().ServiceProvider.GetRequiredService<IWebFollowUpRepository>();
+        using var scope = factory.Services.CreateScope();
+        var followUps = scope.ServiceProvider.GetRequiredService<IWebFollowUpRepository>();
 
         Assert.Contains("Stop emailing replies to your chats to out@example.test?", await anon.GetStringAsync("/api/v1/email-optout?t=" + t));
         Assert.False(await followUps.IsOptedOutAsync("out@example.test"));
@@ -415,7 +420,8 @@ public class LiveChatTests(ProgramFactory factory)
     {
         var own = await SeedAsync("lc_c0001", "lc_ana", name: "Quinn Search", question: "=HYPERLINK(\"x\")");
         var other = await SeedAsync("lc_c0002", "lc_someone");
-        await factory.Services.CreateScope().ServiceProvider.GetRequiredService<IMessageRepository>().LogSupportMessageAsync(
+        using var scope = factory.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IMessageRepository>().LogSupportMessageAsync(
             new SupportMessage { SessionId = other.SessionId, MsgTime = DateTime.UtcNow, MsgType = "N", SenderId = "lc_c0002", Sender = "V", Text = "zebrafish tank" });
         var admin = await factory.ClientForAsync("lc_admin", isAdmin: true);
         var agent = await factory.ClientForAsync("lc_ana");
@@ -603,7 +609,8 @@ public class LiveChatTests(ProgramFactory factory)
             CustomerId = customer, AgentUserId = agent, DisplayName = name, Question = question, IPAddress = "203.0.113.50",
             BeginTime = DateTime.UtcNow.AddMinutes(-5), ActiveTime = DateTime.UtcNow, Status = "open", MergedIntoId = mergedInto,
         };
-        await factory.Services.CreateScope().ServiceProvider.GetRequiredService<ISessionRepository>().CreateAsync(session);
+        using var scope = factory.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<ISessionRepository>().CreateAsync(session);
         return session;
     }
 }
