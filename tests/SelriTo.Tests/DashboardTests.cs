@@ -154,17 +154,10 @@ public class DashboardTests(ProgramFactory factory)
                 .SetResult(JsonSerializer.Serialize(new { token, login, nickName = login, isAdmin }));
         }
         var s = ctx.Services;
-        s.AddScoped<AccountGate>();
         s.AddSingleton(factory.CreateDefaultClient(new Uri("http://localhost/dashboard/")));
-        s.AddScoped<JwtAuthStateProvider>();
-        s.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<JwtAuthStateProvider>());
         s.RemoveAll<IAuthorizationService>();
         s.RemoveAll<IAuthorizationPolicyProvider>();
-        s.AddAuthorizationCore(DashboardPermissions.AddPolicies);
-        foreach (var t in new[] { typeof(ApiClient), typeof(IdentityApi), typeof(CopilotApi), typeof(CompaniesApi), typeof(CommerceApi),
-                     typeof(IntegrationsApi), typeof(KnowledgeApi), typeof(ImportApi), typeof(PlanService), typeof(ShortcutService),
-                     typeof(AgentPresenceService), typeof(AgentTimeZoneService) })
-            s.AddScoped(t);
+        s.AddDashboardServices();
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo(url);
         return ctx;
     }
