@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using SelriTo.Dashboard.Models;
@@ -57,6 +58,16 @@ public sealed class IdentityApi(HttpClient http)
         await ThrowIfFailedAsync(r);
         var raw = await r.Content.ReadAsStringAsync();
         return string.IsNullOrWhiteSpace(raw) ? default : JsonSerializer.Deserialize<T>(raw, Json);
+    }
+
+    /// <summary>A multipart form holding an upload as the field "file", for <see cref="SendContentAsync{T}"/>.</summary>
+    public static MultipartFormDataContent FileForm(string fileName, string contentType, Stream content)
+    {
+        var form = new MultipartFormDataContent();
+        var file = new StreamContent(content);
+        if (!string.IsNullOrEmpty(contentType)) file.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
+        form.Add(file, "file", fileName);
+        return form;
     }
 
     // === Single sign-on ===

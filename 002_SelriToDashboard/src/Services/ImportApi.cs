@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using SelriTo.Dashboard.Models;
 
 namespace SelriTo.Dashboard.Services;
@@ -15,10 +14,7 @@ public sealed class ImportApi(IdentityApi api)
     /// <summary>A dry run of an export file, uploaded as the form field "file".</summary>
     public async Task<ImportJobInfo?> PreviewFileAsync(string fileName, string contentType, Stream content)
     {
-        using var form = new MultipartFormDataContent();
-        var file = new StreamContent(content);
-        if (!string.IsNullOrEmpty(contentType)) file.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
-        form.Add(file, "file", fileName);
+        using var form = IdentityApi.FileForm(fileName, contentType, content);
         return (await api.SendContentAsync<JobEnvelope>(HttpMethod.Post, "/api/v1/imports/file/preview", form))?.Job;
     }
 

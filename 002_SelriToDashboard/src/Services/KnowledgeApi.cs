@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using SelriTo.Dashboard.Models;
 
 namespace SelriTo.Dashboard.Services;
@@ -21,10 +20,7 @@ public sealed class KnowledgeApi(IdentityApi api)
     /// <summary>Uploads a document as the form fields "file" and (optionally) "name".</summary>
     public async Task AddFileAsync(string fileName, string contentType, Stream content, string? name)
     {
-        using var form = new MultipartFormDataContent();
-        var file = new StreamContent(content);
-        if (!string.IsNullOrEmpty(contentType)) file.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
-        form.Add(file, "file", fileName);
+        using var form = IdentityApi.FileForm(fileName, contentType, content);
         if (name is not null) form.Add(new StringContent(name), "name");
         await api.SendContentAsync<KnowledgeSourceInfo>(HttpMethod.Post, "/api/v1/knowledge/sources/file", form);
     }
