@@ -7,8 +7,9 @@ listed by GET /_requests. A credential containing "bad" is refused (401, or Meta
 containing "busy" gets 503 (a provider outage, for retries).
 Usage: channels_stub.py [port] [folder]  (defaults 5090, ./channels)."""
 import base64, itertools, json, os, re, sys, threading
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+from stubhttp import StubHandler
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 5090
 FOLDER = sys.argv[2] if len(sys.argv) > 2 else "channels"
@@ -16,20 +17,7 @@ IDS, LOCK, SEEN_RETRY_KEYS = itertools.count(1), threading.Lock(), set()
 MEDIA = b"\x89PNG\r\n\x1a\n" + b"\0" * 64  # a tiny PNG-signed file for every media download
 
 
-class Handler(BaseHTTPRequestHandler):
-    def end_headers(self):
-        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
-        self.send_header("Connection", "close")
-        super().end_headers()
-
-    def send(self, code, body, kind="application/json"):
-        data = body if isinstance(body, bytes) else json.dumps(body).encode()
-        self.send_response(code)
-        self.send_header("Content-Type", kind)
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
+class Handler(StubHandler):
     def record(self, body):
         entry = {"method": self.command, "path": self.path, "headers": dict(self.headers), "body": body.decode("utf-8", "replace")}
         with LOCK:
@@ -104,9 +92,6 @@ class Handler(BaseHTTPRequestHandler):
             media_id = path.rsplit("/", 1)[-1]
             return self.send(200, {"id": media_id, "url": f"http://{self.headers.get('Host')}/media/{media_id}", "mime_type": "image/png"})
         self.send(404, {"error": "not a stubbed endpoint"})
-
-    def log_message(self, *args):
-        pass
 
 
 if __name__ == "__main__":

@@ -15,8 +15,9 @@
 A credential containing "bad" is refused. Every request is kept and listed by GET /_requests.
 Usage: integrations_stub.py [port] [client_id:secret ...]  (default 5096)."""
 import base64, hashlib, itertools, json, re, secrets, sys, threading, time, uuid
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
 from urllib.parse import parse_qs, unquote, urlencode, urlparse
+from stubhttp import StubHandler
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 5096
 CLIENTS = dict(a.split(":", 1) for a in (sys.argv[2:] or ["selrito:selrito-secret"]))
@@ -102,22 +103,7 @@ def cw_messages(conv):  # conversation 10 has 25 messages, more than one page of
     return out
 
 
-class Handler(BaseHTTPRequestHandler):
-    def end_headers(self):
-        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
-        self.send_header("Connection", "close")
-        super().end_headers()
-
-    def send(self, code, body, headers=None):
-        data = json.dumps(body).encode()
-        self.send_response(code)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        for k, v in (headers or {}).items():
-            self.send_header(k, v)
-        self.end_headers()
-        self.wfile.write(data)
-
+class Handler(StubHandler):
     def do_GET(self):
         self.route(b"")
 
@@ -328,9 +314,6 @@ class Handler(BaseHTTPRequestHandler):
         if "gone" in path:
             return self.send(410, {"error": "push subscription has unsubscribed or expired"})
         self.send(201, {})
-
-    def log_message(self, *args):
-        pass
 
 
 if __name__ == "__main__":

@@ -4,7 +4,8 @@ It has no model: a chat answer restates the last user message (and, when a syste
 knowledge text, the first line of it that shares a word with the question); an embedding is a
 hashed bag of the text's words. Usage: llm_stub.py [port] (default 11434)."""
 import hashlib, json, re, sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import ThreadingHTTPServer
+from stubhttp import StubHandler
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 11434
 DIM = 64
@@ -37,27 +38,14 @@ def answer(system, messages):
     return reply + (f"\n{fact}" if fact else ""), len(words(question)), len(words(reply))
 
 
-class Handler(BaseHTTPRequestHandler):
-    def end_headers(self):
-        # HTTP/1.0 without this lets .NET reuse the connection the server is closing.
-        self.send_header("Connection", "close")
-        super().end_headers()
-
-    def send(self, body, status=200):
-        data = json.dumps(body).encode()
-        self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
+class Handler(StubHandler):
     def do_GET(self):
         if self.path.endswith("/models"):
-            self.send({"data": [{"id": "stub-model"}]})
+            self.send(200, {"data": [{"id": "stub-model"}]})
         elif self.path.endswith("/api/tags"):
-            self.send({"models": [{"name": "stub-model"}]})
+            self.send(200, {"models": [{"name": "stub-model"}]})
         else:
-            self.send({"error": "not found"}, 404)
+            self.send(404, {"error": "not found"})
 
     def do_POST(self):
         req = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
@@ -67,30 +55,27 @@ class Handler(BaseHTTPRequestHandler):
         system = system or "\n".join(text_of(m.get("content")) for m in msgs if m.get("role") == "system")
         if path.endswith("/chat/completions"):
             text, tin, tout = answer(system, msgs)
-            self.send({"id": "stub", "object": "chat.completion", "model": req.get("model"),
-                       "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}],
-                       "usage": {"prompt_tokens": tin, "completion_tokens": tout}})
+            self.send(200, {"id": "stub", "object": "chat.completion", "model": req.get("model"),
+                            "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}],
+                            "usage": {"prompt_tokens": tin, "completion_tokens": tout}})
         elif path.endswith("/v1/messages"):
             text, tin, tout = answer(system, msgs)
-            self.send({"id": "stub", "type": "message", "role": "assistant", "model": req.get("model"),
-                       "content": [{"type": "text", "text": text}], "stop_reason": "end_turn",
-                       "usage": {"input_tokens": tin, "output_tokens": tout}})
+            self.send(200, {"id": "stub", "type": "message", "role": "assistant", "model": req.get("model"),
+                            "content": [{"type": "text", "text": text}], "stop_reason": "end_turn",
+                            "usage": {"input_tokens": tin, "output_tokens": tout}})
         elif path.endswith("/api/chat"):
             text, tin, tout = answer(system, msgs)
-            self.send({"model": req.get("model"), "message": {"role": "assistant", "content": text}, "done": True,
-                       "prompt_eval_count": tin, "eval_count": tout})
+            self.send(200, {"model": req.get("model"), "message": {"role": "assistant", "content": text}, "done": True,
+                            "prompt_eval_count": tin, "eval_count": tout})
         elif path.endswith("/embeddings"):
             inputs = req.get("input") if isinstance(req.get("input"), list) else [req.get("input", "")]
-            self.send({"data": [{"index": i, "embedding": embed(t)} for i, t in enumerate(inputs)],
-                       "usage": {"prompt_tokens": sum(len(words(t)) for t in inputs)}})
+            self.send(200, {"data": [{"index": i, "embedding": embed(t)} for i, t in enumerate(inputs)],
+                            "usage": {"prompt_tokens": sum(len(words(t)) for t in inputs)}})
         elif path.endswith("/api/embed"):
             inputs = req.get("input") if isinstance(req.get("input"), list) else [req.get("input", "")]
-            self.send({"embeddings": [embed(t) for t in inputs], "prompt_eval_count": sum(len(words(t)) for t in inputs)})
+            self.send(200, {"embeddings": [embed(t) for t in inputs], "prompt_eval_count": sum(len(words(t)) for t in inputs)})
         else:
-            self.send({"error": "not found"}, 404)
-
-    def log_message(self, *args):
-        pass
+            self.send(404, {"error": "not found"})
 
 
 if __name__ == "__main__":
