@@ -47,9 +47,7 @@
                 if (ev.ctrlKey || ev.metaKey || ev.altKey || typing(ev.target)) return;
                 var command = shortcuts[ev.key];
                 if (!command) return;
-                dotNetRef.invokeMethodAsync("OnShortcut", command).then(function (handled) {
-                    if (handled && command === "search") ev.preventDefault();
-                });
+                dotNetRef.invokeMethodAsync("OnShortcut", command);
                 if (command === "search" || command === "reply" || command === "note") ev.preventDefault();
             };
             document.addEventListener("keydown", listener);
