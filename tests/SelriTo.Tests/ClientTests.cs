@@ -8,12 +8,12 @@ namespace SelriTo.Tests;
 [Collection(ProgramCollection.Name)]
 public class ClientTests(ProgramFactory factory)
 {
-    private async Task<(SelriToApiClient Api, string Token)> ApiAsync(Func<HttpRequestMessage, HttpResponseMessage?>? intercept = null)
+    private async Task<SelriToApiClient> ApiAsync(Func<HttpRequestMessage, HttpResponseMessage?>? intercept = null)
     {
         var signedIn = await factory.ClientForAsync("cat", isAdmin: true);
         var token = signedIn.DefaultRequestHeaders.Authorization!.Parameter!;
         var http = factory.CreateDefaultClient(new Intercept(intercept));
-        return (new SelriToApiClient(http, token), token);
+        return new SelriToApiClient(http, token);
     }
 
     [Fact]
@@ -24,7 +24,7 @@ public class ClientTests(ProgramFactory factory)
         (await admin.PostAsJsonAsync("/api/v1/canned-responses", new { title = "Hello", body = "Hello there", orgWide = true })).EnsureSuccessStatusCode();
         (await admin.PutAsJsonAsync("/api/v1/agents/me/signature", new { signature = "-- Cat" })).EnsureSuccessStatusCode();
 
-        var catalog = await AgentCatalog.LoadAsync((await ApiAsync()).Api, "cat");
+        var catalog = await AgentCatalog.LoadAsync(await ApiAsync(), "cat");
 
         Assert.Empty(catalog.LoadErrors);
         Assert.Contains(catalog.Labels, l => l.Name == "vip-client");
@@ -37,12 +37,12 @@ public class ClientTests(ProgramFactory factory)
     [Fact]
     public async Task A_missing_endpoint_is_skipped_and_any_other_failure_becomes_one_load_error()
     {
-        var api = (await ApiAsync(r => r.RequestUri!.AbsolutePath switch
+        var api = await ApiAsync(r => r.RequestUri!.AbsolutePath switch
         {
             "/api/v1/labels" => new HttpResponseMessage(HttpStatusCode.NotFound),
             "/api/v1/macros" => new HttpResponseMessage(HttpStatusCode.InternalServerError),
             _ => null,
-        })).Api;
+        });
 
         var catalog = await AgentCatalog.LoadAsync(api, "cat");
 
