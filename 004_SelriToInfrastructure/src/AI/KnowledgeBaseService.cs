@@ -403,7 +403,7 @@ public class KnowledgeBaseService : IHostedService
     /// Whitelist for KB file names: letters/digits/underscore/hyphen + a .md or .txt extension,
     /// no path separators, NUL bytes, or `..` segments, name without extension &lt;= 80 characters.
     /// </summary>
-    private static bool IsSafeKnowledgeBaseFileName(string name)
+    public static bool IsSafeKnowledgeBaseFileName(string name)
     {
         if (string.IsNullOrWhiteSpace(name)) return false;
         // This also rejects names such as "a..md".
