@@ -86,7 +86,7 @@ services.AddAuthentication(o => { o.DefaultScheme = "bearer"; o.DefaultChallenge
                 var login = identity?.FindFirst(ClaimTypes.NameIdentifier)?.Value;
                 if (identity is null || string.IsNullOrEmpty(login)) { ctx.Fail("No account."); return; }
                 var state = await SessionBinding.GetStateAsync(ctx.HttpContext.RequestServices, login, ctx.HttpContext.RequestAborted);
-                if (state.PasswordHash is null || identity.FindFirst("pv")?.Value != PasswordFingerprint.Of(state.PasswordHash))
+                if (state.PasswordHash is null || !PasswordFingerprint.Matches(identity.FindFirst("pv")?.Value, state.PasswordHash))
                 {
                     ctx.Fail("The session has ended.");
                     return;
