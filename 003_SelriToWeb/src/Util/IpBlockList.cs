@@ -36,7 +36,7 @@ public static class IpBlockList
             }
             catch
             {
-                return cache?.Entries.Any(e => (e.ExpiresAt == null || e.ExpiresAt > now) && IpBlockMatcher.Matches(e.Pattern, clientIp)) ?? false;
+                if (cache == null) return false;
             }
         }
         return cache.Entries.Any(e => (e.ExpiresAt == null || e.ExpiresAt > now) && IpBlockMatcher.Matches(e.Pattern, clientIp));
