@@ -206,7 +206,7 @@ services.AddHostedService<AgentBotTimeoutService>();
 services.AddSingleton(_ => new SsoStateStore());
 services.AddSingleton<OidcClient>();
 services.AddScoped<SsoAccounts>();
-services.AddHttpClient(OidcClient.HttpClientName);
+services.AddHttpClient(OidcClient.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(15));
 services.AddHttpClient("sso-metadata");
 services.AddHttpClient(LinearApi.HttpClientName, c => c.Timeout = TimeSpan.FromSeconds(30));
 services.AddScoped<LinearApi>();
