@@ -8,8 +8,6 @@ public static class BotFeedback
     /// <summary>The conversation needed a person.</summary>
     public const string Human = "human";
 
-    public static readonly IReadOnlyList<string> Kinds = [Helpful, NotHelpful, Human];
-
-    /// <summary>Exact, case-sensitive match against <see cref="Kinds"/>.</summary>
+    /// <summary>Exact, case-sensitive match against one of the verdicts above.</summary>
     public static bool IsValid(string? kind) => kind is Helpful or NotHelpful or Human;
 }
