@@ -56,7 +56,7 @@ public class WidgetCampaignsController : ControllerBase
         // Identity is only evaluated when an identifier is sent. The hash may be null.
         WidgetIdentity.Claim? claim = identifier is null
             ? null
-            : await WidgetIdentity.EvaluateAsync(HttpContext.RequestServices, identifier, identifierHash, null, null, null, null, ct);
+            : await WidgetIdentity.EvaluateAsync(HttpContext.RequestServices, identifier, identifierHash, ct: ct);
 
         (IReadOnlyList<Campaign> eligible, _) = await _service.EligibleAsync(
             visitor, url?.Length > 2000 ? url[..2000] : url, claim, ct);
@@ -85,7 +85,7 @@ public class WidgetCampaignsController : ControllerBase
         WidgetIdentity.Claim? claim = request.Identifier is null
             ? null
             : await WidgetIdentity.EvaluateAsync(
-                HttpContext.RequestServices, request.Identifier, request.IdentifierHash, null, null, null, null, ct);
+                HttpContext.RequestServices, request.Identifier, request.IdentifierHash, ct: ct);
 
         (IReadOnlyList<Campaign> eligible, int? contactId) = await _service.EligibleAsync(
             request.VisitorId, request.Url, claim, ct);

@@ -132,7 +132,7 @@ public class WidgetEventsController : ControllerBase
             // visitorId alone.
             var claim = identifier == null
                 ? null
-                : await Util.WidgetIdentity.EvaluateAsync(HttpContext.RequestServices, identifier, Str(root, "identifierHash"), null, null, null, null, ct);
+                : await Util.WidgetIdentity.EvaluateAsync(HttpContext.RequestServices, identifier, Str(root, "identifierHash"), ct: ct);
             var contactId = await _campaigns.ResolveContactAsync(visitorId, claim, ct);
             var result = await _commerce.IngestAsync(visitorId, contactId, incoming, ct);
             accepted = result.Accepted;

@@ -126,7 +126,7 @@ public static class WidgetIdentity
     /// secrets) and the required flag, then evaluates the claim.
     /// </summary>
     public static async Task<Claim> EvaluateAsync(IServiceProvider services, string? identifier, string? hash,
-        string? name, string? email, string? phone, string? attributesJson, CancellationToken ct = default)
+        string? name = null, string? email = null, string? phone = null, string? attributesJson = null, CancellationToken ct = default)
     {
         // A quick exit for fully absent input that skips the settings lookup; whitespace values
         // still go through Evaluate, which may return null.
