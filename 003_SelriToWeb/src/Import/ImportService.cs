@@ -182,18 +182,25 @@ public sealed class ImportService
     public async Task ApplyContactAsync(ImportJob job, ImportContact contact, CancellationToken ct)
     {
         if (await MappedAsync(job, "contact", contact.ExternalId, ct)) return;
-        await ResolveContactAsync(job, contact, ct);
+        await MatchOrCreateContactAsync(job, contact, ct);
     }
 
     /// <summary>
-    /// The local contact for a source contact: its mapping, else an existing contact with the same
-    /// email address (matched, not changed), else a new one.
+    /// The local contact for a source contact: its mapping, else <see cref="MatchOrCreateContactAsync"/>.
     /// </summary>
     private async Task<Contact?> ResolveContactAsync(ImportJob job, ImportContact contact, CancellationToken ct)
     {
         if (await _imports.GetMappingAsync(job.SourceKey, "contact", contact.ExternalId, ct) is { } mapped)
             return await _contacts.GetAsync(mapped.LocalId, ct);
+        return await MatchOrCreateContactAsync(job, contact, ct);
+    }
 
+    /// <summary>
+    /// A source contact with no mapping yet: an existing contact with the same email address
+    /// (matched, not changed), else a new one.
+    /// </summary>
+    private async Task<Contact?> MatchOrCreateContactAsync(ImportJob job, ImportContact contact, CancellationToken ct)
+    {
         if (contact.EmailNormalized is { } email && await _contacts.GetByEmailAsync(email, ct) is { } existing)
         {
             var mapping = Mapping(job, "contact", contact.ExternalId);
