@@ -148,7 +148,7 @@ public static class HtmlText
     {
         var n = (name ?? "").Trim();
         return n.Equals("robots", StringComparison.OrdinalIgnoreCase)
-               || RobotsRules.UserAgents
+               || SelriTo.Core.AI.Knowledge.RobotsRules.UserAgents
                    .Any(a => n.Equals(a, StringComparison.OrdinalIgnoreCase));
     }
 }

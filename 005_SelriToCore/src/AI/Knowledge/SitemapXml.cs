@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace SelriTo.Web.Services.Knowledge;
+namespace SelriTo.Core.AI.Knowledge;
 
 /// <summary>
 /// Reads a sitemap (<c>&lt;urlset&gt;</c>) or a sitemap index (<c>&lt;sitemapindex&gt;</c>):

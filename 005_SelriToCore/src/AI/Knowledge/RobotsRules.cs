@@ -1,4 +1,4 @@
-namespace SelriTo.Web.Services.Knowledge;
+namespace SelriTo.Core.AI.Knowledge;
 
 /// <summary>
 /// A site's robots.txt as the knowledge crawler applies it (RFC 9309): the group naming this

@@ -1,4 +1,4 @@
-namespace SelriTo.Web.Services.Knowledge;
+namespace SelriTo.Core.AI.Knowledge;
 
 /// <summary>The URL rules of the website crawler: which addresses it reads and which count as
 /// the same site.</summary>
