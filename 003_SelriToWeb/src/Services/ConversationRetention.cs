@@ -4,10 +4,10 @@ using SelriTo.Web.Channels;
 
 namespace SelriTo.Web.Services;
 
-/// <summary>Outcome of one retention sweep (legal-held conversations are counted, never deleted).</summary>
 /// <summary>The retention policy: whether old conversations are purged, and after how many days.</summary>
 public sealed record RetentionSettings(bool Enabled, int Days);
 
+/// <summary>Outcome of one retention sweep (legal-held conversations are counted, never deleted).</summary>
 public sealed record RetentionRunResult(
     int Conversations,
     int Messages,
