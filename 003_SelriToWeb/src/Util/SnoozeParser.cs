@@ -32,13 +32,19 @@ public static partial class SnoozeParser
             return new Result(true, null, true, null, null);
 
         var nowLocal = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utcNow, DateTimeKind.Utc), zone);
-        DateTime? local = null;
+        DateTime? local = null, elapsedUtc = null;
         if (Relative().Match(t) is { Success: true } rel)
         {
             var n = int.Parse(rel.Groups[1].Value, CultureInfo.InvariantCulture);
             var unit = rel.Groups[2].Value[0];
-            local = nowLocal + (unit == 'm' ? TimeSpan.FromMinutes(n) : unit == 'h' ? TimeSpan.FromHours(n)
-                : unit == 'd' ? TimeSpan.FromDays(n) : TimeSpan.FromDays(7 * n));
+            // Minutes and hours are elapsed time, so a clock change in between does not shift them;
+            // days and weeks keep the time of day.
+            if (unit is 'm' or 'h')
+            {
+                elapsedUtc = DateTime.SpecifyKind(utcNow, DateTimeKind.Utc) + (unit == 'm' ? TimeSpan.FromMinutes(n) : TimeSpan.FromHours(n));
+                local = TimeZoneInfo.ConvertTimeFromUtc(elapsedUtc.Value, zone);
+            }
+            else local = nowLocal + (unit == 'd' ? TimeSpan.FromDays(n) : TimeSpan.FromDays(7 * n));
         }
         else if (DateTime.TryParseExact(t, new[] { "yyyy-MM-dd", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd H:mm" },
                      CultureInfo.InvariantCulture, DateTimeStyles.None, out var exact))
@@ -54,7 +60,8 @@ public static partial class SnoozeParser
         if (local is not { } wake) return Fail($"Could not read \"{text!.Trim()}\" as a time.");
         wake = DateTime.SpecifyKind(wake, DateTimeKind.Unspecified);
         if (zone.IsInvalidTime(wake)) wake = wake.AddHours(1);
-        var utc = TimeZoneInfo.ConvertTimeToUtc(wake, zone);
+        // Converting back would read a wall-clock time the clock shows twice as standard time.
+        var utc = elapsedUtc ?? TimeZoneInfo.ConvertTimeToUtc(wake, zone);
         if (utc <= utcNow) return Fail("That time has already passed.");
         if (utc - utcNow > MaxAhead) return Fail("A snooze can last at most a year.");
         return new Result(true, null, false, utc, wake);
