@@ -7,11 +7,13 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SelriTo.Core.Automation;
+using SelriTo.Core.BotFlows;
 using SelriTo.Core.Commerce;
 using SelriTo.Core.Conversations;
 using SelriTo.Core.Domain;
 using SelriTo.Core.Interfaces;
 using SelriTo.Infrastructure.Data;
+using SelriTo.Web.BotFlows;
 using SelriTo.Web.Services;
 using SelriTo.Web.Util;
 
@@ -875,6 +877,20 @@ public class AutomationTests(ProgramFactory factory)
             Assert.Equal(HttpStatusCode.NotFound, (await widget.PostAsJsonAsync("/api/v1/widget/flow/turn", new { visitorId = "nobody_here", message = "x" })).StatusCode);
         }
         finally { await Json(await admin.PostAsJsonAsync($"/api/v1/bot-flows/{id}/active", new { active = false })); }
+    }
+
+    [Fact]
+    public async Task A_loop_of_actions_that_settle_at_once_hands_off_at_the_step_limit()
+    {
+        var graph = BotFlowGraph.Parse("""
+            {"nodes":[{"id":"start","type":"start","next":"act"},
+                      {"id":"act","type":"action","action":"noop","next":"say"},
+                      {"id":"say","type":"message","text":"again","next":"act"}]}
+            """, out var error);
+        Assert.Null(error);
+        var run = await BotFlowSimulator.RunAsync(graph!, null, "", new BotFlowVisitor(), "done", CancellationToken.None);
+        Assert.Equal("handoff", run.State.Status);
+        Assert.Equal(BotFlowEngine.MaxStepsPerTurn, run.Visited.Count);
     }
 
     // ---- AI usage counter (PostgreSQL form of the upsert)

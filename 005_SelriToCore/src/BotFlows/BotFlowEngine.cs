@@ -202,9 +202,9 @@ public static class BotFlowEngine
     private static async Task RunFromAsync(BotFlowGraph graph, BotFlowRunState state, BotFlowNode node, BotFlowVisitor visitor,
         IBotFlowEffects effects, BotFlowStep step, CancellationToken ct)
     {
-        for (var i = 0; ; i++)
+        while (true)
         {
-            if (i >= MaxStepsPerTurn)
+            if (step.Visited.Count >= MaxStepsPerTurn)
             {
                 // A loop of steps that never waits: hand over rather than spin.
                 state.Status = Handoff;
