@@ -870,6 +870,9 @@ public class AutomationTests(ProgramFactory factory)
             var visitor = "flow_" + Guid.NewGuid().ToString("N")[..8];
             var start = await Json(await widget.PostAsJsonAsync("/api/v1/widget/flow/start", new { visitorId = visitor, visitorName = "Ada" }));
             Assert.Equal("Hi Ada, sales or support?", start.GetProperty("messages")[0].GetProperty("text").GetString());
+            var buttons = start.GetProperty("messages")[0].GetProperty("interactive");
+            Assert.Equal("options", buttons.GetProperty("type").GetString());
+            Assert.Equal("Support", buttons.GetProperty("options")[1].GetProperty("value").GetString());
             var retry = await Json(await widget.PostAsJsonAsync("/api/v1/widget/flow/turn", new { visitorId = visitor, message = "pizza" }));
             Assert.NotEqual("handoff", retry.GetProperty("status").GetString());
             var turn = await Json(await widget.PostAsJsonAsync("/api/v1/widget/flow/turn", new { visitorId = visitor, message = "support" }));

@@ -1,7 +1,7 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using SelriTo.Core.Conversations;
 
 namespace SelriTo.Core.BotFlows;
 
@@ -331,18 +331,14 @@ public static class BotFlowEngine
 
     private static void Say(BotFlowStep step, BotFlowNode node, string text) => step.Messages.Add(new BotFlowMessage(node.Id, text));
 
-    private static void AskButtons(BotFlowStep step, BotFlowNode node, string text)
-    {
-        var buttons = (node.Options ?? new()).Select(o => new { label = o.Label, value = o.Value ?? o.Label }).ToList();
-        step.Messages.Add(new BotFlowMessage(node.Id, text, JsonSerializer.Serialize(new { type = "buttons", text, buttons })));
-    }
+    private static void AskButtons(BotFlowStep step, BotFlowNode node, string text) =>
+        Ask(step, node, text, (node.Options ?? new()).Select(o => new InteractiveOption { Label = o.Label, Value = o.Value ?? o.Label }));
 
-    private static void AskConfirm(BotFlowStep step, BotFlowNode node)
-    {
-        const string text = "Shall I go ahead?";
-        var buttons = new[] { new { label = "Yes", value = "yes" }, new { label = "No", value = "no" } };
-        step.Messages.Add(new BotFlowMessage(node.Id, text, JsonSerializer.Serialize(new { type = "buttons", text, buttons })));
-    }
+    private static void AskConfirm(BotFlowStep step, BotFlowNode node) =>
+        Ask(step, node, "Shall I go ahead?", [new InteractiveOption { Label = "Yes", Value = "yes" }, new InteractiveOption { Label = "No", Value = "no" }]);
+
+    private static void Ask(BotFlowStep step, BotFlowNode node, string text, IEnumerable<InteractiveOption> options) =>
+        step.Messages.Add(new BotFlowMessage(node.Id, text, new InteractiveMessage { Type = "options", Text = text, Options = options.ToList() }.ToJson()));
 
     private static BotFlowOption? MatchOption(BotFlowNode node, string input)
     {
