@@ -316,8 +316,8 @@ public static class AutomationRules
         {
             using var doc = JsonDocument.Parse(json);
             if (doc.RootElement.ValueKind == JsonValueKind.Array)
-                return RuleConditionSet.AllOf((JsonSerializer.Deserialize<List<RuleCondition>>(json, Json) ?? new()).Where(c => c != null));
-            var set = JsonSerializer.Deserialize<RuleConditionSet>(json, Json) ?? new();
+                return RuleConditionSet.AllOf((doc.RootElement.Deserialize<List<RuleCondition>>(Json) ?? new()).Where(c => c != null));
+            var set = doc.RootElement.Deserialize<RuleConditionSet>(Json) ?? new();
             set.Groups = (set.Groups ?? new()).Where(g => g != null).ToList();
             foreach (var g in set.Groups) g.Conditions = (g.Conditions ?? new()).Where(c => c != null).ToList();
             return set;

@@ -131,9 +131,9 @@ public sealed class BotFlowGraph
         BotFlowGraph? graph;
         try
         {
-            using (var doc = JsonDocument.Parse(json))
-                if (doc.RootElement.ValueKind != JsonValueKind.Object) { error = "The graph must be a JSON object."; return null; }
-            graph = JsonSerializer.Deserialize<BotFlowGraph>(json, Json);
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind != JsonValueKind.Object) { error = "The graph must be a JSON object."; return null; }
+            graph = doc.RootElement.Deserialize<BotFlowGraph>(Json);
         }
         catch (JsonException ex)
         {
