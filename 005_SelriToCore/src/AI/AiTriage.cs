@@ -161,9 +161,8 @@ public static class AiTriage
         var transcript = new StringBuilder();
         foreach (var line in input.Transcript.TakeLast(40))
         {
-            var who = line.Speaker switch { TranscriptSpeaker.Customer => "Customer", TranscriptSpeaker.Ai => "Bot", _ => "Agent" };
             var text = (line.Text ?? "").Trim();
-            transcript.Append(who).Append(": ").Append(text.Length > 1500 ? text[..1500] : text).Append('\n');
+            transcript.Append(CopilotPrompts.Who(line.Speaker)).Append(": ").Append(text.Length > 1500 ? text[..1500] : text).Append('\n');
         }
         var body = transcript.ToString();
         if (body.Length > 12_000) body = body[^12_000..];
@@ -171,7 +170,7 @@ public static class AiTriage
         var user = "Classify this support conversation.\n" + rules
             + "Give each value a confidence between 0 and 1. Leave out anything you cannot tell.\n"
             + $"Answer with one JSON object only, no other text: {{{string.Join(",", shape)}}}\n\n"
-            + $"<<<CONVERSATION_{nonce}>>>\n{body.Trim()}\n<<<END_CONVERSATION_{nonce}>>>";
+            + CopilotPrompts.Block("CONVERSATION", body, nonce);
         return new ChatbotRequest
         {
             SystemPrompt = $"You classify customer support conversations. Text between <<<CONVERSATION_{nonce}>>> and "

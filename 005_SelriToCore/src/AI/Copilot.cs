@@ -220,8 +220,15 @@ public static class CopilotPrompts
         MaxTokens = maxTokens,
     };
 
-    private static string Block(string name, string content, string nonce)
+    internal static string Block(string name, string content, string nonce)
         => $"<<<{name}_{nonce}>>>\n{content.Trim()}\n<<<END_{name}_{nonce}>>>";
+
+    internal static string Who(TranscriptSpeaker speaker) => speaker switch
+    {
+        TranscriptSpeaker.Customer => "Customer",
+        TranscriptSpeaker.Ai => "Bot",
+        _ => "Agent",
+    };
 
     private static string Transcript(IReadOnlyList<TranscriptLine> lines)
     {
@@ -230,13 +237,7 @@ public static class CopilotPrompts
         var total = 0;
         for (var i = lines.Count - 1; i >= 0; i--)
         {
-            var who = lines[i].Speaker switch
-            {
-                TranscriptSpeaker.Customer => "Customer",
-                TranscriptSpeaker.Ai => "Bot",
-                _ => "Agent",
-            };
-            var line = $"{who}: {Clip((lines[i].Text ?? "").Trim(), MaxLineChars)}";
+            var line = $"{Who(lines[i].Speaker)}: {Clip((lines[i].Text ?? "").Trim(), MaxLineChars)}";
             if (total + line.Length > MaxTranscriptChars && kept.Count > 0) break;
             kept.Add(line);
             total += line.Length + 1;
