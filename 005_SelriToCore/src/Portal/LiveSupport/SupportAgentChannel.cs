@@ -264,15 +264,11 @@ public sealed class SupportAgentChannel : ChatPlace
             using var scope = _services.CreateScope();
             var missed = scope.ServiceProvider.GetService<IMissChatRepository>();
             if (missed == null) return;
-            var departments = scope.ServiceProvider.GetService<IDepartmentRepository>();
-            var departmentId = departments == null || string.IsNullOrWhiteSpace(c.Department) ? 0
-                : (await departments.GetAllAsync()).FirstOrDefault(d =>
-                    string.Equals(d.DepartmentName, c.Department.Trim(), StringComparison.OrdinalIgnoreCase))?.DepartmentId ?? 0;
             await missed.AddAsync(new SupportMissChat
             {
                 BeginTime = c.BeginTime,
                 CustomerId = Clip(c.Identity.UniqueId, 100),
-                DepartmentId = departmentId,
+                DepartmentId = await SupportSessionChannel.DepartmentIdAsync(scope.ServiceProvider, c.Department),
                 DisplayName = Clip(c.DisplayName, 100),
                 Question = c.Question,
                 IPAddress = Clip(c.Identity.IPAddress, 64),

@@ -354,7 +354,7 @@ public sealed class SupportSessionChannel : ChatPlace
         }
     }
 
-    private static async Task<int> DepartmentIdAsync(IServiceProvider sp, string? name)
+    internal static async Task<int> DepartmentIdAsync(IServiceProvider sp, string? name)
     {
         if (string.IsNullOrWhiteSpace(name) || sp.GetService<IDepartmentRepository>() is not { } departments) return 0;
         return (await departments.GetAllAsync()).FirstOrDefault(d =>
