@@ -18,7 +18,7 @@ public sealed class ChatConnection
         Place = place;
         PlaceUser = user;
         Identity = user.Identity;
-        ConnectTime = LastActive = DateTime.UtcNow;
+        LastActive = DateTime.UtcNow;
     }
 
     public string ConnectionId { get; } = Guid.NewGuid().ToString("N");
@@ -31,7 +31,6 @@ public sealed class ChatConnection
     public string? SignalRConnectionId { get; set; }
     /// <summary>An agent link kept for presence only: it is not sent session invites.</summary>
     public bool PresenceOnly { get; set; }
-    public DateTime ConnectTime { get; }
     public DateTime LastActive { get; internal set; }
     public bool IsClosed { get; private set; }
 
@@ -48,12 +47,7 @@ public sealed class ChatConnection
     /// <summary>Takes every queued message; a failed delivery afterwards loses them.</summary>
     public IReadOnlyList<string> DrainMessages()
     {
-        lock (_gate)
-        {
-            var list = _queue.Select(q => q.Message).ToList();
-            _queue.Clear();
-            return list;
-        }
+        lock (_gate) return DrainLocked();
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ public sealed class ChatPlaceUser
     public string OnlineStatus { get; set; } = "ONLINE";
     /// <summary>Connected, but shown to visitors and colleagues as offline.</summary>
     public bool AppearOffline { get; set; }
-    public DateTime JoinTime { get; } = DateTime.UtcNow;
 
     public ChatConnection[] GetConnections()
     {
