@@ -347,8 +347,6 @@ public class CompanyRepository : ICompanyRepository
             .ExecuteUpdateAsync(c => c
                     .SetProperty(x => x.CompanyId, (int?)null),
                 ct);
-        detached += await _db.SupportSessions.Where(m => m.CompanyId == companyId)
-            .ExecuteUpdateAsync(m => m.SetProperty(x => x.CompanyId, (int?)null), ct);
         detached += await _db.CompanyNotes.Where(n => n.CompanyId == companyId)
             .ExecuteUpdateAsync(n => n.SetProperty(x => x.CompanyId, (int?)null), ct);
 
@@ -356,7 +354,7 @@ public class CompanyRepository : ICompanyRepository
 
         try { if (tx is not null) await tx.CommitAsync(ct); }
         finally { _db.ChangeTracker.Clear(); }
-        // The result counts the references cleared across the four tables, not whether the company
+        // The result counts the references cleared across the three tables, not whether the company
         // row itself was deleted.
         return detached;
     }
