@@ -499,6 +499,32 @@ public class LiveChatTests(ProgramFactory factory)
     }
 
     [Fact]
+    public async Task A_merge_moves_the_source_conversations_messages_notes_and_mentions()
+    {
+        var target = await SeedAsync("lc_mrg01", "lc_ana");
+        var source = await SeedAsync("lc_mrg02", "lc_ana");
+        using (var seed = factory.Services.CreateScope())
+        {
+            var log = seed.ServiceProvider.GetRequiredService<IMessageRepository>();
+            foreach (var text in new[] { "first", "second" })
+                await log.LogSupportMessageAsync(new SupportMessage { SessionId = source.SessionId, SenderId = "lc_mrg02", Text = text });
+            await seed.ServiceProvider.GetRequiredService<IConversationRepository>().AddNoteAsync(
+                new ConversationNote { SessionId = source.SessionId, AuthorId = "lc_ana", Body = "see @lc_mrg_ben" }, ["lc_mrg_ben"]);
+        }
+
+        using var scope = factory.Services.CreateScope();
+        var messages = scope.ServiceProvider.GetRequiredService<IMessageRepository>();
+        var conversations = scope.ServiceProvider.GetRequiredService<IConversationRepository>();
+        var outcome = await conversations.MergeAsync(target.SessionId, source.SessionId, (_, _) => null);
+        Assert.Equal((null, 2, 1, 0), (outcome!.Error, outcome.Messages, outcome.Notes, outcome.Attributes));
+        Assert.Equal(["first", "second"], (await messages.GetBySessionIdAsync(target.SessionId)).Select(m => m.Text));
+        Assert.Empty(await messages.GetBySessionIdAsync(source.SessionId));
+        Assert.Equal("see @lc_mrg_ben", Assert.Single(await conversations.GetNotesAsync(target.SessionId)).Body);
+        Assert.True(await conversations.IsMentionedInAsync(target.SessionId, "lc_mrg_ben"));
+        Assert.False(await conversations.IsMentionedInAsync(source.SessionId, "lc_mrg_ben"));
+    }
+
+    [Fact]
     public async Task Private_note_mentions_reach_the_mentioned_agents_inbox_who_may_then_consult_and_reply()
     {
         var s = await SeedAsync("lc_men01", "lc_boss");

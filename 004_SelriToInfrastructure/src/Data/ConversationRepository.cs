@@ -166,12 +166,12 @@ public class ConversationRepository : IConversationRepository
         if (target is null || source is null) return null;
         if (apply(target, source) is { } refused) return new ConversationMergeOutcome(refused, 0, 0, 0);
 
-        var messages = await _db.SupportMessages.Where(m => m.SessionId == sourceId).ToListAsync(ct);
-        foreach (var m in messages) m.SessionId = targetId;
-        var notes = await _db.ConversationNotes.Where(n => n.SessionId == sourceId).ToListAsync(ct);
-        foreach (var n in notes) n.SessionId = targetId;
-        foreach (var mention in await _db.AgentMentions.Where(m => m.SessionId == sourceId).ToListAsync(ct))
-            mention.SessionId = targetId;
+        var messages = await _db.SupportMessages.Where(m => m.SessionId == sourceId)
+            .ExecuteUpdateAsync(m => m.SetProperty(x => x.SessionId, targetId), ct);
+        var notes = await _db.ConversationNotes.Where(n => n.SessionId == sourceId)
+            .ExecuteUpdateAsync(n => n.SetProperty(x => x.SessionId, targetId), ct);
+        await _db.AgentMentions.Where(m => m.SessionId == sourceId)
+            .ExecuteUpdateAsync(m => m.SetProperty(x => x.SessionId, targetId), ct);
         var held = await _db.ConversationAttributes.Where(a => a.SessionId == targetId).Select(a => a.AttrKey).ToListAsync(ct);
         var copied = await _db.ConversationAttributes.AsNoTracking()
             .Where(a => a.SessionId == sourceId && !held.Contains(a.AttrKey)).ToListAsync(ct);
@@ -179,6 +179,6 @@ public class ConversationRepository : IConversationRepository
             _db.ConversationAttributes.Add(new ConversationAttribute { SessionId = targetId, AttrKey = a.AttrKey, Value = a.Value, NumValue = a.NumValue });
         await _db.SaveChangesAsync(ct);
         if (tx is not null) await tx.CommitAsync(ct);
-        return new ConversationMergeOutcome(null, messages.Count, notes.Count, copied.Count);
+        return new ConversationMergeOutcome(null, messages, notes, copied.Count);
     }
 }
