@@ -115,6 +115,17 @@ public abstract class HttpChatbotService : IChatbotService
         return schema ? new JsonObject { ["type"] = "object", ["properties"] = new JsonObject() } : new JsonObject();
     }
 
+    /// <summary>The tools in the {"type":"function","function":{…}} form Ollama and OpenAI share.</summary>
+    protected static JsonArray FunctionTools(IEnumerable<ChatbotTool> tools) =>
+        new(tools.Select(t => (JsonNode)new JsonObject
+        {
+            ["type"] = "function",
+            ["function"] = new JsonObject
+            {
+                ["name"] = t.Name, ["description"] = t.Description, ["parameters"] = ObjectOf(t.ParametersSchema, true),
+            },
+        }).ToArray());
+
     protected static string? Str(JsonElement e, string name)
         => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() : null;
@@ -187,14 +198,7 @@ public sealed class OllamaChatbotService : HttpChatbotService
         };
         // Ollama has no tool_choice: a call that must not use tools is offered none.
         if (r.Tools is { Count: > 0 } && !r.ToolChoiceNone)
-            body["tools"] = new JsonArray(r.Tools.Select(t => (JsonNode)new JsonObject
-            {
-                ["type"] = "function",
-                ["function"] = new JsonObject
-                {
-                    ["name"] = t.Name, ["description"] = t.Description, ["parameters"] = ObjectOf(t.ParametersSchema, true),
-                },
-            }).ToArray());
+            body["tools"] = FunctionTools(r.Tools);
         return new HttpRequestMessage(HttpMethod.Post, Endpoint("api/chat")) { Content = Json(body) };
     }
 
@@ -282,14 +286,7 @@ public sealed class OpenAIChatbotService : HttpChatbotService
         };
         if (r.Tools is { Count: > 0 })
         {
-            body["tools"] = new JsonArray(r.Tools.Select(t => (JsonNode)new JsonObject
-            {
-                ["type"] = "function",
-                ["function"] = new JsonObject
-                {
-                    ["name"] = t.Name, ["description"] = t.Description, ["parameters"] = ObjectOf(t.ParametersSchema, true),
-                },
-            }).ToArray());
+            body["tools"] = FunctionTools(r.Tools);
             body["tool_choice"] = r.ToolChoiceNone ? "none" : "auto";
         }
         var message = new HttpRequestMessage(HttpMethod.Post, Endpoint("chat/completions")) { Content = Json(body) };
