@@ -18,4 +18,13 @@ dotnet run --project 003_SelriToWeb -- --urls http://127.0.0.1:5080 \
   --Channels:Telegram:ApiBase=$stub --Channels:Twilio:ApiBase=$stub --Channels:Twilio:ContentApiBase=$stub \
   --Channels:Meta:GraphBase=$stub --Channels:Line:ApiBase=$stub --Channels:Line:DataApiBase=$stub \
   --Linear:ApiUrl=http://127.0.0.1:5096/linear/graphql --Shopify:ApiBaseUrl=http://127.0.0.1:5096/shopify \
-  --Slack:ApiBase=http://127.0.0.1:5096/slack --Push:AllowPrivateEndpoints=true
+  --Slack:ApiBase=http://127.0.0.1:5096/slack --Push:AllowPrivateEndpoints=true \
+  --Webhooks:AllowPrivateTargets=true --Email:InboundSecret=selrito-inbound-secret &
+program=$!
+# Once the program has made its schema, the Smtp.* settings point at the sink where they are not set yet.
+until PGPASSWORD=selrito psql -q -h 127.0.0.1 -U selrito -d selrito -c "INSERT INTO \"Setting\" (\"SettingName\", \"SettingData\")
+  VALUES ('Smtp.Host', '127.0.0.1'), ('Smtp.Port', '2525'), ('Smtp.From', 'selrito@localhost') ON CONFLICT DO NOTHING" 2>/dev/null; do
+  kill -0 $program 2>/dev/null || exit 1
+  sleep 2
+done
+wait $program

@@ -113,7 +113,7 @@ public class DashboardTests(ProgramFactory factory)
         using (var scope = factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<SelriToDbContext>();
-            var session = new SupportSession { DisplayName = "Dora Dashboard", Status = "open", AgentUserId = "dash_reports", AssigneeId = "dash_reports", Tags = "dash-vip", ActiveTime = DateTime.UtcNow };
+            var session = new SupportSession { DisplayName = "Dora Dashboard", CustomerId = "dora", Status = "open", AgentUserId = "dash_reports", AssigneeId = "dash_reports", Tags = "dash-vip", ActiveTime = DateTime.UtcNow };
             db.Add(session);
             await db.SaveChangesAsync();
             db.Add(new SupportMessage { SessionId = sessionId = session.SessionId, Sender = "Dora Dashboard", SenderId = "dora", Text = "Where is my parcel?", MsgType = "TEXT" });
@@ -129,6 +129,8 @@ public class DashboardTests(ProgramFactory factory)
         {
             var cut = RenderPage<Sessions>(ctx);
             cut.WaitForAssertion(() => Assert.Contains("Where is my parcel?", cut.Markup), TimeSpan.FromSeconds(10));
+            // A web chat's visitor line sits on the customer's side, not the agent's.
+            cut.WaitForAssertion(() => Assert.DoesNotContain("text-end", cut.Find("[data-message]").ClassName), TimeSpan.FromSeconds(10));
             // The list reads a conversation nobody rated (agentRating null) without failing.
             cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll("tr").Where(r => r.TextContent.Contains("Dora Dashboard"))), TimeSpan.FromSeconds(10));
             Assert.Empty(cut.FindAll(".alert-danger"));

@@ -563,7 +563,9 @@ public class IntegrationsTests(ProgramFactory factory, IntegrationsStub stub) : 
         Assert.Contains("<Record ", await (await Hook("incoming", call)).Content.ReadAsStringAsync());
         await Hook("recording", new() { ["CallSid"] = sid, ["RecordingUrl"] = "https://api.twilio.com/2010-04-01/Accounts/AC1/Recordings/RE1", ["RecordingDuration"] = "12" });
 
-        Assert.False((await JsonOf(await admin.GetAsync("/api/v1/voice/config"))).GetProperty("licensed").GetBoolean());
+        var voiceConfig = await JsonOf(await admin.GetAsync("/api/v1/voice/config"));
+        Assert.False(voiceConfig.GetProperty("licensed").GetBoolean());
+        Assert.True(voiceConfig.TryGetProperty("sdkIntegrity", out _)); // the softphone loads its SDK with it
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.GetAsync("/api/v1/voice/token")).StatusCode);
         Assert.Equal(HttpStatusCode.PaymentRequired, (await admin.PostAsJsonAsync("/api/v1/voice/calls", new { to = "+4790000042", agentPhone = "+4790000043" })).StatusCode);
         var logged = (await JsonOf(await admin.GetAsync("/api/v1/voice/calls?days=1"))).EnumerateArray().Single(c => Str(c, "callSid") == sid);

@@ -38,6 +38,7 @@ public sealed class ConversationDetail
 {
     public int SessionId { get; set; }
     public string DisplayName { get; set; } = "";
+    public string? CustomerId { get; set; }
     public string? Email { get; set; }
     public string? Question { get; set; }
     public string? Tags { get; set; }
@@ -100,6 +101,7 @@ public sealed class MessageInfo
     public int MessageId { get; set; }
     public DateTime MsgTime { get; set; }
     public string? Sender { get; set; }
+    public string? SenderId { get; set; }
     public string? Text { get; set; }
     public bool FromCustomer { get; set; }
     public string? Delivery { get; set; }

@@ -99,7 +99,7 @@ public sealed class VoiceController(IChannelRepository channels, ChannelService 
                 softphone = SoftphoneReady(x.Settings),
                 outboundUrl = publicBase is null ? null : publicBase + TwilioVoice.BasePath(x.Inbox.InboxId) + "/outbound",
             }).ToList();
-        return Ok(new { licensed = gate.IsEnabled(PaidFeature.VoiceChannels), sdkUrl = config["Voice:SdkUrl"], inboxes });
+        return Ok(new { licensed = gate.IsEnabled(PaidFeature.VoiceChannels), sdkUrl = config["Voice:SdkUrl"], sdkIntegrity = config["Voice:SdkIntegrity"], inboxes });
     }
 
     /// <summary>
