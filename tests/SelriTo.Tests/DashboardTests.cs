@@ -133,6 +133,8 @@ public class DashboardTests(ProgramFactory factory)
             cut.WaitForAssertion(() => Assert.DoesNotContain("text-end", cut.Find("[data-message]").ClassName), TimeSpan.FromSeconds(10));
             // The list reads a conversation nobody rated (agentRating null) without failing.
             cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll("tr").Where(r => r.TextContent.Contains("Dora Dashboard"))), TimeSpan.FromSeconds(10));
+            // Beside the open thread the list scrolls within its own column instead of spilling over it.
+            Assert.NotNull(cut.Find(".col-lg-4 > .table-responsive > table"));
             Assert.Empty(cut.FindAll(".alert-danger"));
         }
     }
