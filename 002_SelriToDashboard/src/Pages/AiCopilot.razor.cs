@@ -564,7 +564,7 @@ public class AiCopilot : ComponentBase
         builder.AddMarkupContent(289, "\n            ");
         builder.OpenElement(290, "button");
         builder.AddAttribute(291, "class", "btn btn-outline-secondary btn-sm");
-        builder.AddAttribute(292, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadGapsAsync));
+        builder.AddAttribute(292, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Run(LoadGapsAsync)));
         builder.AddContent(293, "Refresh");
         builder.CloseElement();
         builder.CloseElement();
