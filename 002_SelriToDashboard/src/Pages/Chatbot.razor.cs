@@ -23,6 +23,7 @@ public class Chatbot : ComponentBase
     private string? _errorMessage;
     private string? _audienceMessage;
     private bool _audienceOk;
+    private bool _audienceLoadFailed;
 
     /// <summary>
     /// Sequence numbers are fixed per source position so the renderer can diff across renders. Each
@@ -393,7 +394,7 @@ public class Chatbot : ComponentBase
         builder.OpenElement(236, "button");
         builder.AddAttribute(237, "class", "btn btn-primary btn-sm");
         builder.AddAttribute(238, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAudienceAsync));
-        builder.AddAttribute(239, "disabled", _saving);
+        builder.AddAttribute(239, "disabled", _saving || _audienceLoadFailed);
         builder.AddAttribute(240, "data-save-audience");
         builder.AddContent(241, "Save audience");
         builder.CloseElement();
@@ -496,15 +497,20 @@ public class Chatbot : ComponentBase
     {
         try
         {
-            // If this call fails, the failure is ignored. _audience stays a new BotAudienceInfo,
-            // both text boxes stay empty, and no message is shown.
+            // If this call fails, _audience stays a new BotAudienceInfo, both text boxes stay
+            // empty, the error is shown and the audience save button is disabled.
             _audience = await Copilot.BotAudienceAsync();
             // Lists are shown one entry per line. For example, ["/pricing", "/docs*"] becomes
             // "/pricing\n/docs*".
             _audiencePages = string.Join("\n", _audience.Pages);
             _audienceDepartments = string.Join("\n", _audience.Departments);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _audienceLoadFailed = true;
+            _audienceOk = false;
+            _audienceMessage = "Failed to load bot audience: " + ex.Message;
+        }
 
         try
         {
