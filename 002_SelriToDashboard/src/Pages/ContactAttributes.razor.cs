@@ -36,6 +36,7 @@ public class ContactAttributes : ComponentBase
     private string? _errorMessage;
     private bool _busy;
     private bool _saved;
+    private bool _loadFailed;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -206,7 +207,7 @@ public class ContactAttributes : ComponentBase
         builder.OpenElement(89, "button");
         builder.AddAttribute(90, "class", "btn btn-success btn-sm ms-auto");
         builder.AddAttribute(91, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAsync));
-        builder.AddAttribute(92, "disabled", _busy);
+        builder.AddAttribute(92, "disabled", _busy || _loadFailed);
         builder.AddContent(93, _busy ? "Saving..." : "Save attributes");
         builder.CloseElement();
         builder.CloseElement();
@@ -223,8 +224,10 @@ public class ContactAttributes : ComponentBase
         }
         catch (Exception ex)
         {
-            // Start empty rather than locking the admin out of adding attributes.
+            // Start empty so the page still renders; saving stays off because a full-list save
+            // would replace the definitions that could not be loaded.
             _rows = [];
+            _loadFailed = true;
             _errorMessage = ex.Message;
         }
     }
@@ -239,7 +242,7 @@ public class ContactAttributes : ComponentBase
 
     private async Task SaveAsync()
     {
-        if (_rows == null || _busy) return;     // guard against a double-invoking event, not just a disabled button
+        if (_rows == null || _busy || _loadFailed) return;     // guard against a double-invoking event, not just a disabled button
         // Resetting _saved and _errorMessage here means a stale success or error banner never
         // stays up beside the result of this attempt.
         _busy = true;
