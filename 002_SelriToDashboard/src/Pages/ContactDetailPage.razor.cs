@@ -968,6 +968,8 @@ public class ContactDetailPage : ComponentBase
         _loading = true;
         _editing = false;
         _message = null;
+        _errorMessage = null;
+        _contact = null;
         try
         {
             _contact = await Api.GetContactAsync(Id);
