@@ -32,6 +32,7 @@ namespace SelriTo.Dashboard.Pages
         private int _webhookFailed;
         private string? _errorMessage;
         private System.Threading.Timer? _refreshTimer;
+        private bool _disposed;
         private bool _exporting;
 
         private static readonly string[] DayNames = { "Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat" };
@@ -919,6 +920,10 @@ namespace SelriTo.Dashboard.Pages
         protected override async Task OnInitializedAsync()
         {
             await Reload();
+            if (_disposed)
+            {
+                return;
+            }
             // The timer fires on a thread-pool thread, so InvokeAsync hands the refresh back to
             // the component's renderer before any field is touched. It starts only after the first
             // Reload finishes, waits 5 seconds, then repeats every 5 seconds.
@@ -990,7 +995,11 @@ namespace SelriTo.Dashboard.Pages
         /// Disposing the timer stops further callbacks once the page is left. Without it, the timer
         /// would keep calling the API and StateHasChanged on a component that is gone.
         /// </summary>
-        public void Dispose() => _refreshTimer?.Dispose();
+        public void Dispose()
+        {
+            _disposed = true;
+            _refreshTimer?.Dispose();
+        }
 
         private async Task ExportCsvAsync()
         {
