@@ -236,11 +236,18 @@ namespace SelriTo.Dashboard.Pages
 
         private async Task OpenArticle(string name)
         {
-            _isNew = false; _editorOpen = true; _editingName = name; _status = null;
+            _isNew = false; _editorOpen = true; _editingName = name; _status = null; _content = "";
             // A failed load is reported in the page-level alert rather than in the editor status
             // line.
-            try { _content = await Api.GetKbArticleAsync(name); }
-            catch (Exception ex) { _error = ex.Message; }
+            try
+            {
+                var content = await Api.GetKbArticleAsync(name);
+                if (!_isNew && _editingName == name) _content = content;
+            }
+            catch (Exception ex)
+            {
+                if (!_isNew && _editingName == name) { _error = ex.Message; CloseEditor(); }
+            }
         }
 
         private async Task SaveAsync()
