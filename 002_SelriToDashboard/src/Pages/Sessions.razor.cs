@@ -910,11 +910,19 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
     {
         if (_selectedSessionId is not int sid) return;
         // Interactive content goes in the last argument with an empty text and no file.
-        var result = await Api.ReplyToConversationAsync(sid, "", null, json);
-        ShowReplyResult(result);
-        _showInteractive = false;
-        _messages = await Api.GetSessionMessagesAsync(sid);
-        RebuildThread();
+        try
+        {
+            var result = await Api.ReplyToConversationAsync(sid, "", null, json);
+            ShowReplyResult(result);
+            _showInteractive = false;
+            _messages = await Api.GetSessionMessagesAsync(sid);
+            RebuildThread();
+        }
+        catch (Exception ex)
+        {
+            _replyOk = false;
+            _replyStatus = ex.Message;
+        }
     }
 
     /// <summary>One line for the sender, three states that mean three things.</summary>
@@ -1269,9 +1277,16 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
             _noteOk = false;
             _noteStatus = "Could not load the transcript: " + ex.Message;
         }
-        // The notes load is outside the try, so a failure here escapes to the caller, while a
-        // failed message load only shows a status line.
-        _privateNotes = await Api.GetPrivateNotesAsync(sessionId);
+        // A failed notes load, like a failed message load, only shows a status line.
+        try
+        {
+            _privateNotes = await Api.GetPrivateNotesAsync(sessionId);
+        }
+        catch (Exception ex)
+        {
+            _noteOk = false;
+            _noteStatus = "Could not load the notes: " + ex.Message;
+        }
         RebuildThread();
         await LoadDetailAsync();
     }
