@@ -1022,14 +1022,14 @@ public class Sites : ComponentBase
     private async Task DeleteAsync(SiteInfo s)
     {
         _error = _status = null;
-        // Starts as true. When the JS confirm call itself throws, the delete goes ahead.
-        var confirmed = true;
+        // Starts as false. When the JS confirm call itself throws, nothing is deleted.
+        var confirmed = false;
         try
         {
             confirmed = await JS.InvokeAsync<bool>("confirm",
                 $"Delete the site \"{s.Name}\"? Embeds that use {s.SiteKey} fall back to the Widget Builder settings.");
         }
-        catch { /* no JS prompt: delete without asking */ }
+        catch { /* no JS prompt: nothing is deleted without asking */ }
         if (!confirmed) return;
         try
         {

@@ -268,7 +268,7 @@ public partial class Sites
         }
         catch
         {
-            confirmed = true;
+            confirmed = false;
         }
 
         if (!confirmed) return;
