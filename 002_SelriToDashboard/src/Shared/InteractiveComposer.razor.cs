@@ -151,7 +151,7 @@ public class InteractiveComposer : ComponentBase
                     builder.AddAttribute(49, "aria-label", "Search the Shopify catalogue");
                     builder.AddAttribute(50, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, SearchOnEnter));
                     builder.AddAttribute(51, "value", _query);
-                    builder.AddAttribute(52, "onchange", Binder(value => _query = value, _query));
+                    builder.AddAttribute(52, "oninput", Binder(value => _query = value, _query));
                     builder.SetUpdatesAttributeName("value");
                     builder.CloseElement();
                     builder.OpenElement(53, "button");
