@@ -16,6 +16,8 @@ public sealed class SsoAccounts
 {
     private readonly IUserRepository _users;
     private readonly ISettingsRepository _settings;
+    // Serialises the read-modify-write of the role assignment map across concurrent sign-ins.
+    private static readonly SemaphoreSlim AssignmentsLock = new(1, 1);
     public SsoAccounts(IUserRepository users, ISettingsRepository settings)
     {
         _users = users;
@@ -100,14 +102,22 @@ public sealed class SsoAccounts
             Permissions.RoleDefinition? role = roles.FirstOrDefault(r => string.Equals(r.Name, settings.DefaultRole, StringComparison.OrdinalIgnoreCase));
             if (role is not null)
             {
-                string? raw = await _settings.LoadSettingAsync("Roles.Assignments", ct);
-                // Rebuilt with a case-insensitive comparer so an assignment keyed by a login
-                // differing only in case is overwritten rather than duplicated.
-                Dictionary<string, string> map = new(Permissions.ParseAssignments(raw), StringComparer.OrdinalIgnoreCase)
+                await AssignmentsLock.WaitAsync(ct);
+                try
                 {
-                    [login] = role.Name,
-                };
-                await _settings.SaveSettingAsync("Roles.Assignments", Permissions.SerializeAssignments(map), ct);
+                    string? raw = await _settings.LoadSettingAsync("Roles.Assignments", ct);
+                    // Rebuilt with a case-insensitive comparer so an assignment keyed by a login
+                    // differing only in case is overwritten rather than duplicated.
+                    Dictionary<string, string> map = new(Permissions.ParseAssignments(raw), StringComparer.OrdinalIgnoreCase)
+                    {
+                        [login] = role.Name,
+                    };
+                    await _settings.SaveSettingAsync("Roles.Assignments", Permissions.SerializeAssignments(map), ct);
+                }
+                finally
+                {
+                    AssignmentsLock.Release();
+                }
                 // Drops anything held for this login so the new role takes effect at once.
                 SessionBinding.Forget(login);
             }
