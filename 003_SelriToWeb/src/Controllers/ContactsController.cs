@@ -780,13 +780,20 @@ public class ContactsController : ControllerBase
     [Authorize(Policy = "perm:contacts.manage")]
     public async Task<IActionResult> Export(
         [FromQuery] string? q, [FromQuery] int? segmentId, [FromQuery] string? filter,
-        CancellationToken ct)
+        CancellationToken ct, [FromQuery] int? companyId = null)
     {
         // Sort is passed as null, so the export uses the default order whatever the grid is sorted
         // by.
         var (query, failure) = await BuildQueryAsync(q, segmentId, filter, null, ct);
         if (failure != null)
             return failure;
+
+        // The grid's company filter is applied the same way the list applies it, so the download
+        // holds the rows the grid is showing.
+        if (companyId.HasValue && companyId.Value < 0)
+            return BadRequest(new { error = "companyId must be a company id, or 0 for contacts without a company." });
+        if (companyId.HasValue)
+            query = query with { CompanyId = companyId };
 
         // At most MaxExportRows (50,000) rows are exported, and anything beyond is not included.
         var contacts = await _contacts.QueryAllAsync(query, MaxExportRows, ct);
