@@ -98,7 +98,10 @@ public class ConversationAttributesController : ControllerBase
         // Definitions are written before the rules, so a failure between the two writes leaves new
         // definitions with the old required list.
         await _settings.SaveSettingAsync("Conversations.AttributeDefinitions", ContactAttributes.Serialize(cleaned), ct);
-        await _settings.SaveSettingAsync("Conversations.RequiredOnResolve", ConversationAttributes.SerializeRequired(cleanedKeys), ct);
+        if (request.Required != null)
+            await _settings.SaveSettingAsync("Conversations.RequiredOnResolve", ConversationAttributes.SerializeRequired(cleanedKeys), ct);
+        else
+            cleanedKeys.AddRange(cleanedRequired);
         await _audit.RecordAsync(HttpContext, "conversation-attributes.update", "definitions",
             $"attributes={cleaned.Count},required={string.Join("|", cleanedKeys)}", ct);
         return Ok(new { attributes = cleaned, required = cleanedKeys, enforced = true });
