@@ -445,5 +445,5 @@ public class ConversationToolsController : ControllerBase
     public sealed record EmailTranscriptRequest(string To, bool IncludeNotes = false, string? TimeZone = null);
 
     /// <summary>Snooze phrase plus the time zone to read it in (the agent's preference otherwise).</summary>
-    public sealed record SnoozeParseRequest(string Text, string TimeZone);
+    public sealed record SnoozeParseRequest(string Text, string? TimeZone);
 }
