@@ -543,7 +543,12 @@ public class HelpCenterController : ControllerBase
                 // Each category belongs to one locale (27.9.9); a category in another locale would
                 // drop every moved article out of its version's listing and sidebar, so the whole
                 // set must already be in the category's locale.
-                var rows = await _repo.ListArticlesAsync(new HelpCenterArticleFilter(id, Limit: 1000), ct);
+                var rows = new List<HelpCenterArticle>();
+                foreach (var articleId in req.Ids.Distinct())
+                {
+                    var row = await _repo.GetArticleAsync(articleId, ct);
+                    if (row != null && row.PortalId == id) rows.Add(row);
+                }
                 var ids = req.Ids.ToHashSet();
                 // Titles, not ids, go back to the dashboard - the editor should be able to tell
                 // you which article is in the wrong locale (spec 20.8.4).
