@@ -283,7 +283,7 @@ namespace SelriTo.Web.Controllers
                || name.StartsWith("Shopify.", StringComparison.OrdinalIgnoreCase)
                || name.StartsWith("Widget.Identity", StringComparison.OrdinalIgnoreCase)
                || name.Equals("Widget.AllowedDomains", StringComparison.OrdinalIgnoreCase)
-               || name.StartsWith("Email:", StringComparison.OrdinalIgnoreCase)
+               || name.StartsWith("Email.", StringComparison.OrdinalIgnoreCase)
                || name.StartsWith("Smtp", StringComparison.OrdinalIgnoreCase)
                || IsSecuritySettingName(name);
 
