@@ -332,6 +332,11 @@ namespace SelriTo.Web.Hubs
                     await PushSystemLineAsync(place, identity.DisplayName + " joined the chat.", false);
                 }
             }
+            else
+            {
+                await Clients.Caller.SendAsync("Error", response.ReturnCode);
+                throw new HubException(response.ReturnCode);
+            }
         }
 
         /// <summary>
@@ -833,6 +838,12 @@ namespace SelriTo.Web.Hubs
             {
                 await Clients.Caller.SendAsync("Error", handOffRefusal);
                 throw new HubException(handOffRefusal);
+            }
+
+            if (!targetChatUser.GetConnections().Any(c => c.SignalRConnectionId != null))
+            {
+                await Clients.Caller.SendAsync("Error", $"{targetChatUser.DisplayName} has no Live Chat open to join from.");
+                throw new HubException($"{targetChatUser.DisplayName} has no Live Chat open to join from.");
             }
 
             // Announced before the disconnect, so the transferring agent still receives the
