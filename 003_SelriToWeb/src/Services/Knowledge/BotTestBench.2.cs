@@ -211,11 +211,11 @@ public sealed class BotTestBench
         {
             _logger.LogWarning(ex, "Bot test run {RunId} stopped", runId);
             run.Status = "failed";
-            // Only the first 400 characters of the exception message are stored. Cancellation gets
-            // a fixed message instead of the exception text.
+            // Only fixed text is stored - the exception can carry a connection string; the log
+            // above has the details.
             run.Error = ex is OperationCanceledException
                 ? "The server stopped during the run."
-                : "The run stopped: " + ex.Message[..Math.Min(400, ex.Message.Length)];
+                : "The run stopped because of an error. The server log has the details.";
         }
 
         run.FinishedAt = DateTime.UtcNow;

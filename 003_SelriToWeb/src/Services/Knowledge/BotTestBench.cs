@@ -101,7 +101,7 @@ public sealed class BotTestBench
             run.Status = "failed";
             // Only what is safe to show - the exception can carry a connection string.
             run.Error = ex is OperationCanceledException
-                ? "The server stopped during the run." : "The run stopped: " + Truncate(ex.Message, 400);
+                ? "The server stopped during the run." : "The run stopped because of an error. The server log has the details.";
         }
         run.FinishedAt = DateTime.UtcNow;
         // CancellationToken.None lets the final status be saved even after the run's token was
