@@ -132,9 +132,11 @@ public class KnowledgeRepository : IKnowledgeRepository
     {
         foreach (var c in chunks)
         {
-            // Only Embedding is marked modified, so the UPDATE writes that column alone and other
-            // properties on the passed chunk are not saved.
-            _db.KnowledgeChunks.Attach(c).Property(x => x.Embedding).IsModified = true;
+            // Only Embedding and EmbeddingModel are marked modified, so the UPDATE writes those
+            // columns alone and other properties on the passed chunk are not saved.
+            var entry = _db.KnowledgeChunks.Attach(c);
+            entry.Property(x => x.Embedding).IsModified = true;
+            entry.Property(x => x.EmbeddingModel).IsModified = true;
             // Each chunk is saved on its own, so a failure midway keeps the embeddings already
             // written.
             await _db.SaveChangesAsync(ct);

@@ -233,7 +233,7 @@ public sealed class KnowledgeIngestionService
         // retrieval.
         await _repo.ReplaceChunksAsync(sourceId, delete, add, ct);
         if (reembed.Count > 0)
-            await _repo.UpdateEmbeddingsAsync(reembed.Where(c => c.Embedding != null).ToList(), ct);
+            await _repo.UpdateEmbeddingsAsync(reembed, ct);
 
         var chunks = keep.Concat(add).ToList();
         // Pages counts distinct page keys, not raw gathered pages. Embedded counts only vectors
