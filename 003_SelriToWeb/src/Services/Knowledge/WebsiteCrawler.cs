@@ -358,7 +358,16 @@ public sealed class WebsiteCrawler
 					return null;
 				}
 
-				var body = await ReadCappedAsync(response, state.Options.MaxPageBytes, ct);
+				(string Text, long Bytes)? body;
+				try
+				{
+					body = await ReadCappedAsync(response, state.Options.MaxPageBytes, ct);
+				}
+				catch (IOException ex)
+				{
+					state.Error($"{current}: {Describe(ex)}");
+					return null;
+				}
 				if (body is null)
 				{
 					state.SkippedTooLarge++;
