@@ -272,6 +272,11 @@ public sealed class ReportEmailService(
                 // range.
                 ok = await transport.SendAsync(agent.Email!.Trim(), message, ct);
             }
+            catch (OperationCanceledException)
+            {
+                await repo.ReleaseAsync(sub.AgentUserId, period.Key, CancellationToken.None);
+                throw;
+            }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 logger.LogWarning(ex, "Report email for {Agent} ({Period}) could not be built or sent",
