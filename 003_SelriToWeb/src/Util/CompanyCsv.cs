@@ -56,12 +56,13 @@ public static class CompanyCsv
             var lower = h.ToLowerInvariant();
             // An "attr:" prefix lets a column match an attribute key even if the key equals a
             // reserved header name.
-            if (lower.StartsWith("attr:")) lower = lower[5..];
+            var prefixed = lower.StartsWith("attr:");
+            if (prefixed) lower = lower[5..];
             // Only the first name-like and first domain-like columns are used; later duplicates
             // drop to attribute matching.
-            if ((lower == "name" || lower == "company") && nameIndex < 0) nameIndex = i;
-            else if (DomainHeaders.Contains(lower) && domainIndex < 0) domainIndex = i;
-            else if (lower is "companyid" or "contacts" or "openconversations" or "lastactivityat" or "createdat")
+            if (!prefixed && (lower == "name" || lower == "company") && nameIndex < 0) nameIndex = i;
+            else if (!prefixed && DomainHeaders.Contains(lower) && domainIndex < 0) domainIndex = i;
+            else if (!prefixed && lower is "companyid" or "contacts" or "openconversations" or "lastactivityat" or "createdat")
             {
                 // An export's own bookkeeping columns map to nothing on import (round-trip).
             }

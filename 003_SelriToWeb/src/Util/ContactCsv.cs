@@ -200,8 +200,10 @@ public static class ContactCsv
             var h = header[c];
             var lower = h.ToLowerInvariant();
 
-            // `attr:tier` as well as the exact label.
-            if (lower.StartsWith("attr:"))
+            // `attr:tier` as well as the exact label; the prefix also keeps a key such as
+            // `attr:email` from being read as a built-in column.
+            var prefixed = lower.StartsWith("attr:");
+            if (prefixed)
             {
                 // Only the prefix is dropped. The label match below still uses the untrimmed
                 // header, so "attr:Tier" does not match the label "Tier".
@@ -210,7 +212,7 @@ public static class ContactCsv
 
             // The first column of a built-in name wins. A second "email" column falls through to
             // the attribute lookup and is usually ignored.
-            if (BuiltInColumns.Contains(lower) && !builtIn.ContainsValue(lower))
+            if (!prefixed && BuiltInColumns.Contains(lower) && !builtIn.ContainsValue(lower))
             {
                 builtIn[c] = lower;
                 continue;
