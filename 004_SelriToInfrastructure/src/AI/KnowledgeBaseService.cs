@@ -71,6 +71,7 @@ public class KnowledgeBaseService : IHostedService
     private List<Snippet> _sourceSnippets = [];
     private volatile Snapshot _index = Snapshot.Empty;
     private readonly object _swapLock = new();
+    private readonly object _reloadLock = new();
 
     // In-memory cache of snippet vectors for in-memory snippets.
     // Keyed by model|hash(text).
@@ -112,13 +113,13 @@ public class KnowledgeBaseService : IHostedService
 
             // One save can raise several events, and each one runs a full reload. Exceptions are
             // swallowed because they would otherwise escape on the watcher's thread.
-            FileSystemEventHandler onFsEvent = (_, __) => { try { Reload(); } catch { } };
+            FileSystemEventHandler onFsEvent = (_, __) => { try { lock (_reloadLock) Reload(); } catch { } };
             _watcher.Created += onFsEvent;
             _watcher.Changed += onFsEvent;
             _watcher.Deleted += onFsEvent;
             // Renamed takes a RenamedEventHandler, so the FileSystemEventHandler above can't be
             // reused.
-            _watcher.Renamed += (_, __) => { try { Reload(); } catch { } };
+            _watcher.Renamed += (_, __) => { try { lock (_reloadLock) Reload(); } catch { } };
         }
         catch (Exception ex)
         {
@@ -297,7 +298,9 @@ public class KnowledgeBaseService : IHostedService
             if (_memoryVectors.TryGetValue(model + "|" + KnowledgeText.Hash(s.Text), out var v)) { s.Embedding = v; s.EmbeddingModel = model; }
         }
 
-        // Bound the cache to its intended size.
+        // Drop cached vectors no served snippet uses any more, then bound the cache to its intended size.
+        var live = _index.Snippets.Where(s => s.InMemory).Select(s => model + "|" + KnowledgeText.Hash(s.Text)).ToHashSet(StringComparer.Ordinal);
+        foreach (var key in _memoryVectors.Keys) if (!live.Contains(key)) _memoryVectors.TryRemove(key, out _);
         pending = pending.Where(s => s.Embedding is null || s.EmbeddingModel != model).Take(Math.Max(0, MaxMemoryEmbeddings - _memoryVectors.Count)).ToList();
 
         foreach (var batch in pending.Chunk(32))
