@@ -198,16 +198,16 @@ public class BotFlowRepository : IBotFlowRepository
                 catch (DbUpdateException)
                 {
                     // Detaching the failed entity keeps the next SaveChangesAsync from retrying
-                    // the same insert; the re-read row is tracked, so the increment below is saved
-                    // as an update.
+                    // the same insert; the increment below is then applied to the existing row.
                     _db.Entry(added).State = EntityState.Detached;
                     // Lost the insert race → the row now exists; fall through to increment it.
-                    row = await _db.BotFlowNodeStats.FirstAsync(s => s.BotFlowId == botFlowId && s.Version == version && s.NodeId == node, ct);
                 }
             }
-            row.Reached += addReached;
-            row.Continued += addContinued;
-            await _db.SaveChangesAsync(ct);
+            await _db.BotFlowNodeStats
+                .Where(s => s.BotFlowId == botFlowId && s.Version == version && s.NodeId == node)
+                .ExecuteUpdateAsync(s => s
+                    .SetProperty(x => x.Reached, x => x.Reached + addReached)
+                    .SetProperty(x => x.Continued, x => x.Continued + addContinued), ct);
         }
     }
 
