@@ -167,7 +167,12 @@ public class ChannelCampaignRepository : IChannelCampaignRepository
         // Another caller can insert the same hash between the AnyAsync check and this save; the
         // resulting unique-key failure is swallowed so the number simply stays opted out.
         try { await _db.SaveChangesAsync(ct); }
-        catch (DbUpdateException) { /* hash duplicado por carrera */ }
+        catch (DbUpdateException)
+        {
+            _db.ChangeTracker.Clear();
+            /* hash duplicado por carrera */
+            if (!await _db.ChannelOptOuts.AsNoTracking().AnyAsync(o => o.PhoneHash == hash, ct)) throw;
+        }
         // Clearing after a failed save too keeps the rejected entity from being retried by a later
         // SaveChanges on this context.
         _db.ChangeTracker.Clear();
