@@ -141,6 +141,7 @@ namespace SelriTo.Infrastructure.Data
                 {
                     ExternalMessageId = message.ExternalMessageId,
                     MessageId = message.MessageId,
+                    InboxId = message.InboxId,
                     CreatedAt = DateTime.UtcNow,
                 });
                 await _db.SaveChangesAsync(ct);
@@ -481,8 +482,9 @@ namespace SelriTo.Infrastructure.Data
                             && r.LastError != ChannelOutboxState.EligibilityAwaitingAck
                             && !r.LastError.StartsWith(ChannelOutboxState.EligibilityHeldCredentials)
                             && r.LastError != ChannelOutboxState.DeliveryInProgress)
-                        || (r.LastError == ChannelOutboxState.DeliveryInProgress
-                            && r.CreatedAt < DateTime.UtcNow - SelriTo.Core.Domain.ChannelOutboxState.ClaimLease
+                        || (r.Status == ChannelOutboxState.Pending
+                            && r.LastError == ChannelOutboxState.DeliveryInProgress
+                            && r.NextAttemptAt < DateTime.UtcNow
                             && r.RowVersion != null)))
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(r => r.NextAttemptAt, until)

@@ -110,12 +110,13 @@ public sealed class ChannelSurveyRepository : IChannelSurveyRepository
             {
                 // This re-reads the MessageId after the update. A survey without a message stores
                 // receipt MessageId 0, not null.
-                var msgId = await _db.ChannelSurveys.AsNoTracking().Where(s => s.SurveyId == surveyId)
-                                     .Select(s => s.MessageId).FirstOrDefaultAsync(ct);
+                var survey = await _db.ChannelSurveys.AsNoTracking().Where(s => s.SurveyId == surveyId)
+                                     .Select(s => new { s.MessageId, s.InboxId }).FirstOrDefaultAsync(ct);
                 _db.ChannelMessageReceipts.Add(new ChannelMessageReceipt
                 {
                     ExternalMessageId = receiptExternalId,
-                    MessageId = msgId ?? 0,
+                    MessageId = survey?.MessageId ?? 0,
+                    InboxId = survey?.InboxId,
                     CreatedAt = DateTime.UtcNow
                 });
                 await _db.SaveChangesAsync(ct);
