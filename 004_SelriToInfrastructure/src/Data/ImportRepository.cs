@@ -117,7 +117,11 @@ public class ImportRepository : IImportRepository
         // on a unique-constraint race a concurrent worker won with the same (source,kind,ext) key.
         _db.ImportedRecords.Add(record);
         try { await _db.SaveChangesAsync(ct); return true; }
-        catch (DbUpdateException) { return false; }
+        catch (DbUpdateException)
+        {
+            if (await MappedMeanwhileAsync(record)) return false;
+            throw;
+        }
         finally { _db.ChangeTracker.Clear(); }    // drop any doomed entity
     }
 
