@@ -110,9 +110,10 @@ public sealed class ReportEmailRepository : IReportEmailRepository {
             .Select(g => new { g.Key, At = g.Max(s => s.SentAt) })
             .ToListAsync(ct);
         // Keys compare case-insensitively, so "Agent1" and "agent1" collapse into one key; if both
-        // appear, ToDictionary throws.
+        // appear, the later send time is kept.
         return rows.Where(r => r.At.HasValue)
-                   .ToDictionary(r => r.Key, r => r.At!.Value, StringComparer.OrdinalIgnoreCase);
+                   .GroupBy(r => r.Key, StringComparer.OrdinalIgnoreCase)
+                   .ToDictionary(g => g.Key, g => g.Max(r => r.At!.Value), StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
