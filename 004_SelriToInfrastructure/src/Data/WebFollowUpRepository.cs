@@ -22,7 +22,7 @@ public class WebFollowUpRepository : IWebFollowUpRepository
     {
         // Idempotent: an address already opted out adds no second row.
         if (await IsOptedOutAsync(emailNormalized, ct)) return;
-        _db.VisitorEmailOptOuts.Add(new VisitorEmailOptOut
+        var entry = _db.VisitorEmailOptOuts.Add(new VisitorEmailOptOut
         {
             EmailNormalized = emailNormalized,
             CreatedAt = DateTime.UtcNow,
@@ -34,6 +34,8 @@ public class WebFollowUpRepository : IWebFollowUpRepository
         catch (DbUpdateException)
         {
             // raced another insert for the same address — already opted out.
+            entry.State = EntityState.Detached;
+            if (!await IsOptedOutAsync(emailNormalized, ct)) throw;
         }
     }
 
