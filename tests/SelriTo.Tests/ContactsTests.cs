@@ -122,6 +122,10 @@ public class ContactsTests(ProgramFactory factory)
         Assert.Equal(2, (await Json(admin.PostAsync($"/api/v1/companies/{id}/contacts/link-by-domain?preview=true", null))).GetProperty("count").GetInt32());
         Assert.Equal(2, (await Json(admin.PostAsync($"/api/v1/companies/{id}/contacts/link-by-domain", null))).GetProperty("linked").GetInt32());
         Assert.Equal(2, (await Json(admin.GetAsync($"/api/v1/companies/{id}/contacts"))).GetArrayLength());
+        // The export takes the list's company filter too.
+        var companyExport = await admin.GetStringAsync($"/api/v1/contacts/export?q={t}&companyId={id}");
+        Assert.Contains("Cy " + t, companyExport);
+        Assert.DoesNotContain("Di " + t, companyExport);
         await LinkAsync(admin, await SessionAsync("w-" + t, "Cy", $"cy.{t}@acme-{t}.test"));
         Assert.Equal(1, (await Json(admin.GetAsync($"/api/v1/companies/{id}/conversations"))).GetArrayLength());
         await Json(admin.PostAsJsonAsync($"/api/v1/companies/{id}/notes", new { body = "Renewal in May" }));
@@ -155,6 +159,8 @@ public class ContactsTests(ProgramFactory factory)
             $"company,website,plan\nNew {t},new-{t}.test,free\nMixed {t},new-{t}.test acme-{t}.test,\nAcme again,other-{t}.test;acme-{t}.test,\nMail {t},gmail.com,\n"));
         Assert.Equal((1, 1, 2), (import.GetProperty("created").GetInt32(), import.GetProperty("updated").GetInt32(), import.GetProperty("skippedCount").GetInt32()));
         Assert.Equal(4, (await Json(admin.GetAsync($"/api/v1/companies/{id}"))).GetProperty("domains").GetArrayLength());
+        // An attr: prefix reads the column as the attribute even where its key is a reserved header.
+        Assert.Equal("x", CompanyCsv.Parse("name,attr:website\nA,x\n", [new() { Key = "website", Label = "Site", Type = "text" }]).Rows.Single().Attributes["website"].Value);
 
         await Json(admin.DeleteAsync($"/api/v1/companies/{id}"));
         Assert.Equal(3, (await Json(admin.GetAsync("/api/v1/contacts?companyId=0&q=" + t))).GetProperty("total").GetInt32());

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SelriTo.Core.AI;
 using SelriTo.Core.AI.Knowledge;
@@ -197,6 +198,13 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         Assert.Equal((1, 1), (outcome.Pages, outcome.PagesChanged));
         Assert.Equal(outcome.Chunks, outcome.Embedded);
         Assert.Equal(0, (await ingest.SyncAsync(source.KnowledgeSourceId)).PagesChanged);
+        // After a model change the unchanged chunks are embedded again, and their new model is stored with the vectors.
+        var db = scope.ServiceProvider.GetRequiredService<SelriTo.Infrastructure.Data.SelriToDbContext>();
+        var chunks = db.KnowledgeChunks.Where(c => c.KnowledgeSourceId == source.KnowledgeSourceId);
+        await chunks.ExecuteUpdateAsync(s => s.SetProperty(c => c.EmbeddingModel, "old-model"));
+        using (var again = factory.Services.CreateScope())
+            await again.ServiceProvider.GetRequiredService<KnowledgeIngestionService>().SyncAsync(source.KnowledgeSourceId);
+        Assert.DoesNotContain("old-model", await chunks.AsNoTracking().Select(c => c.EmbeddingModel).ToListAsync());
 
         await Get<KnowledgeSyncService>().ReloadIndexAsync(default);
         var hits = await Get<KnowledgeBaseService>().RetrieveAsync("price of a cappuccino");
