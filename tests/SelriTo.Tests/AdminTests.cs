@@ -11,7 +11,7 @@ using SelriTo.Web.Util;
 
 namespace SelriTo.Tests;
 
-/// <summary>Sign-in, accounts and administration (issue 3), through the program's own endpoints.</summary>
+/// <summary>Sign-in, accounts and administration, through the program's own endpoints.</summary>
 [Collection(ProgramCollection.Name)]
 public class AdminTests(ProgramFactory factory)
 {

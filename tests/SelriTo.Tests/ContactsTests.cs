@@ -15,7 +15,7 @@ using SelriTo.Web.Util;
 
 namespace SelriTo.Tests;
 
-/// <summary>Issue 5: contacts, companies, privacy and the visitor trail, through the program.</summary>
+/// <summary>Contacts, companies, privacy and the visitor trail, through the program.</summary>
 [Collection(ProgramCollection.Name)]
 public class ContactsTests(ProgramFactory factory)
 {

@@ -55,7 +55,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         return id;
     }
 
-    // ---- job 1: help center -------------------------------------------------------------
+    // ---- help center -------------------------------------------------------------
 
     [Fact]
     public async Task A_published_article_is_served_at_hc_on_its_custom_domain_and_by_widget_search()
@@ -148,7 +148,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         Assert.Equal("/hc/multi/fr", redirect.Headers.Location!.ToString());
     }
 
-    // ---- job 2: flat KB files --------------------------------------------------------------
+    // ---- flat KB files --------------------------------------------------------------
 
     [Fact]
     public async Task Kb_files_are_edited_through_the_api_read_by_the_knowledge_base_and_imported_once()
@@ -176,7 +176,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/v1/kb/" + name)).StatusCode);
     }
 
-    // ---- job 3: knowledge sources ----------------------------------------------------------
+    // ---- knowledge sources ----------------------------------------------------------
 
     [Fact]
     public async Task A_file_source_is_locked_through_the_api_but_ingested_into_searchable_chunks_behind_it()
@@ -337,7 +337,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         Assert.Empty(HybridRanker.Rank(new double[3], null, 5));
     }
 
-    // ---- job 4: chatbot ---------------------------------------------------------------------
+    // ---- chatbot ---------------------------------------------------------------------
 
     [Fact]
     public async Task Chatbot_settings_saved_through_the_api_reach_the_running_bot()
@@ -395,7 +395,7 @@ public class KnowledgeTests(ProgramFactory factory) : IClassFixture<LlmStandIn>
         Assert.Equal((ChatbotAction.HandoffToAgent, "Customer requested human agent"), (handoff.Action, handoff.HandoffReason));
     }
 
-    // ---- job 5: copilot, suggested replies, summaries --------------------------------------
+    // ---- copilot, suggested replies, summaries --------------------------------------
 
     [Fact]
     public async Task Copilot_is_locked_through_the_api_and_behind_it_summarises_and_suggests_replies()

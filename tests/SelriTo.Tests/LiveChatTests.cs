@@ -18,7 +18,7 @@ using SelriTo.Web.Util;
 namespace SelriTo.Tests;
 
 /// <summary>
-/// Live chat (issue 4, jobs 1-7): the legacy visitor transport, the agent hub, the widget, chat
+/// Live chat: the legacy visitor transport, the agent hub, the widget, chat
 /// attachments and the conversation workspace, through the program's own endpoints.
 /// </summary>
 [Collection(ProgramCollection.Name)]
@@ -26,7 +26,7 @@ public class LiveChatTests(ProgramFactory factory)
 {
     private ChatPortalService Portal => factory.Services.GetRequiredService<ChatPortalService>();
 
-    // ---- jobs 1 and 2: a visitor queues, an agent accepts, both talk
+    // ---- a visitor queues, an agent accepts, both talk
 
     [Fact]
     public async Task Visitor_queues_over_the_legacy_transport_an_agent_accepts_and_both_exchange_messages()
@@ -218,7 +218,7 @@ public class LiveChatTests(ProgramFactory factory)
         }
     }
 
-    // ---- job 3: widget status, offline message, rating; origin guard and rate limits
+    // ---- widget status, offline message, rating; origin guard and rate limits
 
     [Fact]
     public async Task Widget_status_counts_online_agents_and_the_queue()
@@ -310,7 +310,7 @@ public class LiveChatTests(ProgramFactory factory)
         finally { await admin.PutAsJsonAsync("/api/v1/Settings/Widget.AllowedDomains", new { value = "" }); }
     }
 
-    // ---- job 4: widget web conversation, email, opt-out
+    // ---- widget web conversation, email, opt-out
 
     [Fact]
     public async Task Web_conversation_is_read_continued_handed_off_and_takes_an_email_once()
@@ -377,7 +377,7 @@ public class LiveChatTests(ProgramFactory factory)
         Assert.Contains("already unsubscribed", await anon.GetStringAsync("/api/v1/email-optout?t=" + t));
     }
 
-    // ---- job 5: chat attachments
+    // ---- chat attachments
 
     [Fact]
     public async Task Chat_attachment_uploads_on_a_live_connection_and_downloads_only_with_its_token()
@@ -413,7 +413,7 @@ public class LiveChatTests(ProgramFactory factory)
         finally { LeaveLobby("lc_agent5"); }
     }
 
-    // ---- job 6: conversation list, search, detail, messages, SLA, export
+    // ---- conversation list, search, detail, messages, SLA, export
 
     [Fact]
     public async Task Conversation_list_search_detail_and_export_answer_by_the_callers_access()
@@ -454,7 +454,7 @@ public class LiveChatTests(ProgramFactory factory)
         Assert.Equal(2, csv.Trim('\uFEFF').Trim().Split('\n').Length);
     }
 
-    // ---- job 7: conversation actions, notes, mentions
+    // ---- conversation actions, notes, mentions
 
     [Fact]
     public async Task Conversation_actions_change_state_and_refuse_unknown_values_and_merged_conversations()
