@@ -47,7 +47,7 @@ public partial class Reports
             builder.AddAttribute(15, "stroke", "var(--rv-grid)");
             builder.AddAttribute(16, "stroke-width", "1");
             builder.CloseElement();
-            builder.AddMarkupContent(17, $"<text x=\"{F(left - 4)}\" y=\"{F(y + 4)}\" text-anchor=\"end\" font-size=\"10\" fill=\"var(--rv-text)\">{F(Math.Round((double)v))}</text>");
+            builder.AddMarkupContent(17, $"<text x=\"{F(left - 4)}\" y=\"{F(y + 4)}\" text-anchor=\"end\" font-size=\"10\" fill=\"var(--rv-text)\">{F(v)}</text>");
         }
 
         for (var d = 0; d < days.Count; d++)

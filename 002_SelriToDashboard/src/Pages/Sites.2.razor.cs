@@ -862,9 +862,8 @@ public class Sites : ComponentBase
             // Relative luminance weights green most and blue least, so a pure green reads far
             // lighter than a pure blue of the same channel value.
             double luminance = 0.2126 * Channel(0) + 0.7152 * Channel(1) + 0.0722 * Channel(2);
-            string contrast = 1.05 / (luminance + 0.05) < (luminance + 0.05) / 0.0637
+            return 1.05 / (luminance + 0.05) < (luminance + 0.05) / 0.0637
                 ? "#111827" : "#ffffff";
-            return contrast;
         }
     }
 

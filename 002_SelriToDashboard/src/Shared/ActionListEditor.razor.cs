@@ -52,7 +52,7 @@ public class ActionListEditor : ComponentBase
             // Only types in AllowedTypes are listed, in the order of AutomationText.Actions. If
             // a.Type is not allowed, the browser shows some other option while the model keeps the
             // old type.
-            foreach (var (key, text) in AutomationText.Actions.Where(x => AllowedTypes.Contains(x.Item1)))
+            foreach (var (key, text) in AutomationText.Actions.Where(x => AllowedTypes.Contains(x.Name)))
             {
                 builder.OpenElement(8, "option");
                 builder.AddAttribute(9, "value", key);

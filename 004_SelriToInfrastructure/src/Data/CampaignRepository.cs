@@ -109,7 +109,7 @@ public class CampaignRepository : ICampaignRepository
     /// </summary>
     public async Task<IReadOnlyList<CampaignStats>> GetStatsAsync(CancellationToken ct = default)
     {
-        var result = await _db.CampaignDeliveries.AsNoTracking()
+        return await _db.CampaignDeliveries.AsNoTracking()
             .GroupBy(d => d.CampaignId)
             .Select(g => new CampaignStats(
                 g.Key,
@@ -117,6 +117,5 @@ public class CampaignRepository : ICampaignRepository
                 g.Count(d => d.OpenedAt != null),
                 g.Count(d => d.RepliedAt != null)))
             .ToListAsync(ct);
-        return result;
     }
 }
