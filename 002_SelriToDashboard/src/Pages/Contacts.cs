@@ -925,7 +925,7 @@ public class Contacts : ComponentBase
         ConversationLabel = string.IsNullOrEmpty(_filter.ConversationLabel) ? null : _filter.ConversationLabel,
         ContactLabel = string.IsNullOrEmpty(_filter.ContactLabel) ? null : _filter.ContactLabel,
         LastSeenWithinDays = int.TryParse(_lastSeen, out var d) ? d : null,
-        CompanyId = int.TryParse(_companyFilter, out var c2) ? c2 : null
+        CompanyId = int.TryParse(_companyFilter, out var companyId) ? companyId : null
     };
 
     /// <summary>

@@ -583,7 +583,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
         if (!string.IsNullOrWhiteSpace(TeamQuery)) { _teamFilter = TeamQuery.Trim().ToLowerInvariant(); queried = true; }
         if (!string.IsNullOrWhiteSpace(SiteQuery)) { _siteFilter = SiteQuery.Trim().ToLowerInvariant(); queried = true; }
         // A company id must be a positive integer.
-        if (int.TryParse(CompanyQuery, out var cqid) && cqid > 0) { _companyFilter = cqid.ToString(); queried = true; }
+        if (int.TryParse(CompanyQuery, out var companyId) && companyId > 0) { _companyFilter = companyId.ToString(); queried = true; }
         // Dates are parsed with the invariant culture and reduced to the day, so
         // "2024-03-05T17:00" becomes midnight of that day.
         if (DateTime.TryParse(FromQuery, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var f))
@@ -660,7 +660,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
                 departmentId: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
                 team: string.IsNullOrEmpty(_teamFilter) ? null : _teamFilter,
                 site: string.IsNullOrEmpty(_siteFilter) ? null : _siteFilter,
-                company: int.TryParse(_companyFilter, out var p_cid) ? p_cid : null);
+                company: int.TryParse(_companyFilter, out var companyId) ? companyId : null);
             // Inbox names and channels are remembered across reloads, so an inbox filtered out of
             // the current list can still be named.
             foreach (var sess in _sessions.Where(s => s.InboxId.HasValue && s.InboxName is not null))
@@ -1423,7 +1423,7 @@ public partial class Sessions : ComponentBase, IDisposable, IShortcutTarget
                 departmentId: string.IsNullOrEmpty(_departmentFilter) ? null : _departmentFilter,
                 team: string.IsNullOrEmpty(_teamFilter) ? null : _teamFilter,
                 site: string.IsNullOrEmpty(_siteFilter) ? null : _siteFilter,
-                company: int.TryParse(_companyFilter, out var c_cid) ? c_cid : null);
+                company: int.TryParse(_companyFilter, out var companyId) ? companyId : null);
             // A newer event may have started its own refetch while this one was in flight; the
             // newer one wins, so an older response never overwrites it.
             if (cts.IsCancellationRequested) return;

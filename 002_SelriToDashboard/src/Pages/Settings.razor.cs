@@ -299,8 +299,8 @@ public class Settings : ComponentBase
                 if (root.TryGetProperty("timezoneId", out var tzid) && tzid.ValueKind == System.Text.Json.JsonValueKind.String)
                     _timezoneId = tzid.GetString() ?? "";
             }
-            if (root.TryGetProperty("holidays", out var holi) && holi.ValueKind == System.Text.Json.JsonValueKind.Array)
-                _holidays = string.Join("\n", holi.EnumerateArray().Select(h => h.GetString()).Where(h => !string.IsNullOrWhiteSpace(h)));
+            if (root.TryGetProperty("holidays", out var holidays) && holidays.ValueKind == System.Text.Json.JsonValueKind.Array)
+                _holidays = string.Join("\n", holidays.EnumerateArray().Select(h => h.GetString()).Where(h => !string.IsNullOrWhiteSpace(h)));
 
             // Every day is reset to closed first, so a day missing from the JSON shows as closed
             // instead of keeping a state from earlier. Only the first open/close range of each day

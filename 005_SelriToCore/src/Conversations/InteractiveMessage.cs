@@ -51,13 +51,13 @@ public sealed class InteractiveMessage
         {
             "options" => m.Options is not { Count: > 0 and <= MaxItems } ? "Give 1 to 10 options."
                 : m.Options.Any(o => Blank(o.Label, 100) || Blank(o.Value ?? o.Label, 100)) ? "Each option needs a label and value of at most 100 characters."
-                : Long(m.Text, 1024) ? "The text is too long." : null,
+                : TooLong(m.Text, 1024) ? "The text is too long." : null,
             "form" => m.Fields is not { Count: > 0 and <= MaxItems } ? "Give 1 to 10 fields."
                 : m.Fields.Any(f => Blank(f.Name, 40) || Blank(f.Label, 100) || f.Type is not ("text" or "email")) ? "Each field needs a name, a label and the type text or email."
                 : m.Fields.Select(f => f.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() != m.Fields.Count ? "Field names must differ."
-                : Long(m.Title, 200) ? "The title is too long." : null,
+                : TooLong(m.Title, 200) ? "The title is too long." : null,
             "card" => Blank(m.Title, 200) ? "A card needs a title of at most 200 characters."
-                : Long(m.Body, 1024) || Long(m.Price, 40) || Long(m.ButtonLabel, 40) ? "The card's text is too long."
+                : TooLong(m.Body, 1024) || TooLong(m.Price, 40) || TooLong(m.ButtonLabel, 40) ? "The card's text is too long."
                 : !WebUrl(m.Image) || !WebUrl(m.ButtonUrl) ? "Card links must be http or https addresses."
                 : m.ButtonUrl != null && Blank(m.ButtonLabel, 40) ? "A card button needs a label." : null,
             _ => "The type must be options, form or card.",
@@ -99,7 +99,7 @@ public sealed class InteractiveMessage
         return sb.ToString();
     }
 
-    private static bool Long(string? s, int max) => s != null && s.Length > max;
+    private static bool TooLong(string? s, int max) => s != null && s.Length > max;
     private static bool Blank(string? s, int max) => string.IsNullOrWhiteSpace(s) || s.Length > max;
     private static bool WebUrl(string? s) =>
         s == null || Uri.TryCreate(s, UriKind.Absolute, out var u) && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp);
