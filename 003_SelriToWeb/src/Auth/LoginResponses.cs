@@ -28,7 +28,7 @@ namespace SelriTo.Web.Auth
 
 			// An account counts as already enrolled only when TOTP is enabled and a non-blank
 			// secret is stored.
-			var p2FaRequirement = await TwoFactorPolicy.GetAsync(http.RequestServices, ct);
+			var twoFactorRequirement = await TwoFactorPolicy.GetAsync(http.RequestServices, ct);
 
 			return new
 			{
@@ -45,7 +45,7 @@ namespace SelriTo.Web.Auth
 				passwordIsDefault = SelriTo.Web.Util.SeedCredentials.IsSeedPassword(user.Password),
 				adminPasswordIsDefault = SelriTo.Web.Util.SeedCredentials.IsSeedPassword(user.Password),
 				// Whether this account must set up two-factor authentication before going on.
-				mustEnrolTwoFactor = TwoFactorPolicy.MustEnrol(p2FaRequirement, user.IsAdmin == 1, user.TotpEnabled && !string.IsNullOrWhiteSpace(user.TotpSecret), viaSso),
+				mustEnrolTwoFactor = TwoFactorPolicy.MustEnrol(twoFactorRequirement, user.IsAdmin == 1, user.TotpEnabled && !string.IsNullOrWhiteSpace(user.TotpSecret), viaSso),
 			};
 		}
 	}

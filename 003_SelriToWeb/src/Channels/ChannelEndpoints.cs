@@ -18,20 +18,20 @@ public sealed class ChannelEndpoints
 
     public static ChannelEndpoints From(IConfiguration config) => new()
     {
-        TelegramApiBase = gcm(config["Channels:Telegram:ApiBase"], new ChannelEndpoints().TelegramApiBase),
-        TwilioApiBase = gcm(config["Channels:Twilio:ApiBase"], new ChannelEndpoints().TwilioApiBase),
-        TwilioContentApiBase = gcm(config["Channels:Twilio:ContentApiBase"], new ChannelEndpoints().TwilioContentApiBase),
-        MetaGraphBase = gcm(config["Channels:Meta:GraphBase"], new ChannelEndpoints().MetaGraphBase),
-        MetaGraphVersion = gcm(config["Channels:Meta:GraphVersion"], new ChannelEndpoints().MetaGraphVersion),
-        LineApiBase = gcm(config["Channels:Line:ApiBase"], new ChannelEndpoints().LineApiBase),
-        LineDataApiBase = gcm(config["Channels:Line:DataApiBase"], new ChannelEndpoints().LineDataApiBase)
+        TelegramApiBase = Pick(config["Channels:Telegram:ApiBase"], new ChannelEndpoints().TelegramApiBase),
+        TwilioApiBase = Pick(config["Channels:Twilio:ApiBase"], new ChannelEndpoints().TwilioApiBase),
+        TwilioContentApiBase = Pick(config["Channels:Twilio:ContentApiBase"], new ChannelEndpoints().TwilioContentApiBase),
+        MetaGraphBase = Pick(config["Channels:Meta:GraphBase"], new ChannelEndpoints().MetaGraphBase),
+        MetaGraphVersion = Pick(config["Channels:Meta:GraphVersion"], new ChannelEndpoints().MetaGraphVersion),
+        LineApiBase = Pick(config["Channels:Line:ApiBase"], new ChannelEndpoints().LineApiBase),
+        LineDataApiBase = Pick(config["Channels:Line:DataApiBase"], new ChannelEndpoints().LineDataApiBase)
     };
 
     /// <summary>
     /// Null, empty or whitespace-only input returns the fallback unchanged. Only trailing '/'
     /// characters are removed; any path is kept.
     /// </summary>
-    internal static string gcm(string? configured, string fallback)
+    internal static string Pick(string? configured, string fallback)
         => string.IsNullOrWhiteSpace(configured) ? fallback : configured.Trim().TrimEnd('/');
 
     /// <summary>True when <paramref name="uri"/> is on one of our configured provider API hosts
@@ -43,7 +43,7 @@ public sealed class ChannelEndpoints
         {
             // Scheme and path are ignored, so "http" and "https" match when host and port agree.
             // An unparseable base is skipped rather than throwing.
-            if (Uri.TryCreate(b, UriKind.Absolute, out var bu) && string.Equals(bu.Host, uri.Host, StringComparison.OrdinalIgnoreCase) && bu.Port == uri.Port)
+            if (Uri.TryCreate(b, UriKind.Absolute, out var baseUri) && string.Equals(baseUri.Host, uri.Host, StringComparison.OrdinalIgnoreCase) && baseUri.Port == uri.Port)
                 return true;
         }
         // An empty or unparseable set of bases always yields false.

@@ -75,7 +75,7 @@ public class AgentsController : ControllerBase
             && PaidFeatureResponse.Check(capGate, SelriTo.Core.Licensing.PaidFeature.PerAgentCapacity) is { } capBlocked)
             return capBlocked;
         // A real live limit is a plain non-negative integer; cap it to something sane.
-        if (request.MaxChats is int mcx && (mcx < 0 || mcx > MaxEmailLength))
+        if (request.MaxChats is int maxChats && (maxChats < 0 || maxChats > MaxEmailLength))
             return BadRequest(new { message = $"maxChats must be 0 (no limit) to {MaxEmailLength}, or empty to use the global limit." });
         var user = await _users.GetSampleUserByIdAsync(id, ct);
         if (user?.LoginName == null) return NotFound();

@@ -179,8 +179,8 @@ public class BusinessHoursController : ControllerBase
             $"inbox {id}", string.Join(", ", changed), ct);
 
         // Global hours are read again so openNow uses the current effective schedule.
-        string gSchedule = await _settings.LoadSettingAsync("Widget.OperatingHours", ct);
-        return Ok(InboxView(inbox, gSchedule, DateTime.UtcNow));
+        string globalSchedule = await _settings.LoadSettingAsync("Widget.OperatingHours", ct);
+        return Ok(InboxView(inbox, globalSchedule, DateTime.UtcNow));
     }
 
     private static object InboxView(Inbox i, string @global, DateTime now)

@@ -140,8 +140,8 @@ public class WidgetController : ControllerBase
                 await _departments.GetAllAsync(ct));
         var look = siteLook?.Look;
 
-        var custChannel = _portalService.AgentChannel;
-        var onlineUsers = custChannel?.GetAllUsers()
+        var agentChannel = _portalService.AgentChannel;
+        var onlineUsers = agentChannel?.GetAllUsers()
                               .Where(u => !u.AppearOffline && u.OnlineStatus != "OFFLINE")
                               .ToArray()
                           ?? Array.Empty<SelriTo.Core.Portal.ChatPlaceUser>();
@@ -153,8 +153,8 @@ public class WidgetController : ControllerBase
         var ownCapacity = SelriTo.Core.Automation.AgentCapacity
             .ForTier(SelriTo.Core.Automation.AgentCapacity.Parse(await _settings.LoadSettingAsync("Agents.Capacity", ct)),
                      _gate?.IsEnabled(PaidFeature.AgentOverrides) ?? false);
-        var activeByAgent = (maxSessions > 0 || ownCapacity.Count > 0) && custChannel != null
-            ? custChannel.GetAllCustomers()
+        var activeByAgent = (maxSessions > 0 || ownCapacity.Count > 0) && agentChannel != null
+            ? agentChannel.GetAllCustomers()
                          .Where(c => c.Status == "GOSERVICE" || c.Status == "SERVICE")
                          .Where(c => !string.IsNullOrWhiteSpace(c.RoutingAgentId))
                          .GroupBy(c => c.RoutingAgentId!, StringComparer.OrdinalIgnoreCase)

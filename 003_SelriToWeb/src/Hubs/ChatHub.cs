@@ -636,13 +636,13 @@ namespace SelriTo.Web.Hubs
                 throw new HubException("Unauthorized department");
             }
 
-            var ctsMsg = ChatUtility.JoinMessage("ACCEPTCUSTOMER", null, customerUniqueId);
+            var acceptMessage = ChatUtility.JoinMessage("ACCEPTCUSTOMER", null, customerUniqueId);
             var cookie = new ChatCookie { ConnectionId = connectionId, ConnectionKey = conn.ConnectionKey };
             // The session cap is passed along with the accept. A value of 0 is sent when no
             // settings are available or loading fails.
             var nvc = new NameValueCollection { ["SENDONLY"] = "1", ["MaxSessions"] = (await LoadMaxSessionsAsync()).ToString() };
 
-            var response = await agentChannel.Manager.SyncDataAsync(conn.Identity, cookie, [ctsMsg], nvc);
+            var response = await agentChannel.Manager.SyncDataAsync(conn.Identity, cookie, [acceptMessage], nvc);
 
             await ForwardResponseMessages(agentChannel, conn, response);
             await FlushSignalRMessages(agentChannel);

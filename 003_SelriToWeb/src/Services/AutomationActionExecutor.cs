@@ -138,16 +138,16 @@ public sealed class AutomationActionExecutor
                 // A deleted label is reported, not revived.
                 if (label == null)
                     return Fail(a, "no label is called '" + a.Value + "'");
-                string lop = a.Type == "add_label" ? "add" : "remove";
-                var lr = await _conversations.ChangeLabelAsync(sessionId, lop, label.Name, http, ct);
+                string labelOp = a.Type == "add_label" ? "add" : "remove";
+                var lr = await _conversations.ChangeLabelAsync(sessionId, labelOp, label.Name, http, ct);
                 return lr switch
                 {
                     ConversationService.LabelOutcome.NotFound => Gone(a),
                     ConversationService.LabelOutcome.TooLong =>
                         Fail(a, "the conversation carries as many labels as fit"),
                     ConversationService.LabelOutcome.Changed =>
-                        Ok(a, (lop == "add" ? "added" : "removed") + " " + label.Name),
-                    _ => Ok(a, label.Name + " " + (lop == "add" ? "already present" : "was not there")),
+                        Ok(a, (labelOp == "add" ? "added" : "removed") + " " + label.Name),
+                    _ => Ok(a, label.Name + " " + (labelOp == "add" ? "already present" : "was not there")),
                 };
 
             case "set_priority":

@@ -134,9 +134,9 @@ public class MissedChatDigestService : BackgroundService
         {
             sb.Append("<tr style=\"border-bottom:1px solid #f0f0f0;vertical-align:top;\">");
             sb.AppendFormat("<td style=\"padding:6px;white-space:nowrap;\">{0:yyyy-MM-dd HH:mm}</td>", m.BeginTime);
-            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", fss(m.DisplayName));
-            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", fss(m.Email));
-            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", fss(m.Question));
+            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", HtmlEncode(m.DisplayName));
+            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", HtmlEncode(m.Email));
+            sb.AppendFormat("<td style=\"padding:6px;\">{0}</td>", HtmlEncode(m.Question));
             sb.Append("</tr>");
         }
         sb.Append("</table>");
@@ -149,5 +149,5 @@ public class MissedChatDigestService : BackgroundService
     /// Every customer-supplied field goes through this before it is placed in the HTML. Null
     /// becomes an empty cell.
     /// </summary>
-    internal static string fss(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
+    internal static string HtmlEncode(string? s) => WebUtility.HtmlEncode(s ?? string.Empty);
 }
