@@ -43,9 +43,9 @@ public sealed class BotTestBench
         ChatbotFlowResult r = id != null
             ? await flow.ProcessMessageAsync(id, question, ct)
             : await flow.StartConversationAsync(id = NewId(), "Test bench", question, ct, "bot_test");
-        // Every action other than AnswerAndContinue counts as a handoff. The conversation is ended
+        // Every action other than Continue counts as a handoff. The conversation is ended
         // so it no longer counts toward ActiveBenchConversations.
-        bool handedOff = r.Action != ChatbotFlowAction.AnswerAndContinue;
+        bool handedOff = r.Action != ChatbotAction.Continue;
         if (handedOff) flow.EndConversation(id);
         return new BenchAnswer(id, r.Message, handedOff, r.HandoffReason, r.Citations, r.Retrieved, false);
     }
