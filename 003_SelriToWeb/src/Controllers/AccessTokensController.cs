@@ -78,9 +78,9 @@ public class AccessTokensController : ControllerBase
         var name = request?.Name?.Trim();
         // Control characters are refused because the name is echoed into audit details and
         // listings.
-        if (string.IsNullOrEmpty(name) || name.Length > 100
+        if (string.IsNullOrEmpty(name) || name.Length > AccessTokens.MaxNameLength
                                        || name.Any(char.IsControl))
-            return BadRequest(new { error = $"Give the token a name of 1-{100} characters." });
+            return BadRequest(new { error = $"Give the token a name of 1-{AccessTokens.MaxNameLength} characters." });
 
         // A missing scope defaults to the narrower "read"; the check is case-insensitive, so
         // "Write" is accepted and stored as "write".
@@ -99,8 +99,8 @@ public class AccessTokensController : ControllerBase
         // Two concurrent creates can both see 24 and both succeed, since the check and the insert
         // are separate calls.
         var active = await _tokens.CountActiveAsync(Me, now, ct);
-        if (active >= 25)
-            return BadRequest(new { error = $"You already have {25} active tokens. Revoke one first." });
+        if (active >= AccessTokens.MaxActivePerAgent)
+            return BadRequest(new { error = $"You already have {AccessTokens.MaxActivePerAgent} active tokens. Revoke one first." });
 
         var raw = AccessTokens.NewToken();
         // The fingerprint of the current password hash is stored with the token, which is what

@@ -62,7 +62,7 @@ public class AutomationController : ControllerBase
     {
         var existing = await _repo.GetRulesAsync(ct);
         if (existing.Count >= 200)
-            return BadRequest(new { error = $"At most {200} rules." });
+            return BadRequest(new { error = "At most 200 rules." });
 
         var (error, rule) = await BuildAsync(request, current: null, ct);
         if (error != null) return BadRequest(new { error });
@@ -306,12 +306,12 @@ public class AutomationController : ControllerBase
         // Only the first error found is returned.
         if (request == null) return ("Request body is required.", null);
         var name = AutomationRules.NormalizeName(request.Name);
-        if (name == null) return ($"Name must be 1-{100} characters.", null);
+        if (name == null) return ($"Name must be 1-{AutomationLimits.NameMax} characters.", null);
         // A blank or whitespace-only description is stored as null rather than as an empty string.
         // The 300-character limit applies after trimming.
         var description = string.IsNullOrWhiteSpace(request.Description) ? null : request.Description.Trim();
         if (description?.Length > 300)
-            return ($"Description must be {300} characters or fewer.", null);
+            return ("Description must be 300 characters or fewer.", null);
         var eventName = AutomationRules.NormalizeEvent(request.EventName);
         if (eventName == null)
             return ($"Event must be one of: {string.Join(", ", AutomationRules.Events)}.", null);
@@ -474,7 +474,7 @@ public class AutomationController : ControllerBase
         // value leaves the stored setting unchanged.
         if (request.OfferTimeoutSeconds is { } timeout && (timeout < 10
                                                           || timeout > 300))
-            return BadRequest(new { error = $"offerTimeoutSeconds must be {10}-{300}." });
+            return BadRequest(new { error = "offerTimeoutSeconds must be 10-300." });
 
         // Switching assignment on, globally or for a department, needs the paid feature.
         bool enabling = request.Enabled == true || (request.DepartmentOverrides != null

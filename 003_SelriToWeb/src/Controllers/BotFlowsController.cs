@@ -277,8 +277,8 @@ public class BotFlowsController : ControllerBase
         if (graph is null) return BadRequest(new { error = parseError });
         // The same 100-step ceiling the references endpoint reports as maxNodes; the two numbers
         // are written separately and must be kept equal.
-        if (graph.Nodes.Count > 100)
-            return BadRequest(new { error = $"A flow has at most {100} steps." });
+        if (graph.Nodes.Count > BotFlowValidator.MaxNodes)
+            return BadRequest(new { error = $"A flow has at most {BotFlowValidator.MaxNodes} steps." });
 
         BotFlowRunState? state = null;
         // Only a JSON object is taken as prior state. Any other kind, or a body that fails to

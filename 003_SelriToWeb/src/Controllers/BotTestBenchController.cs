@@ -368,7 +368,7 @@ public class BotTestBenchController : ControllerBase
     {
         if (req == null) return "Request body is required.";
         if (string.IsNullOrWhiteSpace(req.Question) || req.Question.Length > 2000)
-            return $"A question of 1 to {2000} characters is required.";
+            return "A question of 1 to 2000 characters is required.";
         if (req.ExpectedFacts?.Length > 2000) return "Expected facts are limited to 2000 characters.";
         // A case needs at least one assertion it can fail on. The facts are counted after parsing,
         // so text that parses to no facts counts as none.

@@ -154,7 +154,7 @@ public class ChannelRepliesController : ControllerBase
         if (text.Length == 0 && file == null && interactive == null)
             return BadRequest(new { error = "Write a message or attach a file." });
         if (text.Length > 4000)
-            return BadRequest(new { error = $"Messages are limited to {4000} characters." });
+            return BadRequest(new { error = "Messages are limited to 4000 characters." });
 
         StoredAttachment? attachment = null;
         if (file != null)

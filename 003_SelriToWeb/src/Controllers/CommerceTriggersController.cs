@@ -111,7 +111,7 @@ public class CommerceTriggersController : ControllerBase
         // The limit counts every trigger, enabled or not, and is checked before the new one is
         // built.
         if ((await _repo.GetAllAsync(ct)).Count >= 100)
-            return BadRequest(new { error = $"Up to {100} e-commerce triggers." });
+            return BadRequest(new { error = "Up to 100 e-commerce triggers." });
 
         // Both timestamps share the creation moment; only Update moves UpdatedAt later.
         var t = new CommerceTrigger
@@ -179,7 +179,7 @@ public class CommerceTriggersController : ControllerBase
         // The sum of codes already held and codes being added is capped at 5000, so 4990 held plus
         // 20 pasted is refused outright rather than partly loaded.
         if (await _repo.CountCodesAsync(id, ct) + codes.Count > 5000)
-            return BadRequest(new { error = $"A trigger holds up to {5000} codes." });
+            return BadRequest(new { error = "A trigger holds up to 5000 codes." });
 
         var added = await _repo.AddCodesAsync(id, codes, ct);
         await _audit.RecordAsync(HttpContext, "commerce-trigger.codes", $"{id}:{t.Name}",

@@ -89,8 +89,8 @@ public class CompaniesController : ControllerBase
         if (name is null) return BadRequest(new { error = "Name is required." });
         // The length limit applies to the raw name after trimming, not to the cleaned one, so a
         // name that cleaning shortens can still be refused.
-        if (request.Name!.Trim().Length > 120)
-            return BadRequest(new { error = $"Name must be {120} characters or fewer." });
+        if (request.Name!.Trim().Length > CompanyRules.MaxNameLength)
+            return BadRequest(new { error = $"Name must be {CompanyRules.MaxNameLength} characters or fewer." });
 
         // Domains are checked and owner-tested before anything is written, so a conflict leaves no
         // half-created company.
@@ -129,8 +129,8 @@ public class CompaniesController : ControllerBase
         {
             var name = CompanyRules.CleanName(request.Name);
             if (name is null) return BadRequest(new { error = "Name cannot be empty." });
-            if (request.Name.Trim().Length > 120)
-                return BadRequest(new { error = $"Name must be {120} characters or fewer." });
+            if (request.Name.Trim().Length > CompanyRules.MaxNameLength)
+                return BadRequest(new { error = $"Name must be {CompanyRules.MaxNameLength} characters or fewer." });
             if (name != company.Name)
             {
                 company.Name = name;
@@ -357,7 +357,7 @@ public class CompaniesController : ControllerBase
         var body = ConversationMentions.NormalizeBody(request?.Body);
         // An empty or too-long body gives null and is refused before the company lookup, so a bad
         // body gets 400 even for an unknown id.
-        if (body is null) return BadRequest(new { error = $"Note must be 1 to {4000} characters." });
+        if (body is null) return BadRequest(new { error = $"Note must be 1 to {ConversationMentions.MaxNoteLength} characters." });
 
         var company = await _companies.GetAsync(id, ct);
         if (company is null) return NotFound();
@@ -430,8 +430,8 @@ public class CompaniesController : ControllerBase
         var mergedDomains   = await _companies.GetDomainsAsync(merged.CompanyId, ct);
         // Union drops domains the two share, so 15 and 10 with 5 in common is 20 and still
         // allowed, while 21 distinct is refused.
-        if (survivorDomains.Union(mergedDomains).Count() > 20)
-            return BadRequest(new { error = $"Together they have more than {20} domains; remove some first." });
+        if (survivorDomains.Union(mergedDomains).Count() > CompanyRules.MaxDomains)
+            return BadRequest(new { error = $"Together they have more than {CompanyRules.MaxDomains} domains; remove some first." });
 
         // The older of the two is the one to remember.
         if (merged.CreatedAt < survivor.CreatedAt) survivor.CreatedAt = merged.CreatedAt;
@@ -576,9 +576,9 @@ public class CompaniesController : ControllerBase
                     var merged  = current.Union(row.Domains).ToList();
                     // The same limit of 20 as merge; the row is skipped before any write to that
                     // company.
-                    if (merged.Count > 20)
+                    if (merged.Count > CompanyRules.MaxDomains)
                     {
-                        skipped.Add(new ContactCsv.RowError(row.Line, $"The company would have more than {20} domains."));
+                        skipped.Add(new ContactCsv.RowError(row.Line, $"The company would have more than {CompanyRules.MaxDomains} domains."));
                         continue;
                     }
                     // Domains are rewritten only when the union added something, since Union never

@@ -103,7 +103,7 @@ public class CopilotController : ControllerBase
         }
         if (text.Length > 4000)
         {
-            return BadRequest(new { message = $"Drafts are limited to {4000} characters." });
+            return BadRequest(new { message = "Drafts are limited to 4000 characters." });
         }
 
         // The order of checks is: input, then access, then provider configured, then the language,
@@ -499,7 +499,7 @@ public class CopilotController : ControllerBase
         }
         if (text.Length > 4000)
         {
-            return BadRequest(new { message = $"Replies are limited to {4000} characters." });
+            return BadRequest(new { message = "Replies are limited to 4000 characters." });
         }
 
         var (session, denied) = await LoadAsync(id, needFull: true, ct);

@@ -88,8 +88,8 @@ public class DashboardAppsController : ControllerBase
         var apps = await LoadAsync(ct);
         // Up to 20 apps are allowed. The count is taken before the new app is added, so a 21st
         // create is rejected.
-        if (apps.Count >= 20)
-            return BadRequest(new { error = $"Up to {20} dashboard apps." });
+        if (apps.Count >= DashboardAppRules.MaxApps)
+            return BadRequest(new { error = $"Up to {DashboardAppRules.MaxApps} dashboard apps." });
 
         // Names are unique without regard to case, so "Metabase" and "metabase" conflict. The name
         // compared is the one Validate returned, not the raw request value.

@@ -237,7 +237,7 @@ public class HelpCenterController : ControllerBase
         if (req.Links != null)
         {
             // Header links live as a small JSON array (spec 21.2) — at most a handful.
-            if (req.Links.Count > 8) return Bad($"At most {8} header links.");
+            if (req.Links.Count > HelpCenterLinks.MaxLinks) return Bad($"At most {HelpCenterLinks.MaxLinks} header links.");
             var links = new List<HelpCenterLinks.Link>();
             foreach (var l in req.Links)
             {
@@ -644,7 +644,7 @@ public class HelpCenterController : ControllerBase
             var body = req.Body ?? "";
             // The 200000-character limit matches the import limit, so imported files fit the same
             // rule as edited bodies.
-            if (body.Length > 200000) return Bad($"Article body must be {200000} characters or fewer.");
+            if (body.Length > 200000) return Bad("Article body must be 200000 characters or fewer.");
             a.Body = body;
         }
         if (isNew || req.Status != null)

@@ -114,8 +114,8 @@ public class KnowledgeSourcesController : ControllerBase
         if (req is null) return BadRequest(new { error = "Request body is required." });
         var name = CleanName(req.Name);
         if (name is null) return BadRequest(new { error = "A name of 1 to 200 characters is required." });
-        if (string.IsNullOrWhiteSpace(req.Content) || req.Content.Length > 50000)
-            return BadRequest(new { error = $"Content of 1 to {50000} characters is required." });
+        if (string.IsNullOrWhiteSpace(req.Content) || req.Content.Length > KnowledgeSourceRules.MaxSnippetChars)
+            return BadRequest(new { error = $"Content of 1 to {KnowledgeSourceRules.MaxSnippetChars} characters is required." });
         if (await TooMany(ct) is { } full) return full;
 
         var source = await AddSnippetAsync(_repo, name, req.Content, Me(), ct);
@@ -144,7 +144,7 @@ public class KnowledgeSourcesController : ControllerBase
     {
         if (file is null || file.Length == 0) return BadRequest(new { error = "Choose a file to upload." });
         if (file.Length > 10 * 1024 * 1024)
-            return BadRequest(new { error = $"The file is larger than {10} MB." });
+            return BadRequest(new { error = "The file is larger than 10 MB." });
 
         // GetFileName drops any directory part a client sends in the file name. A missing name
         // becomes empty, which has no extension and fails the extension check.
@@ -247,8 +247,8 @@ public class KnowledgeSourcesController : ControllerBase
 
         if (source.Kind == "snippet" && req.Content is not null)
         {
-            if (string.IsNullOrWhiteSpace(req.Content) || req.Content.Length > 50000)
-                return BadRequest(new { error = $"Content of 1 to {50000} characters is required." });
+            if (string.IsNullOrWhiteSpace(req.Content) || req.Content.Length > KnowledgeSourceRules.MaxSnippetChars)
+                return BadRequest(new { error = $"Content of 1 to {KnowledgeSourceRules.MaxSnippetChars} characters is required." });
             // Content is compared after trimming, the same way it is stored, so resending the same
             // text with different surrounding whitespace does not re-index.
             requeue |= req.Content.Trim() != source.Content;
@@ -302,8 +302,8 @@ public class KnowledgeSourcesController : ControllerBase
         // The limit counts every source of every kind, so 200 websites leave no room for snippets
         // or files. The count and the following insert are separate steps, so concurrent adds can
         // each pass the check.
-        return all.Count >= 200
-            ? BadRequest(new { error = $"At most {200} knowledge sources." })
+        return all.Count >= KnowledgeSourceRules.MaxSources
+            ? BadRequest(new { error = $"At most {KnowledgeSourceRules.MaxSources} knowledge sources." })
             : null;
     }
 
@@ -333,10 +333,10 @@ public class KnowledgeSourcesController : ControllerBase
     {
         // Null limits skip these checks. AddWebsite then uses the defaults of 50 pages and depth
         // 3, and Update leaves the current values in place.
-        if (maxPages is < 1 or > 500)
-            return $"Pages must be 1 to {500}.";
-        if (maxDepth is < 0 or > 10)
-            return $"Depth must be 0 to {10}.";
+        if (maxPages is < 1 or > KnowledgeSourceRules.MaxPagesLimit)
+            return $"Pages must be 1 to {KnowledgeSourceRules.MaxPagesLimit}.";
+        if (maxDepth is < 0 or > KnowledgeSourceRules.MaxDepthLimit)
+            return $"Depth must be 0 to {KnowledgeSourceRules.MaxDepthLimit}.";
         if (schedule is not null && !KnowledgeSourceRules.IsSchedule(schedule))
             return "Schedule must be manual, daily or weekly.";
         return null;

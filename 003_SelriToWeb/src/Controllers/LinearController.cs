@@ -328,9 +328,9 @@ namespace SelriTo.Web.Controllers
 
             var title = (request.Title ?? "").Trim();
             if (title.Length == 0) return BadRequest(new { error = "The issue needs a title." });
-            if (title.Length > 200) return BadRequest(new { error = $"The title must be {200} characters or fewer." });
+            if (title.Length > LinearRules.MaxTitleLength) return BadRequest(new { error = $"The title must be {LinearRules.MaxTitleLength} characters or fewer." });
             var description = request.Description ?? "";
-            if (description.Length > 8000) return BadRequest(new { error = $"The description must be {8000} characters or fewer." });
+            if (description.Length > LinearRules.MaxDescriptionLength) return BadRequest(new { error = $"The description must be {LinearRules.MaxDescriptionLength} characters or fewer." });
             var teamId = (request.TeamId ?? "").Trim();
             if (teamId.Length == 0 || teamId.Length > 64) return BadRequest(new { error = "Choose a Linear team." });
             // A missing priority counts as "none". ParsePriority returning null means the text is

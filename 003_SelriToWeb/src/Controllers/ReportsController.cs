@@ -474,7 +474,7 @@ public class ReportsController : ControllerBase
         var hours = reopenHours ?? 24;
         // The allowed reopen horizon is 1 to 336 hours, which is 14 days.
         if (hours is < 1 or > 336)
-            return BadRequest(new { error = $"reopenHours must be 1 to {336}." });
+            return BadRequest(new { error = "reopenHours must be 1 to 336." });
 
         // The fetch runs hours past the window end so that a conversation confirmed inside the
         // window and reopened shortly after the window closes is still seen and can be judged

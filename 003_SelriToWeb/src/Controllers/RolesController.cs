@@ -65,8 +65,8 @@ public class RolesController : ControllerBase
     if (request?.Roles == null)
       return BadRequest(new { message = "Send { \"roles\": [ { \"name\": ..., \"permissions\": [...] } ] }." });
     // Checked before any parsing so an oversized request does no work.
-    if (request.Roles.Count > 50)
-      return BadRequest(new { message = $"At most {50} roles." });
+    if (request.Roles.Count > Permissions.MaxRoles)
+      return BadRequest(new { message = $"At most {Permissions.MaxRoles} roles." });
 
     var roles = new List<Permissions.RoleDefinition>();
     // Names are compared ignoring case, so "Support" and "support" count as the same role here and
@@ -77,7 +77,7 @@ public class RolesController : ControllerBase
       // A null result means the name was rejected; the message sent back quotes the raw input.
       var name = Permissions.NormalizeName(input?.Name);
       if (name == null)
-        return BadRequest(new { message = $"Role name '{input?.Name}' is not allowed: use 1-{50} characters, and not 'Admin'." });
+        return BadRequest(new { message = $"Role name '{input?.Name}' is not allowed: use 1-{Permissions.MaxRoleNameLength} characters, and not 'Admin'." });
       if (!names.Add(name))
         return BadRequest(new { message = $"Two roles are named '{name}'." });
 

@@ -146,8 +146,8 @@ public class SitesController : ControllerBase
 
         // The 200 cap applies only to creation; an update with selfId set passes even when 200 or
         // more sites already exist, so editing is never blocked by the limit.
-        if (!selfId.HasValue && all.Count >= 200)
-            return (null, BadRequest(new { Error = $"Up to {200} sites." }));
+        if (!selfId.HasValue && all.Count >= WidgetSites.MaxSites)
+            return (null, BadRequest(new { Error = $"Up to {WidgetSites.MaxSites} sites." }));
 
         // Department and team ids are checked only when given; a null id passes and leaves the
         // site without one.

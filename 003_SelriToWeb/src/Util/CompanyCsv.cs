@@ -92,9 +92,9 @@ public static class CompanyCsv
             {
                 result.Skipped.Add(new ContactCsv.RowError(line, "More cells than header columns.")); continue;
             }
-            if (fields.Any(f => f.Length > 1000))
+            if (fields.Any(f => f.Length > ContactCsv.MaxCellLength))
             {
-                result.Skipped.Add(new ContactCsv.RowError(line, $"A cell is longer than {1000} characters.")); continue;
+                result.Skipped.Add(new ContactCsv.RowError(line, $"A cell is longer than {ContactCsv.MaxCellLength} characters.")); continue;
             }
 
             var name = Cell(nameIndex);
@@ -102,7 +102,7 @@ public static class CompanyCsv
             if (cleanName is null) { result.Skipped.Add(new ContactCsv.RowError(line, "The row has no company name.")); continue; }
             // Length is checked on the raw trimmed name, after CleanName has confirmed a name is
             // there.
-            if (name.Trim().Length > 120) { result.Skipped.Add(new ContactCsv.RowError(line, $"The name is longer than {120} characters.")); continue; }
+            if (name.Trim().Length > CompanyRules.MaxNameLength) { result.Skipped.Add(new ContactCsv.RowError(line, $"The name is longer than {CompanyRules.MaxNameLength} characters.")); continue; }
 
             var domains = CompanyRules.SplitDomains(Cell(domainIndex));
             var domainError = CompanyRules.ValidateDomains(domains, out var cleanDomains);

@@ -35,9 +35,9 @@ public static partial class ConversationLabels
             return null;
         }
 
-        if (collapsed.Length > 40)
+        if (collapsed.Length > SessionTags.MaxTagLength)
         {
-            error = $"Name must be {40} characters or fewer.";
+            error = $"Name must be {SessionTags.MaxTagLength} characters or fewer.";
             return null;
         }
 

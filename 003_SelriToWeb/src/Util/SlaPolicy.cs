@@ -125,7 +125,7 @@ public static class SlaPolicies
             {
                 // 43200 minutes is 30 days.
                 if (target is { } m && (m < 1 || m > 43200))
-                    return $"Policy '{name}': the {label} target must be 1 to {43200} minutes, or empty.";
+                    return $"Policy '{name}': the {label} target must be 1 to 43200 minutes, or empty.";
             }
 
             // A policy with no target would never produce anything in Evaluate.

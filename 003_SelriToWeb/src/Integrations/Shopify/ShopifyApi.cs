@@ -251,7 +251,7 @@ public sealed class ShopifyApi
         if (!string.IsNullOrWhiteSpace(email))
         {
             var r = await GetAsync(shopDomain, token,
-                $"orders.json?status=any&limit={5}&fields={OrderFields}&email={Uri.EscapeDataString(email.Trim())}", ct);
+                $"orders.json?status=any&limit={ShopifyRules.MaxOrders}&fields={OrderFields}&email={Uri.EscapeDataString(email.Trim())}", ct);
             // Any failed request ends the whole lookup with its error, discarding what was already
             // found.
             if (!r.Ok) return (null, r.Error);
@@ -265,14 +265,14 @@ public sealed class ShopifyApi
         if (number is not null)
         {
             var search = await GetAsync(shopDomain, token,
-                $"customers/search.json?limit={3}&fields=id&query={Uri.EscapeDataString("phone:" + number)}", ct);
+                $"customers/search.json?limit={ShopifyRules.MaxCustomers}&fields=id&query={Uri.EscapeDataString("phone:" + number)}", ct);
             if (!search.Ok) return (null, search.Error);
             // Take(3) holds even if the search returns more than its limit, bounding the requests
             // at one search plus three.
             foreach (var id in ReadCustomerIds(search.Body!).Take(3))
             {
                 var orders = await GetAsync(shopDomain, token,
-                    $"customers/{id}/orders.json?status=any&limit={5}&fields={OrderFields}", ct);
+                    $"customers/{id}/orders.json?status=any&limit={ShopifyRules.MaxOrders}&fields={OrderFields}", ct);
                 if (!orders.Ok) return (null, orders.Error);
                 byPhone.AddRange(ReadOrders(orders.Body!, shopDomain));
             }
