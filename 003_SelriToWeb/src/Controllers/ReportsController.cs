@@ -291,7 +291,7 @@ public class ReportsController : ControllerBase
             activeSupports = portal.Portal.GetAllPlaces().OfType<SupportSessionChannel>().Count(p => p.GetAllConnections().Length > 0);
             // Grouping on the identity id lists an agent with several open connections once. The
             // details of the first connection are used.
-            online = ((ChatPlace)portal.AgentChannel).GetAllUsers()
+            online = portal.AgentChannel.GetAllUsers()
                 .Where(u => u.IsAgent && !u.AppearOffline)
                 .GroupBy(u => u.Identity.UniqueId!, StringComparer.OrdinalIgnoreCase)
                 .Select(g => (g.Key, g.First().DisplayName, g.First().OnlineStatus))
