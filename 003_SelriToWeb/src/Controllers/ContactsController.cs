@@ -93,16 +93,9 @@ public class ContactsController : ControllerBase
         [FromQuery] int pageSize = 25, CancellationToken ct = default,
         [FromQuery] int? companyId = null)
     {
-        var (query, failure) = await BuildQueryAsync(q, segmentId, filter, sort, ct);
+        var (query, failure) = await BuildQueryAsync(q, segmentId, filter, sort, companyId, ct);
         if (failure != null)
             return failure;
-
-        // Zero is a valid filter value meaning "contacts without a company", so only negative ids
-        // are refused.
-        if (companyId.HasValue && companyId.Value < 0)
-            return BadRequest(new { error = "companyId must be a company id, or 0 for contacts without a company." });
-        if (companyId.HasValue)
-            query = query with { CompanyId = companyId };
 
         // An out-of-range page is clamped, not rejected. For example, page=0 becomes 1 and
         // pageSize=500 becomes 100.
@@ -154,7 +147,7 @@ public class ContactsController : ControllerBase
     /// rows it is showing.
     /// </summary>
     private async Task<(ContactQuery? Query, IActionResult? Failure)> BuildQueryAsync(
-        string? q, int? segmentId, string? filterJson, string? sort, CancellationToken ct)
+        string? q, int? segmentId, string? filterJson, string? sort, int? companyId, CancellationToken ct)
     {
         // This is checked before anything is read, so an ambiguous request never costs a segment
         // lookup.
@@ -199,6 +192,13 @@ public class ContactsController : ControllerBase
         var resolveError = filter.Resolve(definitions, DateTime.UtcNow, out var resolveFilter);
         if (resolveError != null)
             return (null, BadRequest(new { error = resolveError }));
+
+        // Zero is a valid filter value meaning "contacts without a company", so only negative ids
+        // are refused.
+        if (companyId.HasValue && companyId.Value < 0)
+            return (null, BadRequest(new { error = "companyId must be a company id, or 0 for contacts without a company." }));
+        if (companyId.HasValue)
+            resolveFilter = resolveFilter with { CompanyId = companyId };
 
         // The role decides the scope here, so a caller cannot widen it by editing the query string.
         var (scope, scopeAgent) = ContactService.ScopeFor(User);
@@ -784,16 +784,9 @@ public class ContactsController : ControllerBase
     {
         // Sort is passed as null, so the export uses the default order whatever the grid is sorted
         // by.
-        var (query, failure) = await BuildQueryAsync(q, segmentId, filter, null, ct);
+        var (query, failure) = await BuildQueryAsync(q, segmentId, filter, null, companyId, ct);
         if (failure != null)
             return failure;
-
-        // The grid's company filter is applied the same way the list applies it, so the download
-        // holds the rows the grid is showing.
-        if (companyId.HasValue && companyId.Value < 0)
-            return BadRequest(new { error = "companyId must be a company id, or 0 for contacts without a company." });
-        if (companyId.HasValue)
-            query = query with { CompanyId = companyId };
 
         // At most MaxExportRows (50,000) rows are exported, and anything beyond is not included.
         var contacts = await _contacts.QueryAllAsync(query, MaxExportRows, ct);
