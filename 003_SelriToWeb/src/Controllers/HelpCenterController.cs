@@ -549,10 +549,9 @@ public class HelpCenterController : ControllerBase
                     var row = await _repo.GetArticleAsync(articleId, ct);
                     if (row != null && row.PortalId == id) rows.Add(row);
                 }
-                var ids = req.Ids.ToHashSet();
                 // Titles, not ids, go back to the dashboard - the editor should be able to tell
                 // you which article is in the wrong locale (spec 20.8.4).
-                var wrongLocale = rows.Where(a => ids.Contains(a.ArticleId) && a.Locale != cat.Locale).Select(a => a.Title).ToList();
+                var wrongLocale = rows.Where(a => a.Locale != cat.Locale).Select(a => a.Title).ToList();
                 if (wrongLocale.Count > 0)
                     return Bad($"\"{cat.Name}\" is a {cat.Locale} category; these articles are in another locale: {string.Join(", ", wrongLocale.Take(5))}.");
                 changed = await _repo.BulkUpdateAsync(id, req.Ids, null, cat.CategoryId, false, ct);
