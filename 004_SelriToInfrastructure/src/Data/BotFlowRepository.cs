@@ -188,9 +188,8 @@ public class BotFlowRepository : IBotFlowRepository
             // Kept as a guard, though every node in the list came from one of the two collections.
             if (addReached == 0 && addContinued == 0) continue;
 
-            var row = await _db.BotFlowNodeStats.FirstOrDefaultAsync(
-                s => s.BotFlowId == botFlowId && s.Version == version && s.NodeId == node, ct);
-            if (row == null)
+            if (!await _db.BotFlowNodeStats.AnyAsync(
+                s => s.BotFlowId == botFlowId && s.Version == version && s.NodeId == node, ct))
             {
                 var added = new BotFlowNodeStat { BotFlowId = botFlowId, Version = version, NodeId = node, Reached = addReached, Continued = addContinued };
                 _db.BotFlowNodeStats.Add(added);
