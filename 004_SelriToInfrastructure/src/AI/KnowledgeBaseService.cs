@@ -298,10 +298,13 @@ public class KnowledgeBaseService : IHostedService
             if (_memoryVectors.TryGetValue(model + "|" + KnowledgeText.Hash(s.Text), out var v)) { s.Embedding = v; s.EmbeddingModel = model; }
         }
 
+        pending = pending.Where(s => s.Embedding is null || s.EmbeddingModel != model).ToList();
+        if (pending.Count == 0) return 0;
+
         // Drop cached vectors no served snippet uses any more, then bound the cache to its intended size.
         var live = _index.Snippets.Where(s => s.InMemory).Select(s => model + "|" + KnowledgeText.Hash(s.Text)).ToHashSet(StringComparer.Ordinal);
         foreach (var key in _memoryVectors.Keys) if (!live.Contains(key)) _memoryVectors.TryRemove(key, out _);
-        pending = pending.Where(s => s.Embedding is null || s.EmbeddingModel != model).Take(Math.Max(0, MaxMemoryEmbeddings - _memoryVectors.Count)).ToList();
+        pending = pending.Take(Math.Max(0, MaxMemoryEmbeddings - _memoryVectors.Count)).ToList();
 
         foreach (var batch in pending.Chunk(32))
         {
