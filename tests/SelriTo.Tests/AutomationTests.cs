@@ -210,6 +210,10 @@ public class AutomationTests(ProgramFactory factory)
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/v1/automation/assignment", new { offerTimeoutSeconds = 5 })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/v1/automation/assignment",
             new { departmentOverrides = new Dictionary<string, bool?> { ["999999"] = false } })).StatusCode);
+        // A refused request writes none of its sections.
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/v1/automation/assignment",
+            new { method = "balanced", teamTargets = new Dictionary<string, int?> { ["999999"] = team } })).StatusCode);
+        Assert.NotEqual("balanced", (await Json(await admin.GetAsync("/api/v1/automation/assignment"))).GetProperty("method").GetString());
 
         var saved = await Json(await admin.PutAsJsonAsync("/api/v1/automation/assignment", new
         {

@@ -482,23 +482,24 @@ public class AutomationController : ControllerBase
         if (enabling) { var blocked = PaidFeatureResponse.Check(_gate, PaidFeature.IntelligentAssignment); if (blocked != null) return blocked; }
 
         var changed = new List<string>();
+        // Each section is kept as it passes validation and all are written once every section has
+        // passed, so a validation error in the department or team maps leaves the stored settings as
+        // they were.
+        var saves = new List<(string Name, string Value)>();
         if (request.Enabled is { } enabled)
         {
-            // Each section is saved as soon as it passes validation. A later validation error in
-            // the department or team maps returns 400 after the earlier settings have already been
-            // written.
-            await _settings.SaveSettingAsync("AutoAssign.Enabled", enabled ? "true" : "false", ct);
+            saves.Add(("AutoAssign.Enabled", enabled ? "true" : "false"));
             changed.Add($"enabled={enabled}");
         }
         if (request.Method != null)
         {
             var method = AgentAssignment.NormalizeMethod(request.Method);
-            await _settings.SaveSettingAsync("AutoAssign.Method", method, ct);
+            saves.Add(("AutoAssign.Method", method));
             changed.Add($"method={method}");
         }
         if (request.OfferTimeoutSeconds is { } weight)
         {
-            await _settings.SaveSettingAsync("AutoAssign.OfferTimeoutSeconds", weight.ToString(), ct);
+            saves.Add(("AutoAssign.OfferTimeoutSeconds", weight.ToString()));
             changed.Add($"timeout={weight}");
         }
 
@@ -517,8 +518,7 @@ public class AutomationController : ControllerBase
                     return BadRequest(new { error = $"Department '{key}' does not exist." });
                 if (value.HasValue) overrides[departmentId] = value.Value;
             }
-            await _settings.SaveSettingAsync("AutoAssign.DepartmentOverrides",
-                AgentAssignment.SerializeOverrides(overrides), ct);
+            saves.Add(("AutoAssign.DepartmentOverrides", AgentAssignment.SerializeOverrides(overrides)));
             changed.Add($"departments={overrides.Count}");
         }
 
@@ -545,10 +545,12 @@ public class AutomationController : ControllerBase
                     targets[departmentId] = team;
                 }
             }
-            await _settings.SaveSettingAsync("AutoAssign.Teams", AgentAssignment.SerializeTeamTargets(targets), ct);
+            saves.Add(("AutoAssign.Teams", AgentAssignment.SerializeTeamTargets(targets)));
             changed.Add($"teams={targets.Count}");
         }
 
+        foreach (var (name, value) in saves)
+            await _settings.SaveSettingAsync(name, value, ct);
         await _audit.RecordAsync(HttpContext, "automation.assignment", "auto-assign", string.Join(",", changed), ct);
         // After saving, the assignment service is nudged so that new settings take effect right
         // away instead of waiting for its next cycle. The response is the freshly read state, not
