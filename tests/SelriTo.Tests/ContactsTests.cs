@@ -162,7 +162,8 @@ public class ContactsTests(ProgramFactory factory)
         // An attr: prefix reads the column as the attribute even where its key is a reserved header.
         Assert.Equal("x", CompanyCsv.Parse("name,attr:website\nA,x\n", [new() { Key = "website", Label = "Site", Type = "text" }]).Rows.Single().Attributes["website"].Value);
 
-        await Json(admin.DeleteAsync($"/api/v1/companies/{id}"));
+        // The delete reports the two contacts it unlinked, not the conversation and notes beside them.
+        Assert.Equal(2, (await Json(admin.DeleteAsync($"/api/v1/companies/{id}"))).GetProperty("unlinkedContacts").GetInt32());
         Assert.Equal(3, (await Json(admin.GetAsync("/api/v1/contacts?companyId=0&q=" + t))).GetProperty("total").GetInt32());
 
         // An email's domain suggests a company: one click creates it, the next colleague is offered it.

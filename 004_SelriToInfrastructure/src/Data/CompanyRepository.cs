@@ -340,22 +340,22 @@ public class CompanyRepository : ICompanyRepository
 
         // Sessions, mail and notes keep their rows and only lose the link. A contact keeps the
         // company text it was given; linking never copied the company's name into it.
-        var detached = await _db.SupportSessions
+        await _db.SupportSessions
             .Where(s => s.CompanyId == companyId)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.CompanyId, (int?)null), ct);
-        detached += await _db.Contacts.Where(c => c.CompanyId == companyId)
+        var detached = await _db.Contacts.Where(c => c.CompanyId == companyId)
             .ExecuteUpdateAsync(c => c
                     .SetProperty(x => x.CompanyId, (int?)null),
                 ct);
-        detached += await _db.CompanyNotes.Where(n => n.CompanyId == companyId)
+        await _db.CompanyNotes.Where(n => n.CompanyId == companyId)
             .ExecuteUpdateAsync(n => n.SetProperty(x => x.CompanyId, (int?)null), ct);
 
         var deleted = await _db.Companies.Where(c => c.CompanyId == companyId).ExecuteDeleteAsync(ct);
 
         try { if (tx is not null) await tx.CommitAsync(ct); }
         finally { _db.ChangeTracker.Clear(); }
-        // The result counts the references cleared across the three tables, not whether the company
-        // row itself was deleted.
+        // The result counts the contacts left without a company, which the caller reports; the
+        // sessions and notes that lost the link are not in it.
         return detached;
     }
 
