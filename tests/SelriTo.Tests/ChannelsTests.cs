@@ -434,6 +434,13 @@ public class ChannelsTests(ProgramFactory factory, ChannelStubs stubs) : IClassF
 
         var bounce = await JsonAsync(await Send(new { from = "mailer@example.test", subject = "Away", text = "Out of office", headers = new Dictionary<string, string> { ["Auto-Submitted"] = "auto-replied" } }, "test-inbound-secret"));
         Assert.False(bounce.GetProperty("success").GetBoolean());
+
+        // Of two hops' Authentication-Results headers, only the topmost, the receiving server's, counts.
+        var hops = new Dictionary<string, string> { ["Authentication-Results"] = "mx.test; dmarc=fail", ["authentication-results"] = "relay.test; dmarc=pass" };
+        var relayed = EmailChannel.ReadPayload(new ChannelInboundRequest("POST", [], new Dictionary<string, string>(),
+            JsonSerializer.SerializeToUtf8Bytes(new { from = "eve@example.test", headers = hops }), new Dictionary<string, string>()))!.Value;
+        Assert.Equal(SenderVerification.Fail, InboundEmail.Verify(relayed, out _));
+        Assert.Equal(SenderVerification.Fail, InboundEmail.Verify(relayed with { Headers = hops }, out _));
     }
 
     // ------------------------------------------------------------------ campaigns --

@@ -39,8 +39,9 @@ public sealed class EmailChannel : IChannelProvider
             if (root.TryGetProperty("headers", out var h) && h.ValueKind == JsonValueKind.Object)
             {
                 headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                // A name that repeats in another case keeps its first, topmost value.
                 foreach (var p in h.EnumerateObject())
-                    if (p.Value.ValueKind == JsonValueKind.String) headers[p.Name] = p.Value.GetString()!;
+                    if (p.Value.ValueKind == JsonValueKind.String) headers.TryAdd(p.Name, p.Value.GetString()!);
             }
             string? S(string name) => ChannelHttp.Str(root, name);
             return new InboundEmailPayload(S("from"), S("subject"), S("text") ?? S("body"), S("messageId"),

@@ -153,7 +153,8 @@ namespace SelriTo.Web.Util
 
             // Header parsing only runs when none of the dedicated fields gave a verdict. The two
             // sources are never merged, so one non-empty Spf field hides every
-            // Authentication-Results header.
+            // Authentication-Results header. Only the first such header counts: the receiving
+            // server puts its own on top, so any later one was written upstream.
             if (results.Count == 0 && payload.Headers is not null)
             {
                 foreach (var (key, value) in payload.Headers)
@@ -163,6 +164,7 @@ namespace SelriTo.Web.Util
 
                     foreach (Match match in AuthResult.Matches(value))
                         add(match.Groups[1].Value.ToLowerInvariant(), match.Groups[2].Value);
+                    break;
                 }
             }
 

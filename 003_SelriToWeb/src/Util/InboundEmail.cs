@@ -114,7 +114,8 @@ public static class InboundEmail
 
         // The header is consulted only when no structured field gave a verdict, so structured
         // fields always win. Header names are compared by hand because the dictionary's key
-        // comparer is not known here.
+        // comparer is not known here. Only the first Authentication-Results header counts: the
+        // receiving server puts its own on top, so any later one was written upstream.
         if (results.Count == 0 && payload.Headers is { } h)
         {
             foreach (var (name, value) in h)
@@ -127,6 +128,7 @@ public static class InboundEmail
                 // pattern ignores case.
                 foreach (Match match in AuthResult.Matches(value))
                     Note(match.Groups[1].Value.ToLowerInvariant(), match.Groups[2].Value);
+                break;
             }
         }
 
